@@ -1,0 +1,108 @@
+namespace xHttpService.Extensions
+{
+    #region Using Directives
+
+    using System;
+
+    using RestSharp;
+
+    using xModels.Dtos;
+
+    using xCommons.Extensions;
+
+    #endregion
+
+    public static class RestSharpExtensions
+    {
+
+        public static RestRequest AttachXQuery(
+            this RestRequest source,
+            XQuery query
+        )
+        {
+
+            if (query.IsNull())
+            {
+                return source;
+            }
+
+            var containsDetailQueryName = Uri.EscapeDataString("ContainsDetail");
+            var containsDetailQueryValue = query.ContainsDetail.AsHttpParamString();
+            source.AddQueryParameter(containsDetailQueryName, containsDetailQueryValue);
+
+            var isAscendingQueryName = Uri.EscapeDataString("IsAscending");
+            var isAscendingQueryValue = query.IsAscending.AsHttpParamString();
+            source.AddQueryParameter(isAscendingQueryName, isAscendingQueryValue);
+
+            if (!query.Filter.IsNullOrEmpty())
+            {
+                var filterQueryName = Uri.EscapeDataString("Filter");
+                var filterQueryValue = query.Filter.AsHttpParamString();
+                source.AddQueryParameter(filterQueryName, filterQueryValue);
+            }
+
+            if (!query.SortBy.IsNullOrEmpty())
+            {
+                var sortByQueryName = Uri.EscapeDataString("SortBy");
+                var sortByQueryValue = query.SortBy.AsHttpParamString();
+                source.AddQueryParameter(sortByQueryName, sortByQueryValue);
+            }
+
+            if (query.Page > 0)
+            {
+                var maxDepthQueryName = Uri.EscapeDataString("Page");
+                var maxDepthQueryValue = query.Page.AsHttpParamString();
+                source.AddQueryParameter(maxDepthQueryName, maxDepthQueryValue);
+            }
+
+            if (query.PageSize > 0)
+            {
+                var optimalQueryName = Uri.EscapeDataString("PageSize");
+                var optimalQueryValue = query.PageSize.AsHttpParamString();
+                source.AddQueryParameter(optimalQueryName, optimalQueryValue);
+            }
+
+            return source;
+        }
+
+        public static RestRequest AttachDestUser(
+            this RestRequest source,
+            string destUser
+        )
+        {
+
+            if (destUser.IsNullOrEmpty())
+            {
+                return source;
+            }
+
+            var containsDetailQueryName = Uri.EscapeDataString("destUser");
+            var containsDetailQueryValue = destUser.AsHttpParamString();
+            source.AddQueryParameter(containsDetailQueryName, containsDetailQueryValue);
+
+            return source;
+        }
+
+        public static RestRequest AddXPoweredBy(
+            this RestRequest source,
+            string poweredByValue
+        )
+        {
+            source.AddHeader("X-PoweredBy", poweredByValue);
+
+            return source;
+        }
+
+        public static RestRequest AddXAccessToken(
+            this RestRequest source,
+            string token
+        )
+        {
+            token = $"Bearer {token}";
+            source.AddHeader("Authorization", token);
+
+            return source;
+        }
+
+    }
+}

@@ -1,0 +1,10 @@
+using xModels.Base;
+
+namespace xIdentityModels.Dtos
+{
+    public class XOpenActionInnerDto : XBaseDto
+    {
+        public string Token { get; set; }
+        public string Payload { get; set; }
+    }
+}

@@ -1,0 +1,50 @@
+using xCommons.Extensions;
+using xModels.Base;
+using xModels.Dtos;
+
+namespace xIdentityModels.Dtos
+{
+    public class XOpenActionRequestDto : XBaseDto
+    {
+        public string Action { get; set; }
+        public string Payload { get; set; }
+        public string Checksum { get; set; }
+        public XDeviceDto Device { get; set; }
+        public string Timestamp { get; set; }
+
+        public bool Validate()
+        {
+            var result =
+                !Device.IsNull() &&
+                !Timestamp.IsNull() &&
+                !Action.IsNullOrEmpty() &&
+                (Action == "HandShake" || Action == "GetUserInfo" || Action == "GetUserInfos") &&
+                !long.Parse(Timestamp).FromTimestamp().IsExPired();
+
+            return result;
+        }
+        public string ToOpenActionToken()
+        {
+            var result = string.Empty;
+
+            if (!Validate())
+                return result;
+
+            var clone = this;
+            clone.Checksum = string.Empty;
+
+            result = (clone.ToJSON() ?? "").ToMd5String();
+
+            return result;
+        }
+        public bool ValidateToken(string token)
+        {
+            bool result =
+                Validate() &&
+                !token.IsNullOrEmpty() &&
+                token == ToOpenActionToken();
+
+            return result;
+        }
+    }
+}

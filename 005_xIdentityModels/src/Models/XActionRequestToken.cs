@@ -1,0 +1,47 @@
+using System;
+using System.Security.Cryptography;
+using System.Text;
+using Newtonsoft.Json;
+using xCommons.Extensions;
+using xIdentityModels.Constants;
+
+namespace xIdentityModels.Models
+{
+    public class XActionRequestToken
+    {
+        public XAction Action { get; set; }
+
+        public XActionRequestContext Context { get; set; }
+
+        public string Token { get; set; }
+
+        public void Prepare(string secret)
+        {
+            this.Token = ComputeToken(secret);
+        }
+
+        /// <summary>
+        /// Recomputes with the current Context, so it passes only if the context serializes exactly
+        /// as it did at Prepare.
+        /// </summary>
+        public bool Validate(string secret)
+        {
+            return ComputeToken(secret) == this.Token;
+        }
+
+        /// <summary>
+        /// HMAC-SHA256 keyed with the UTF-8 secret, computed over the Action name followed by the
+        /// context JSON.
+        /// </summary>
+        private string ComputeToken(string secret)
+        {
+            using (var hmac = new HMACSHA256(Encoding.UTF8.GetBytes(secret ?? "")))
+            {
+                var hash = hmac.ComputeHash(Encoding.UTF8.GetBytes(this.Action.ToString() + this.Context.ToJSON()));
+                // Lowercase hex without dashes: the 32 hash bytes give a 64-character string.
+                return BitConverter.ToString(hash).Replace("-", "").ToLowerInvariant();
+            }
+        }
+    }
+
+}

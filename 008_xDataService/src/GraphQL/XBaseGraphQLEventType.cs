@@ -1,0 +1,20 @@
+using GraphQL.DataLoader;
+using GraphQL.Types;
+using xDataService.Models;
+using xModels.Base;
+
+namespace xDataService.GraphQL
+{
+    public class XBaseGraphQLEventType<TEntity, TKey, TGraphType> : ObjectGraphType<XBaseEventModel<TEntity>>
+        where TEntity : XBaseEntity<TKey>
+        where TGraphType : IGraphType
+    {
+        public XBaseGraphQLEventType()
+        {
+            Name = "XBaseGraphQLEventType";
+            // TGraphType is passed explicitly because TEntity is a model class, not a GraphQL
+            // type.
+            Field<TEntity>(x => x.Model, type: typeof(TGraphType));
+        }  
+    }
+}

@@ -1,0 +1,7 @@
+using xDataService.Db;
+using xModels.Base;
+
+namespace xDataService.Interfaces
+{
+
+}

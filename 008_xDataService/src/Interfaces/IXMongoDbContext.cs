@@ -1,0 +1,7 @@
+using MongoDB.Driver;
+using xModels.Base;
+
+namespace xDataService.Interfaces
+{
+
+}

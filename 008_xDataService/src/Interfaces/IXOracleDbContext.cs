@@ -1,0 +1,5 @@
+using xModels.Base;
+
+namespace xDataService.Interfaces
+{
+}

@@ -1,0 +1,38 @@
+using System.Collections;
+using MongoDB.Driver;
+
+namespace xDataService.Mongo
+{
+    /// <summary>
+    /// Wraps an in-memory sequence as an IAsyncCursor. Current always returns the whole source,
+    /// while MoveNext advances a private enumerator once per element.
+    /// </summary>
+    public class XMongoAsyncCursor<T> : IAsyncCursor<T>
+    {
+        public IEnumerable<T> Current { get; }
+        
+        private IEnumerator<T> CurrentEnumerator { get; }
+    
+        public XMongoAsyncCursor(IEnumerable<T> source)
+        {
+            Current = source;
+            CurrentEnumerator = source.GetEnumerator();
+        }
+
+        public void Dispose()
+        {
+            CurrentEnumerator.Dispose();
+        }
+
+        public bool MoveNext(CancellationToken cancellationToken = new())
+        {
+            return CurrentEnumerator.MoveNext();
+        }
+
+        public Task<bool> MoveNextAsync(CancellationToken cancellationToken = new())
+        {
+            // The token only keeps the work from starting if it is already cancelled.
+            return Task.Run(() => CurrentEnumerator.MoveNext(), cancellationToken);
+        }
+    }
+}
