@@ -1,0 +1,7 @@
+namespace xCommons.Constants
+{
+    public enum XFileType
+    {
+        Unknown = 0,
+    }
+}
