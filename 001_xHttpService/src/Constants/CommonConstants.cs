@@ -14,15 +14,15 @@ namespace xHttpService.Constants
     public enum XHttpMethod
     {
         [StringValue("GET")]
-        GET,
+        Get,
 
         [StringValue("POST")]
-        POST,
+        Post,
 
         [StringValue("PUT")]
-        PUT,
+        Put,
 
         [StringValue("DELETE")]
-        DELETE
+        Delete
     }
 }

@@ -90,7 +90,8 @@ namespace xHttpService.Providers
                 result.AddDefaultHeader("expires_at", tokens.ExpiresAt.AsHttpParamString());
             }
 
-            result.Timeout = configuration.DefaultClientTimeout;
+            // RestSharp reads milliseconds; the setting is seconds.
+            result.Timeout = configuration.DefaultClientTimeout * 1000;
 
             if(configuration.DisableSSLCheck)
             {
@@ -162,19 +163,19 @@ namespace xHttpService.Providers
                 switch (method)
                 {
 
-                    case XHttpMethod.GET:
+                    case XHttpMethod.Get:
                         result = client.Get(request);
                         break;
 
-                    case XHttpMethod.PUT:
+                    case XHttpMethod.Put:
                         result = client.Put(request);
                         break;
 
-                    case XHttpMethod.POST:
+                    case XHttpMethod.Post:
                         result = client.Post(request);
                         break;
 
-                    case XHttpMethod.DELETE:
+                    case XHttpMethod.Delete:
                         result = client.Delete(request);
                         break;
 
@@ -185,17 +186,17 @@ namespace xHttpService.Providers
 
                     if (result.StatusCode == HttpStatusCode.Unauthorized)
                     {
-                        XException.XUnAuthorizeException.Throw(null);
+                        XException.NotAuthorized.Throw(null);
                     }
 
                     if (result.StatusCode == HttpStatusCode.NotFound)
                     {
-                        XException.XRemoteServiceException.Throw(null);
+                        XException.NotFound.Throw(null);
                     }
 
                     if (!result.ErrorMessage.IsNullOrEmpty() && result.ErrorMessage.Contains("timed out"))
                     {
-                        XException.XTimedOutException.Throw(null);
+                        XException.Timeout.Throw(null);
                     }
 
                     if (!result.ErrorMessage.IsNullOrEmpty())
@@ -203,7 +204,7 @@ namespace xHttpService.Providers
                         throw new Exception(result.ErrorMessage);
                     }
 
-                    XException.UnExpectedException.Throw(null);
+                    XException.Unknown.Throw(null);
                 }
 
                 var _data = result.Content.FromJSON<T>();

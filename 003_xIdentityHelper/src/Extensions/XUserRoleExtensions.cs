@@ -20,7 +20,7 @@ namespace xIdentityHelper.Extensions
 			var response = XUserRole.User;
 
 			if (role.IsNullOrEmpty())
-				xCommons.Extensions.ExceptionExtensions.Throw(xExceptions.Constants.XException.NoSeHanInformadoTodosLosDatosRequeridos);
+				xCommons.Extensions.ExceptionExtensions.Throw(xExceptions.Constants.XException.InvalidArgs);
 
 			// Reuses GetTopRole so single names get the same normalisation and matching.
 			var roles = new List<string>() { role };
@@ -35,7 +35,7 @@ namespace xIdentityHelper.Extensions
 		public static XUserRole GetTopRole(this IEnumerable<string> roles)
 		{
 			if (roles.IsNull() || !roles.HasChild())
-				xCommons.Extensions.ExceptionExtensions.Throw(xExceptions.Constants.XException.NoSeHanInformadoTodosLosDatosRequeridos);
+				xCommons.Extensions.ExceptionExtensions.Throw(xExceptions.Constants.XException.InvalidArgs);
 			// Deferred projection: each Contains below re-enumerates the input, so it must be safe
 			// to enumerate more than once.
 			roles = roles.Select(r => r.ToNormalString());
@@ -65,7 +65,7 @@ namespace xIdentityHelper.Extensions
 			else if (roles.Contains(XUserRole.User.GetStringValue().ToNormalString()))
 				response = XUserRole.User;
 			else
-				xCommons.Extensions.ExceptionExtensions.Throw(xExceptions.Constants.XException.NoSeEncontraronDatosConLosParametrosSuministrados);
+				xCommons.Extensions.ExceptionExtensions.Throw(xExceptions.Constants.XException.NotFound);
 			return response;
 		}
 

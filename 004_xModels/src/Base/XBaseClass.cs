@@ -36,7 +36,7 @@ namespace xModels.Base
         {
             if (message.IsNullOrEmpty())
             {
-                throw XException.NullReference.ToException();
+                throw XException.InvalidArgs.ToException();
             }
             message = GetLogMessage(message);
             logger.Log(logLevel, message);
@@ -49,7 +49,7 @@ namespace xModels.Base
         {
             if (message.IsNullOrEmpty())
             {
-                throw XException.NullReference.ToException();
+                throw XException.InvalidArgs.ToException();
             }
             message = GetLogMessage(message);
             System.Console.WriteLine(message);

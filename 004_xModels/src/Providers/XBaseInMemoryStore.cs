@@ -172,8 +172,7 @@ namespace xModels.Providers
         #region Remove Operations
 
         /// <summary>
-        /// The key decides whether the item is present. The removal itself then matches the
-        /// instance.
+        /// The key decides whether the item is present, and which stored item is removed.
         /// </summary>
         public Task<bool> Remove(T item)
         {
@@ -433,18 +432,18 @@ namespace xModels.Providers
 
         #region Private
         /// <summary>
-        /// Except matches by T's equality, not by key, and also drops duplicates from the rebuilt
-        /// bag.
+        /// Removes the stored items with the same key.
         /// </summary>
         private void RemoveItemFromStore(T item)
         {
-            STORE = new ConcurrentBag<T>(STORE.Except(new[] { item }));
+            STORE = new ConcurrentBag<T>(STORE.Where(i => !GetKey(i).Equals(GetKey(item))));
             OnRemove(item);
         }
 
         private void RemoveItemsFromStore(IEnumerable<T> items)
         {
-            STORE = new ConcurrentBag<T>(STORE.Except(items));
+            var keys = items.Select(GetKey).ToList();
+            STORE = new ConcurrentBag<T>(STORE.Where(i => !keys.Contains(GetKey(i))));
             OnRemoveMany(items);
         }
 

@@ -28,7 +28,7 @@ namespace xIdentityModels.Extensions
         {
             // Check for null values.
             if (source.IsNullOrEmpty() && forceUserSelectByParamNotEmpty)
-                ExceptionExtensions.Throw(XException.NullOrEmpty, null);
+                ExceptionExtensions.Throw(XException.InvalidArgs, null);
 
             // Get the select type.
             XUserSelectBy userSelectBy = XUserSelectBy.NotSpecified;
@@ -44,7 +44,7 @@ namespace xIdentityModels.Extensions
 
             // Check if the select type should be specified.
             if (forceUserSelectByTypeMustSpecified && userSelectBy == XUserSelectBy.NotSpecified)
-                ExceptionExtensions.Throw(XException.NotSpecified, null);
+                ExceptionExtensions.Throw(XException.InvalidArgs, null);
 
             // Return result.
             return userSelectBy;
@@ -61,7 +61,7 @@ namespace xIdentityModels.Extensions
         {
             // Check for nulls.
             if (source.IsNull())
-                ExceptionExtensions.Throw(XException.NullOrEmpty, null);
+                ExceptionExtensions.Throw(XException.InvalidArgs, null);
 
             // Get properties.
             string userId = source.UserId;
@@ -96,7 +96,7 @@ namespace xIdentityModels.Extensions
 
             // Check for nulls.
             if (forceNotNull && param.IsNullOrEmpty())
-                ExceptionExtensions.Throw(XException.NotSpecified, null);
+                ExceptionExtensions.Throw(XException.InvalidArgs, null);
 
             // Return result.
             return param;

@@ -213,7 +213,7 @@ namespace xIdentityModels.Extensions
         public static XLoginResponse CreateXLoginResponse(this TokenResponse source)
         {
             if (source.IsNull() || source.IsError)
-                ExceptionExtensions.Throw(XException.InvalidTokenResponse, null);
+                ExceptionExtensions.Throw(XException.InvalidToken, null);
 
             long expiresAt = new DateTimeOffset(DateTime.UtcNow).ToUnixTimeSeconds() + source.ExpiresIn;
 
@@ -229,7 +229,7 @@ namespace xIdentityModels.Extensions
         public static XTokenResponse CreateXTokenResponse(this TokenResponse source)
         {
             if (source.IsNull() || source.IsError)
-                ExceptionExtensions.Throw(XException.InvalidTokenResponse, null);
+                ExceptionExtensions.Throw(XException.InvalidToken, null);
 
             long expiresAt = new DateTimeOffset(DateTime.UtcNow).ToUnixTimeSeconds() + source.ExpiresIn;
 

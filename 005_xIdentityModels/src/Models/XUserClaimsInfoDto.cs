@@ -34,7 +34,7 @@ namespace xIdentityModels.Models
             // object is built from such input.
             if (claims.IsNull() || accessToken.IsNullOrEmpty())
             {
-                XException.InvalidClaims.Throw(null);
+                XException.InvalidToken.Throw(null);
             }
 
             AccessToken = accessToken;
