@@ -1,0 +1,48 @@
+using Microsoft.Extensions.DependencyInjection;
+using xModels.Base;
+using xModels.Extensions;
+using xModels.Interfaces;
+using xModels.Providers;
+using Xunit;
+
+namespace xTests.xModels
+{
+    public class NoteDto : XBaseStorableDto<int>
+    {
+        public override int Id { get; set; }
+        public string Text { get; set; }
+    }
+
+    public class NoteEvents : XBaseStoreEvent<NoteDto, int> { }
+
+    public class NoteStore : XBaseInMemoryStore<NoteDto, int>
+    {
+        public NoteStore(NoteEvents events) : base(events) { }
+    }
+
+    public class XBaseInMemoryStoreTests
+    {
+        [Fact]
+        public async Task StoreKeepsItemsByKeyAndRaisesEvents()
+        {
+            var events = new NoteEvents();
+            var services = new ServiceCollection();
+            services.AddXStore<NoteStore, IXBaseStore<NoteDto, int>, NoteDto, int>(new NoteStore(events));
+            var store = services.BuildServiceProvider().GetRequiredService<IXBaseStore<NoteDto, int>>();
+            var added = new List<int>();
+            var removed = new List<int>();
+            using var addSubscription = events.OnAddObservable.Subscribe(e => added.Add(e.Model.Id));
+            using var removeSubscription = events.OnRemoveObservable.Subscribe(e => removed.Add(e.Model.Id));
+
+            Assert.True(await store.Add(new NoteDto { Id = 41, Text = "a" }));
+            Assert.Equal("a", (await store.Get(41)).Text);
+            Assert.Contains(41, added);
+
+            // A copy with the same key removes the stored item.
+            Assert.True(await store.Remove(new NoteDto { Id = 41 }));
+            Assert.Null(await store.Get(41));
+            Assert.Contains(41, removed);
+            Assert.False(await store.Remove(new NoteDto { Id = 41 }));
+        }
+    }
+}
