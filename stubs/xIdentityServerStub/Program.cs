@@ -68,4 +68,7 @@ app.MapGet("/avatars/{id:int}", (int id) => store.Images.FirstOrDefault(i => i.I
     ? Results.File(img.Data, img.ContentType ?? "application/octet-stream") : Results.NotFound());
 
 app.MapTokenEndpoints(store);
+app.MapAccountEndpoints(store);
+app.MapProfileEndpoints(store);
+app.MapFriendshipEndpoints(store);
 app.Run();

@@ -22,6 +22,7 @@ public class StubSettings
     public string XRevisionSecretKey { get; set; } = "";
     public string VerificationCode { get; set; } = "";
     public List<User> Users { get; set; } = new();
+    public User NewUser { get; set; } = new(); // roles, scopes and token type given to users who register
     public string Issuer => (string.IsNullOrEmpty(Authority) ? Url : Authority).TrimEnd('/');
 }
 
@@ -103,7 +104,7 @@ public class XErr(int status, int id) : Exception(Texts.GetValueOrDefault(id, "E
         [102] = "Bad Request ...", [103] = "Invalid Args ...", [105] = "Invalid Token ...", [106] = "Invalid Verification Code ...",
         [109] = "Invalid Password ...", [111] = "Invalid Device ...", [114] = "Invalid Username ...", [200] = "Not Found ...",
         [201] = "Not Allowed ...", [202] = "Not Authorized ...", [301] = "Login Failed ...", [302] = "User Registered Before ...",
-        [306] = "Passwords Same ...", [309] = "Mobile In Used ...", [310] = "Email In Used ...", [500] = "Empty File ...",
+        [306] = "Passwords Same ...", [309] = "Mobile In Used ...", [310] = "Email In Used ...", [403] = "Expired Date ...", [500] = "Empty File ...",
     };
 }
 
@@ -185,7 +186,7 @@ public class Store(StubSettings s)
         return c.Where(kv => kv.Value != null).ToDictionary(kv => kv.Key, kv => kv.Value);
     }
 
-    static readonly JsonSerializerOptions Plain = new() { Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
+    public static readonly JsonSerializerOptions Plain = new() { Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
 
     string Jwt(Dictionary<string, object> claims)
     {
@@ -194,6 +195,42 @@ public class Store(StubSettings s)
         byte[] sig = Rsa.SignData(Encoding.ASCII.GetBytes(head + "." + body), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
         return head + "." + body + "." + B64Url(sig);
     }
+
+    public object NewAction(string purpose, string userId, string value = null)
+    {
+        var a = new Act { Token = Rand(), Purpose = purpose, UserId = userId, Value = value,
+            Expiration = DateTime.UtcNow.AddSeconds(s.ActionTokenLifetimeSeconds) };
+        Actions[a.Token] = a;
+        return ActionResponse(a);
+    }
+
+    public static object ActionResponse(Act a) => new { token = a.Token, expiration = a.Expiration };
+
+    /// <summary>A live action token of the given purpose, or 400 InvalidToken.</summary>
+    public Act Action(string token, string purpose) => token != null && Actions.TryGetValue(token, out var a) &&
+        a.Purpose == purpose && a.Expiration > DateTime.UtcNow ? a : throw new XErr(400, 105);
+
+    public async Task<Img> AddImage(User u, IFormFile f)
+    {
+        if (f == null || f.Length == 0) throw new XErr(400, 500);
+        using var ms = new MemoryStream();
+        await f.CopyToAsync(ms);
+        var i = new Img { Id = NextId(), UserId = u.Id, Name = f.FileName, ContentType = f.ContentType, Data = ms.ToArray(), CreationDate = DateTime.UtcNow };
+        Images.Add(i);
+        u.Avatar = "/avatars/" + i.Id;
+        return i;
+    }
+
+    // AES-CBC/PKCS7 as in 009 XSecurityProvider: key = first 32, IV = first 16 bytes of UTF-8(md5 hex of XRevisionSecretKey).
+    Aes Cipher()
+    {
+        var a = Aes.Create();
+        byte[] k = Encoding.UTF8.GetBytes(Md5Hex(s.XRevisionSecretKey));
+        (a.Key, a.IV) = (k[..32], k[..16]);
+        return a;
+    }
+    public string Encrypt(string text) { using var a = Cipher(); return Convert.ToBase64String(a.EncryptCbc(Encoding.UTF8.GetBytes(text), a.IV)); }
+    public string Decrypt(string b64) { using var a = Cipher(); return Encoding.UTF8.GetString(a.DecryptCbc(Convert.FromBase64String(b64), a.IV)); }
 
     /// <summary>XUserProfileDto of a user; friendshipInfo is seen from the caller.</summary>
     public object Profile(User u, User caller = null, bool detail = true) => new
@@ -226,13 +263,15 @@ public class Store(StubSettings s)
         var q = r.Query;
         List<T> items = all.ToList();
         string filter = q["Filter"];
-        var props = typeof(T).GetProperties();
-        List<T> hits = string.IsNullOrEmpty(filter) ? items : items.Where(x => props.Any(p => p.PropertyType == typeof(string) &&
+        List<T> hits = string.IsNullOrEmpty(filter) ? items : items.Where(x => x.GetType().GetProperties().Any(p => p.PropertyType == typeof(string) &&
             (p.GetValue(x) as string)?.Contains(filter, StringComparison.OrdinalIgnoreCase) == true)).ToList();
-        var sortBy = props.FirstOrDefault(p => Eq(p.Name, q["SortBy"]));
-        if (sortBy != null)
+        string sortBy = q["SortBy"];
+        var props = hits.FirstOrDefault()?.GetType().GetProperties() ?? [];
+        var key = string.IsNullOrEmpty(sortBy) ? null : props.FirstOrDefault(p => Eq(p.Name, sortBy)) ??
+            props.FirstOrDefault(p => p.Name.EndsWith(sortBy, StringComparison.OrdinalIgnoreCase)); // "Id" sorts profiles by userId
+        if (key != null)
         {
-            hits = hits.OrderBy(x => sortBy.GetValue(x), Comparer<object>.Default).ToList();
+            hits = hits.OrderBy(x => key.GetValue(x), Comparer<object>.Default).ToList();
             if (bool.TryParse(q["IsAscending"], out bool asc) && !asc) hits.Reverse();
         }
         int page = int.TryParse(q["Page"], out int p1) && p1 > 0 ? p1 : 1;
