@@ -40,7 +40,7 @@ namespace xDataService.Controllers
                 if (!ModelState.IsValid) XException.BadRequest.Throw();
 
                 ValidationProvider.NotNull(item);
-                var data = await Repository.AddAsync(item, autoGenerateId: true, cancellationToken: cancellationToken);
+                var data = await Repository.AddAsync(item, cancellationToken: cancellationToken);
 
                 return Ok(data.ToDynamicObject());
             }
@@ -55,7 +55,7 @@ namespace xDataService.Controllers
                 if (!ModelState.IsValid) XException.BadRequest.Throw();
 
                 ValidationProvider.NotNull(item);
-                var data = await Repository.AddOrUpdateAsync(item, autoGenerateId: true, cancellationToken: cancellationToken);
+                var data = await Repository.AddOrUpdateAsync(item, cancellationToken: cancellationToken);
 
                 return Ok(data.ToDynamicObject());
             }
@@ -71,7 +71,7 @@ namespace xDataService.Controllers
 
                 await ValidationProvider.GroupValidationBuilder().AddNotNull(request).AddNotZeroChilds(request.Items).ValidateGroupAsync();
 
-                await Repository.AddRangeAsync(request.Items, autoGenerateId: true, cancellationToken: cancellationToken);
+                await Repository.AddRangeAsync(request.Items, cancellationToken: cancellationToken);
                 return Ok();
             }
             catch (Exception ex) { return GetExceptionActionResult(ex); }
@@ -106,7 +106,7 @@ namespace xDataService.Controllers
         {
             try
             {
-                var data = await Repository.FindOneAsync(query, ignoreSoftDeleteds: ignoreSoftDeleteds, includeBuilder: useDefaultIncludes ? DefaultIncludeBuilder : null, cancellationToken: cancellationToken);
+                var data = await Repository.FindOneAsync(query.Expression<TEntity>(), ignoreSoftDeleteds: ignoreSoftDeleteds, includeBuilder: useDefaultIncludes ? DefaultIncludeBuilder : null, cancellationToken: cancellationToken);
                 return Ok(data.ToDynamicObject());
             }
             catch (Exception ex) { return GetExceptionActionResult(ex); }
@@ -117,7 +117,7 @@ namespace xDataService.Controllers
         {
             try
             {
-                var data = await Repository.FindManyAsync(query, ignoreSoftDeleteds: ignoreSoftDeleteds, orderBuilder: useDefaultOrders ? DefaultOrderBuilder : null, includeBuilder: useDefaultIncludes ? DefaultIncludeBuilder : null, cancellationToken: cancellationToken);
+                var data = await Repository.FindManyAsync(query.Expression<TEntity>(), ignoreSoftDeleteds: ignoreSoftDeleteds, orderBuilder: useDefaultOrders ? DefaultOrderBuilder : null, includeBuilder: useDefaultIncludes ? DefaultIncludeBuilder : null, cancellationToken: cancellationToken);
                 return Ok(data.ToDynamicObject());
             }
             catch (Exception ex) { return GetExceptionActionResult(ex); }
@@ -130,7 +130,7 @@ namespace xDataService.Controllers
             {
                 ValidationProvider.NotNull(query);
 
-                var data = await Repository.QueryAsync(query, ignoreSoftDeleteds: ignoreSoftDeleteds, queryableBuilder: null, orderBuilder: useDefaultOrders ? DefaultOrderBuilder : null, includeBuilder: useDefaultIncludes ? DefaultIncludeBuilder : null, cancellationToken: cancellationToken);
+                var data = await Repository.QueryAsync(query, ignoreSoftDeleteds: ignoreSoftDeleteds, predicate: null, orderBuilder: useDefaultOrders ? DefaultOrderBuilder : null, includeBuilder: useDefaultIncludes ? DefaultIncludeBuilder : null, cancellationToken: cancellationToken);
                 return Ok(data.ToDynamicObject());
             }
             catch (Exception ex) { return GetExceptionActionResult(ex); }
@@ -145,7 +145,7 @@ namespace xDataService.Controllers
 
                 await ValidationProvider.GroupValidationBuilder().AddNotNull(id, item).ValidateGroupAsync();
 
-                var data = await Repository.UpdateAsync(id, item, autoGenerateId: true, cancellationToken: cancellationToken);
+                var data = await Repository.UpdateAsync(id, item, cancellationToken: cancellationToken);
                 return Ok(data.ToDynamicObject());
             }
             catch (Exception ex) { return GetExceptionActionResult(ex); }
@@ -160,7 +160,7 @@ namespace xDataService.Controllers
 
                 await ValidationProvider.GroupValidationBuilder().AddNotNull(request).AddNotZeroChilds(request.Items).ValidateGroupAsync();
 
-                var data = await Repository.UpdateRangeAsync(request.Items, autoGenerateId: true, cancellationToken: cancellationToken);
+                var data = await Repository.UpdateRangeAsync(request.Items, cancellationToken: cancellationToken);
                 return Ok(data.ToDynamicObject());
             }
             catch (Exception ex) { return GetExceptionActionResult(ex); }

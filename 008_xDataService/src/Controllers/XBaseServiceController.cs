@@ -70,7 +70,7 @@ namespace xDataService.Controllers
 		{
 			if (!ModelState.IsValid)
 			{
-				XException.UNPROCESSABLE_ENTITY_INVALID_MODEL.Throw(null);
+				XException.BadRequest.Throw(null);
 			}
 
 			this.ValidationProvider
@@ -94,7 +94,7 @@ namespace xDataService.Controllers
 		{
 			if (!ModelState.IsValid)
 			{
-				XException.UNPROCESSABLE_ENTITY_INVALID_MODEL.Throw(null);
+				XException.BadRequest.Throw(null);
 			}
 
 			this.ValidationProvider
@@ -118,7 +118,7 @@ namespace xDataService.Controllers
 		{
 			if (!ModelState.IsValid)
 			{
-				XException.UNPROCESSABLE_ENTITY_INVALID_MODEL.Throw(null);
+				XException.BadRequest.Throw(null);
 			}
 
 			await this.ValidationProvider
@@ -151,7 +151,7 @@ namespace xDataService.Controllers
 				var result = await this.RepositoryService
 					.GetAsync(id:						id, 
 							  ignoreSoftDeleteds:		ignoreSoftDeleteds,
-							  includeFunc:				useDefaultIncludes ? this.DefaultIncludeBuilder : null,
+							  includeBuilder:				useDefaultIncludes ? this.DefaultIncludeBuilder : null,
 							  cancellationToken:		cancellationToken);
 
 				return Ok(result.ToDynamicObject());
@@ -169,8 +169,8 @@ namespace xDataService.Controllers
 			{
 				var result = await this.RepositoryService
 					.GetAllAsync(ignoreSoftDeleteds:	ignoreSoftDeleteds,
-								 orderByFunc:			useDefaultOrders ? this.DefaultOrderBuilder : null,
-								 includeFunc:			useDefaultIncludes ? this.DefaultIncludeBuilder : null,
+								 orderBuilder:			useDefaultOrders ? this.DefaultOrderBuilder : null,
+								 includeBuilder:			useDefaultIncludes ? this.DefaultIncludeBuilder : null,
 								 cancellationToken:		cancellationToken);
 
 				return Ok(result.ToDynamicObject());
@@ -187,8 +187,9 @@ namespace xDataService.Controllers
 			try
 			{
 				var result = await this.RepositoryService
-					.GetAsync(ignoreSoftDeleteds: ignoreSoftDeleteds,
-							  includeFunc:        useDefaultIncludes ? this.DefaultIncludeBuilder : null,
+					.FindOneAsync(predicate:          query.Expression<TEntity>(),
+							  ignoreSoftDeleteds: ignoreSoftDeleteds,
+							  includeBuilder:     useDefaultIncludes ? this.DefaultIncludeBuilder : null,
 							  cancellationToken:  cancellationToken);
 
 				return Ok(result.ToDynamicObject());
@@ -205,9 +206,10 @@ namespace xDataService.Controllers
 			try
 			{
 				var result = await this.RepositoryService
-					.GetAllAsync(ignoreSoftDeleteds: ignoreSoftDeleteds,
-								 orderByFunc: useDefaultOrders ? this.DefaultOrderBuilder : null,
-								 includeFunc: useDefaultIncludes ? this.DefaultIncludeBuilder : null,
+					.FindManyAsync(predicate: query.Expression<TEntity>(),
+								 ignoreSoftDeleteds: ignoreSoftDeleteds,
+								 orderBuilder: useDefaultOrders ? this.DefaultOrderBuilder : null,
+								 includeBuilder: useDefaultIncludes ? this.DefaultIncludeBuilder : null,
 								 cancellationToken: cancellationToken);
 
 				return Ok(result.ToDynamicObject());
@@ -229,8 +231,8 @@ namespace xDataService.Controllers
 				var result = await this.RepositoryService
 					.QueryAsync(query:				query,
 								ignoreSoftDeleteds:	ignoreSoftDeleteds,
-								orderByFunc:		useDefaultOrders ? this.DefaultOrderBuilder : null,
-								includeFunc:		useDefaultIncludes ? this.DefaultIncludeBuilder : null,
+								orderBuilder:		useDefaultOrders ? this.DefaultOrderBuilder : null,
+								includeBuilder:		useDefaultIncludes ? this.DefaultIncludeBuilder : null,
 								cancellationToken:	cancellationToken);
 
 				return Ok(result.ToDynamicObject());
@@ -246,7 +248,7 @@ namespace xDataService.Controllers
 		{
 			if (!ModelState.IsValid)
 			{
-				XException.UNPROCESSABLE_ENTITY_INVALID_MODEL.Throw(null);
+				XException.BadRequest.Throw(null);
 			}
 
 			await this.ValidationProvider
@@ -272,7 +274,7 @@ namespace xDataService.Controllers
 		{
 			if (!ModelState.IsValid)
 			{
-				XException.UNPROCESSABLE_ENTITY_INVALID_MODEL.Throw(null);
+				XException.BadRequest.Throw(null);
 			}
 
 			await this.ValidationProvider

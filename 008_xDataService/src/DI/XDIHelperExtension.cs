@@ -11,6 +11,7 @@ using System.Linq;
 using xCommons.Extensions;
 using xCommons.Helpers;
 using xDataService.Configuration;
+using xDataService.Constants;
 using xDataService.Db;
 using xDataService.Extensions;
 using xDataService.Helpers;
@@ -91,7 +92,7 @@ namespace xDataService.DI
             if (dataServiceConfiguration.IsNullOrDefault())
             {
                 Log($"Configurations Not Founded ...");
-                ExceptionExtensions.Throw(XException.ConfigurationNotFound, null);
+                ExceptionExtensions.Throw(XException.InvalidConfiguration, null);
             }
 
             // AddXDatabase finds this instance in the collection and reuses it instead of reading
@@ -109,7 +110,7 @@ namespace xDataService.DI
             if (configuration.IsNullOrDefault())
             {
                 Log($"Configurations Not Founded ...");
-                ExceptionExtensions.Throw(XException.ConfigurationNotFound, null);
+                ExceptionExtensions.Throw(XException.InvalidConfiguration, null);
             }
 
             source.AddSingleton(configuration);
@@ -174,7 +175,7 @@ namespace xDataService.DI
             descriptor.Configure(source);
 
             // Register Context
-            if (!descriptor.Context.IsNull() && descriptor.Provider != XDatabaseProvider.UnconfiguredProvider && !descriptor.ConnectionString.IsNullOrEmpty())
+            if (!descriptor.Context.IsNull() && descriptor.Provider != XDbProviders.None && !descriptor.ConnectionString.IsNullOrEmpty())
             {
                 try
                 {
@@ -231,7 +232,7 @@ namespace xDataService.DI
             if (!isValid)
             {
                 Log($"Invalid Database Configuration ...");
-                ExceptionExtensions.Throw(XException.InvalidInputDescription, null);
+                ExceptionExtensions.Throw(XException.InvalidArgs, null);
             }
 
             var repos = descriptor.HasRepositories();

@@ -12,13 +12,13 @@ namespace xDataService.Extensions {
 		/// <summary>
 		/// Reads every public property of the runtime type, not just those declared on T.
 		/// </summary>
-		public static string GetPropValues<T>(this T item) where T : XBaseEntity<T> => item.GetType().GetProperties().Select(p => p.GetValue(item)).ToJSON();
-		public static bool PropValuesContains<T>(this T item, string value) where T : XBaseEntity<T> => item.GetPropValues().ToNormalString().Contains(value);
+		public static string GetPropValues<T>(this T item) where T : class => item.GetType().GetProperties().Select(p => p.GetValue(item)).ToJSON();
+		public static bool PropValuesContains<T>(this T item, string value) where T : class => item.GetPropValues().ToNormalString().Contains(value);
 
 		/// <summary>
 		/// A null item gives null, not an empty map.
 		/// </summary>
-		public static IDictionary<string, Expression<Func<T, object>>> GetDefaultColumnsMap<T>(this T item) where T : XBaseEntity<T> {
+		public static IDictionary<string, Expression<Func<T, object>>> GetDefaultColumnsMap<T>(this T item) where T : class {
 			bool hasEntity() => !item.IsNull();
 
 			if (!hasEntity())

@@ -127,7 +127,7 @@ namespace xDataService.Extensions
             var property = type.GetProperty(propertyName);
             if (property.IsNull())
             {
-                ExceptionExtensions.Throw(XException.LambdaColumnName);
+                ExceptionExtensions.Throw(XException.InvalidArgs);
             }
             // The key selector is built as x => x.Property with the property's own type, not boxed
             // to object, so a provider such as EF Core can translate it to ORDER BY.
@@ -166,7 +166,7 @@ namespace xDataService.Extensions
             PropertyInfo property = type.GetProperty(propertyName)!;
             if (property.IsNull())
             {
-                ExceptionExtensions.Throw(XException.LambdaColumnName);
+                ExceptionExtensions.Throw(XException.InvalidArgs);
             }
             // Keys are read by reflection for each element and boxed to object, so the values must
             // be comparable through the default comparer.
@@ -186,7 +186,7 @@ namespace xDataService.Extensions
             var property = type.GetProperty(propertyName);
             if (property.IsNull())
             {
-                ExceptionExtensions.Throw(XException.LambdaColumnName);
+                ExceptionExtensions.Throw(XException.InvalidArgs);
             }
             var parameter = Expression.Parameter(type, "x");
             var propertyAccess = Expression.Property(parameter, propertyName);
@@ -220,7 +220,7 @@ namespace xDataService.Extensions
             PropertyInfo property = type.GetProperty(propertyName)!;
             if (property.IsNull())
             {
-                ExceptionExtensions.Throw(XException.LambdaColumnName);
+                ExceptionExtensions.Throw(XException.InvalidArgs);
             }
             return query.OrderByDescending(x => property.GetValue(x, null));
         }
@@ -243,7 +243,7 @@ namespace xDataService.Extensions
             {
                 // With no map supplied, the default map comes from the first element, which is
                 // null for an empty source. On an IQueryable, FirstOrDefault runs its own query.
-                columnsMap = ModelExtensions.GetDefaultColumnsMap(source.FirstOrDefault());
+                columnsMap = EntityExtensions.GetDefaultColumnsMap(source.FirstOrDefault());
                 if (columnsMap == default)
                 {
                     // Without a map there is nothing to check sortBy against, so the source is
@@ -290,7 +290,7 @@ namespace xDataService.Extensions
             {
                 // The source must be re-enumerable: FirstOrDefault enumerates it once here, and
                 // sorting enumerates it again.
-                columnsMap = ModelExtensions.GetDefaultColumnsMap(source.FirstOrDefault());
+                columnsMap = EntityExtensions.GetDefaultColumnsMap(source.FirstOrDefault());
                 if (columnsMap == default)
                 {
                     return source;
@@ -329,7 +329,7 @@ namespace xDataService.Extensions
             if (columnsMap == default)
             {
                 // Same lookup as the keyed overload; here T only has to be a class.
-                columnsMap = ModelExtensions.GetDefaultColumnsMap(source.FirstOrDefault());
+                columnsMap = EntityExtensions.GetDefaultColumnsMap(source.FirstOrDefault());
                 if (columnsMap == default)
                 {
                     return source;

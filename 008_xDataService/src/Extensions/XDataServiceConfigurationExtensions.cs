@@ -25,9 +25,10 @@ namespace xDataService.Extensions
             // The input and each literal both pass through ToNormalString, so matching follows
             // that normalization; any other value maps to None.
             source = source.ToNormalString();
-            XDbProviders xdbProvider = source == "MYSQL".ToNormalString() ? XDbProviders.MySql :
-                source == "SQLITE".ToNormalString() ? XDbProviders.Sqlite :
-                source == "SQLSERVER".ToNormalString() ? XDbProviders.SqlServer :
+            XDbProviders xdbProvider = source == "MYSQL".ToNormalString() ? XDbProviders.MySQL :
+                source == "SQLITE".ToNormalString() ? XDbProviders.SQLite :
+                source == "ORACLE".ToNormalString() ? XDbProviders.Oracle :
+                source == "SQLSERVER".ToNormalString() ? XDbProviders.SQLServer :
                 source == "MONGODB".ToNormalString() ? XDbProviders.MongoDB :
                 XDbProviders.None;
             return xdbProvider;

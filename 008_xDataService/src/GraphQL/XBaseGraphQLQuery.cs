@@ -12,15 +12,10 @@ using xCommons.Extensions;
 using xDataService;
 using xDataService.Configuration;
 using xDataService.Constants;
-using xDataService.Enums;
-using xDataService.Exceptions;
 using xDataService.Extensions;
 using xDataService.Interfaces;
-using xDataService.Logger;
 using xDataService.Models;
 using xModels.Base;
-using xModels.Constants;
-using xModels.Enums;
 using xModels.Extensions;
 
 namespace xDataService.GraphQL
@@ -100,8 +95,8 @@ namespace xDataService.GraphQL
             // The helper's property name is looked up by reflection on each entity. It must name a
             // public string property: a missing name makes GetProperty return null and then
             // throws, and a non-string value makes the cast throw.
-            return await repository.FindAsync(
-                entity => !entity.Deleted.HasValue
+            return await repository.FindOneAsync(
+                entity => !entity.Deleted
                     && (string)entity.GetType().GetProperty(this.helper.GetGraphQLFindSearchProperty()).GetValue(entity) == searchQuery).ToDynamicObject();
         }
         /// <summary>
@@ -114,8 +109,8 @@ namespace xDataService.GraphQL
             {
                 return null;
             }
-            return await repository.FindAllAsync(
-                entity => !entity.Deleted.HasValue
+            return await repository.FindManyAsync(
+                entity => !entity.Deleted
                     && (string)entity.GetType().GetProperty(this.helper.GetGraphQLFindSearchProperty()).GetValue(entity) == searchQuery).ToDynamicObject();
         }
         private async Task<object> QueryAsync(IResolveFieldContext<object> context)

@@ -17,48 +17,48 @@ namespace xDataService.GraphQL {
 				// The subscriber ignores the request context, so every client shares the
 				// provider's single observable. The resolver passes the event through, and "as"
 				// gives null if the payload type differs.
-				AddField(new EventStreamFieldType {
+				AddField(new FieldType {
 					Name = "AddEvent",
 					Type = typeof(XBaseGraphQLEventType<TEntity, TKey, TGraph>),
 					Resolver = new FuncFieldResolver<XBaseEventModel<TEntity>>(context => context.Source as XBaseEventModel<TEntity>),
-					Subscriber = new EventStreamResolver<XBaseEventModel<TEntity>>(context => eventProvider.OnAddObservable)
+					StreamResolver = new SourceStreamResolver<XBaseEventModel<TEntity>>(context => eventProvider.OnAddObservable)
 				});
 
 				// The Many events carry the whole batch in one event model rather than one event
 				// per entity.
-				AddField(new EventStreamFieldType {
+				AddField(new FieldType {
 					Name = "AddManyEvent",
 					Type = typeof(XBaseGraphQLEventType<TEntity, TKey, TGraph>),
 					Resolver = new FuncFieldResolver<XBaseEventModel<System.Collections.Generic.IEnumerable<TEntity>>>(context => context.Source as XBaseEventModel<System.Collections.Generic.IEnumerable<TEntity>>),
-					Subscriber = new EventStreamResolver<XBaseEventModel<System.Collections.Generic.IEnumerable<TEntity>>>(context => eventProvider.OnAddManyObservable)
+					StreamResolver = new SourceStreamResolver<XBaseEventModel<System.Collections.Generic.IEnumerable<TEntity>>>(context => eventProvider.OnAddManyObservable)
 				});
 
-				AddField(new EventStreamFieldType {
+				AddField(new FieldType {
 					Name = "UpdateEvent",
 					Type = typeof(XBaseGraphQLEventType<TEntity, TKey, TGraph>),
 					Resolver = new FuncFieldResolver<XBaseEventModel<TEntity>>(context => context.Source as XBaseEventModel<TEntity>),
-					Subscriber = new EventStreamResolver<XBaseEventModel<TEntity>>(context => eventProvider.OnUpdateObservable)
+					StreamResolver = new SourceStreamResolver<XBaseEventModel<TEntity>>(context => eventProvider.OnUpdateObservable)
 				});
 
-				AddField(new EventStreamFieldType {
+				AddField(new FieldType {
 					Name = "UpdateManyEvent",
 					Type = typeof(XBaseGraphQLEventType<TEntity, TKey, TGraph>),
 					Resolver = new FuncFieldResolver<XBaseEventModel<System.Collections.Generic.IEnumerable<TEntity>>>(context => context.Source as XBaseEventModel<System.Collections.Generic.IEnumerable<TEntity>>),
-					Subscriber = new EventStreamResolver<XBaseEventModel<System.Collections.Generic.IEnumerable<TEntity>>>(context => eventProvider.OnUpdateManyObservable)
+					StreamResolver = new SourceStreamResolver<XBaseEventModel<System.Collections.Generic.IEnumerable<TEntity>>>(context => eventProvider.OnUpdateManyObservable)
 				});
 
-				AddField(new EventStreamFieldType {
+				AddField(new FieldType {
 					Name = "RemoveEvent",
 					Type = typeof(XBaseGraphQLEventType<TEntity, TKey, TGraph>),
 					Resolver = new FuncFieldResolver<XBaseEventModel<TEntity>>(context => context.Source as XBaseEventModel<TEntity>),
-					Subscriber = new EventStreamResolver<XBaseEventModel<TEntity>>(context => eventProvider.OnRemoveObservable)
+					StreamResolver = new SourceStreamResolver<XBaseEventModel<TEntity>>(context => eventProvider.OnRemoveObservable)
 				});
 
-				AddField(new EventStreamFieldType {
+				AddField(new FieldType {
 					Name = "RemoveManyEvent",
 					Type = typeof(XBaseGraphQLEventType<TEntity, TKey, TGraph>),
 					Resolver = new FuncFieldResolver<XBaseEventModel<System.Collections.Generic.IEnumerable<TEntity>>>(context => context.Source as XBaseEventModel<System.Collections.Generic.IEnumerable<TEntity>>),
-					Subscriber = new EventStreamResolver<XBaseEventModel<System.Collections.Generic.IEnumerable<TEntity>>>(context => eventProvider.OnRemoveManyObservable)
+					StreamResolver = new SourceStreamResolver<XBaseEventModel<System.Collections.Generic.IEnumerable<TEntity>>>(context => eventProvider.OnRemoveManyObservable)
 				});
 			}
 		}

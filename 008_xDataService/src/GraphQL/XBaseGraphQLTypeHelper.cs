@@ -12,6 +12,7 @@ namespace xDataService.GraphQL {
 
 		public abstract string GetInQueryCollectionName();
 		public abstract string GetInQuerySingleName();
+		public abstract string GetGraphQLFindSearchProperty();
 
 		protected XBaseGraphQLTypeHelper(XDataServiceConfiguration configuration = null) {
 			this.configuration = configuration;

@@ -32,7 +32,6 @@ using Oracle.EntityFrameworkCore.Infrastructure;
 using Microsoft.Extensions.Configuration;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.WebSockets;
-using Constants = xDataService.Constants.Constants;
 
 #endregion
 
@@ -56,7 +55,7 @@ namespace xDataService.Helpers
       // The AddXRepository overloads instead return silently on an invalid descriptor.
       var cnd = databaseDescriptor.IsValid() && databaseDescriptor.HasProvider();
       if ( !cnd )
-       ArgumentNull.Throw( null );
+       InvalidArgs.Throw( null );
 
       // A provider value outside these five cases registers nothing, and the unit-of-work step
       // below skips it as well.
@@ -677,23 +676,24 @@ namespace xDataService.Helpers
       // Queries for TGraphSchema are served at graphPath. The schema type must already be
       // resolvable from the container when a request arrives.
       source.UseGraphQL< TGraphSchema >( graphPath );
-      // The subscription endpoint is always mapped at "/graphql", whatever graphPath holds.
+      // The subscription endpoint (web sockets only) is always mapped at "/graphql", whatever
+      // graphPath holds.
       // GraphQL.Server's web-socket middleware only accepts upgrade requests when UseWebSockets
       // has run earlier in the pipeline.
-      source.UseGraphQLWebSockets< TGraphSchema >( "/graphql" );
+      source.UseGraphQL< TGraphSchema >( "/graphql", options => { options.HandleGet = false; options.HandlePost = false; } );
 
       if ( withPlayGround )
        {
         // Both explorer pages sit at fixed paths and send their requests to graphBasePath, not
         // graphPath. The pages reach the endpoint above only when graphBasePath names the same
         // address.
-        source.UseGraphQLPlayground( new()
+        source.UseGraphQLPlayground( "/ui/playground", new()
                                       {
-                                       Path = "/ui/playground", GraphQLEndPoint = graphBasePath
+                                       GraphQLEndPoint = graphBasePath
                                       } );
-        source.UseGraphQLVoyager( new()
+        source.UseGraphQLVoyager( "/ui/voyager", new()
                                    {
-                                    Path = "/ui/voyager", GraphQLEndPoint = graphBasePath
+                                    GraphQLEndPoint = graphBasePath
                                    } );
        }
      }

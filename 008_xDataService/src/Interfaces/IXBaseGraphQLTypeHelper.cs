@@ -12,6 +12,10 @@ namespace xDataService.Interfaces
         string GetQueryName();
         string GetCountName();
         string GetExistsName();
+        /// <summary>
+        /// Name of the public string property of TEntity that the find fields compare.
+        /// </summary>
+        string GetGraphQLFindSearchProperty();
 
         /// <summary>
         /// baseGraphPath is optional and may be null, so implementations must cope without a base

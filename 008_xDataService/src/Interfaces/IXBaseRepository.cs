@@ -11,6 +11,11 @@ using xModels.Dtos;
 namespace xDataService.Interfaces
 {
     /// <summary>
+    /// Non-generic marker of every repository.
+    /// </summary>
+    public interface IXBaseRepository { }
+
+    /// <summary>
     /// Typed repository over XBaseEntity. It also carries the non-generic IXBaseRepository and
     /// IDisposable.
     /// </summary>

@@ -39,4 +39,6 @@ namespace xDataService.Interfaces
         void Configure(XDataBaseConfiguration configuration);
         void Configure(XDbProviders provider, string connectionString);
     }
+
+    public interface IXDatabaseDescriptor<TContext> : IXDatabaseDescriptor where TContext : Db.XDbContext { }
 }

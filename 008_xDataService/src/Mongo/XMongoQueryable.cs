@@ -1,6 +1,7 @@
 using System.Collections;
 using System.Linq.Expressions;
 
+using MongoDB.Bson;
 using MongoDB.Driver;
 using MongoDB.Driver.Linq;
 
@@ -10,7 +11,8 @@ namespace xDataService.Mongo
 {
     /// <summary>
     /// Presents a LINQ queryable as IMongoQueryable. Enumeration, Provider and Expression all come
-    /// from Items; the collection serves only GetExecutionModel.
+    /// from Items; the collection serves only GetExecutionModel, LoggedStages and the
+    /// IMongoQueryable Provider.
     /// </summary>
     public class XMongoQueryable<TEntity, TKey> : IMongoQueryable<TEntity>
             where TEntity : XBaseEntity<TKey>
@@ -44,6 +46,10 @@ namespace xDataService.Mongo
             // Built from the collection's own queryable rather than from Items.
             return this.collection.AsQueryable().GetExecutionModel();
         }
+
+        public BsonDocument[] LoggedStages => this.collection.AsQueryable().LoggedStages;
+
+        IMongoQueryProvider IMongoQueryable.Provider => ((IMongoQueryable)this.collection.AsQueryable()).Provider;
 
         public IAsyncCursor<TEntity> ToCursor(CancellationToken cancellationToken = default)
         {

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
+using xCommons.Extensions;
 using xDataService.Configuration;
 using xDataService.Interfaces;
 using xModels.Base;
@@ -46,10 +47,10 @@ namespace xDataService.Providers
         /// </summary>
         public async Task Seed()
         {
-            // Seeding runs only when the mode is not Inactive and the configuration has at least
+            // Seeding runs only when the mode is not None and the configuration has at least
             // one item for this database and entity. This check also keeps the dictionary lookups
             // below from throwing on a missing key.
-            bool isSeedable = DataServiceConfiguration.SeedingMode != Constants.XDbSeedingMode.Inactive &&
+            bool isSeedable = DataServiceConfiguration.SeedingMode != Constants.XDbSeedingMode.None &&
                               DataServiceConfiguration.Databases.Any(
                                                                      db => db.Key == Database &&
                                                                            db.Value.SeedItems.Any(

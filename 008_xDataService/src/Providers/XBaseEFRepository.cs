@@ -107,8 +107,7 @@ namespace xDataService.Providers
                 isSucceed = qResult > 0;
             }
 
-            // The bulk event model is built without the added items.
-            if (isSucceed && !baseRepositoryEvents.IsNull ()) { baseRepositoryEvents.AddManyEvent (new XBaseEventModel<IEnumerable<T>> ()); }
+            if (isSucceed && !baseRepositoryEvents.IsNull ()) { baseRepositoryEvents.AddManyEvent (new XBaseEventModel<IEnumerable<T>> (items)); }
         }
 
         public async Task<T> UpdateAsync (
@@ -155,7 +154,7 @@ namespace xDataService.Providers
                 isSucceed = qResult > 0;
             }
 
-            if (isSucceed && !baseRepositoryEvents.IsNull ()) { baseRepositoryEvents.UpdateManyEvent (new XBaseEventModel<IEnumerable<T>> ()); }
+            if (isSucceed && !baseRepositoryEvents.IsNull ()) { baseRepositoryEvents.UpdateManyEvent (new XBaseEventModel<IEnumerable<T>> (items)); }
 
             return isSucceed;
         }
@@ -229,7 +228,7 @@ namespace xDataService.Providers
                 isSucceed = qResult > 0;
             }
 
-            if (isSucceed && !baseRepositoryEvents.IsNull ()) { baseRepositoryEvents.RemoveManyEvent (new XBaseEventModel<IEnumerable<T>> ()); }
+            if (isSucceed && !baseRepositoryEvents.IsNull ()) { baseRepositoryEvents.RemoveManyEvent (new XBaseEventModel<IEnumerable<T>> (items)); }
         }
 
         public async Task<int> CountAsync (

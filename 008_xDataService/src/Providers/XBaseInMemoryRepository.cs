@@ -14,7 +14,6 @@ using xDataService.Extensions;
 using xDataService.Configuration;
 using xDataService.Interfaces;
 using xDataService.Models;
-using xExceptions.Exceptions;
 using xModels.Base;
 using xModels.Dtos;
 
