@@ -106,7 +106,7 @@ public static class XTokenExtensions
     {
         if (source.IsNull() || source.IsError)
         {
-            XException.Unauthorized.Throw(null);
+            XException.NotAuthorized.Throw(null);
         }
 
         long unixOffset = new DateTimeOffset(DateTime.UtcNow).ToUnixTimeSeconds();
@@ -204,7 +204,7 @@ public static class XTokenExtensions
     {
         if (source.IsNull() || source.IsError == false)
         {
-            return XException.InternalServerError.ToException();
+            return XException.Unknown.ToException();
         }
         XError error = CommonExtensions.FromJSON<XError>(source.ErrorDescription);
         return error.ToException();

@@ -65,10 +65,10 @@ namespace xIdentityService.Controllers
 
         /// <summary>
         ///     UserSelectBy Enum
-        ///     UserId = 1,
-        ///     UserName = 2,
+        ///     ID = 1,
+        ///     Username = 2,
         ///     Email = 3,
-        ///     PhoneNumber = 4
+        ///     MobileNumber = 4
         /// </summary>
         [NonAction]
         public string GetUserSelectByParam(
@@ -204,13 +204,13 @@ namespace xIdentityService.Controllers
             // no claims, because GetUserInfo returns null then.
             if (!User.Identity.IsAuthenticated)
             {
-                XException.Unauthorized.Throw();
+                XException.NotAuthorized.Throw();
             }
 
             var userCP = await this.GetUserInfo();
             if (userCP.IsNull())
             {
-                XException.Unauthorized.Throw();
+                XException.NotAuthorized.Throw();
             }
             return userCP;
         }

@@ -95,7 +95,7 @@ namespace xIdentityService.Extensions
         /// Each value is looked up separately, so a header can override one token while the others
         /// come from authentication properties.
         /// </summary>
-        public static async Task<XTokenResponse> RetrieveTokensAsXTokenResponse(HttpContext context)
+        public static async Task<XTokenResponse> RetrieveTokensAsXTokenResponse(this HttpContext context)
         {
             string accessToken = await context.GetAccessToken();
             string refreshToken = await context.GetRefreshToken();

@@ -17,23 +17,23 @@ namespace xIdentityService.Extensions
         /// </summary>
         public static string GetUserSelectByParam(
             this XUserClaimsInfoDto source,
-            XUserSelectBy userSelectBy = XUserSelectBy.UserName
+            XUserSelectBy userSelectBy = XUserSelectBy.Username
         )
         {
             string result = "";
 
             switch (userSelectBy)
             {
-                case XUserSelectBy.UserId:
+                case XUserSelectBy.ID:
                     result = source.UserId;
                     break;
-                case XUserSelectBy.UserName:
+                case XUserSelectBy.Username:
                     result = source.UserName;
                     break;
                 case XUserSelectBy.Email:
                     result = source.Email;
                     break;
-                case XUserSelectBy.PhoneNumber:
+                case XUserSelectBy.MobileNumber:
                     result = source.PhoneNumber;
                     break;
             }

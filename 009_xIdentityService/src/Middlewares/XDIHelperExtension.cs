@@ -34,7 +34,7 @@ namespace xIdentityService.Middlewares
             // request.
             if (configModel == null || configModel.IsNull())
             {
-                throw ExceptionExtensions.ToException(XException.BadRequest600);
+                throw ExceptionExtensions.ToException(XException.InvalidConfiguration);
             }
 
             services.AddXProxyHttpHandler(configModel, httpHandler);
@@ -45,7 +45,7 @@ namespace xIdentityService.Middlewares
         {
             if (configuration == null || configuration.IsNull())
             {
-                throw ExceptionExtensions.ToException(XException.BadRequest600);
+                throw ExceptionExtensions.ToException(XException.InvalidConfiguration);
             }
 
             // A fresh HttpClientHandler is created when the caller supplies none.
@@ -78,7 +78,7 @@ namespace xIdentityService.Middlewares
         {
             if (configuration == null || configuration.IsNull())
             {
-                throw ExceptionExtensions.ToException(XException.BadRequest600);
+                throw ExceptionExtensions.ToException(XException.InvalidConfiguration);
             }
 
             // Server setup registers the configuration and the named HTTP client. Client setup
@@ -97,7 +97,7 @@ namespace xIdentityService.Middlewares
         {
             if (configuration == null || configuration.IsNull())
             {
-                throw ExceptionExtensions.ToException(XException.BadRequest600);
+                throw ExceptionExtensions.ToException(XException.InvalidConfiguration);
             }
 
             services.AddSingleton(configuration);

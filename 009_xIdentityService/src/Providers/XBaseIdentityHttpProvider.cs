@@ -140,7 +140,8 @@ namespace xIdentityService.Providers
                 client.AddDefaultHeader("expires_at", tokens.ExpiresAt.AsHttpParamString());
             }
 
-            client.Timeout = DefaultClientTimeout;
+            // RestSharp reads milliseconds; the setting is seconds, except -1.
+            client.Timeout = DefaultClientTimeout == -1 ? -1 : DefaultClientTimeout * 1000;
             client.RemoteCertificateValidationCallback = (sender, cert, chain, sslPolicyErrors) =>
             {
                 Logger.LogInformation($"XSSL Handler: {Environment.NewLine}, sender: {sender}, {Environment.NewLine} cert: {cert}, {Environment.NewLine} chain: {chain}, {Environment.NewLine} sslPolicyErrors: {sslPolicyErrors}");
@@ -241,7 +242,7 @@ namespace xIdentityService.Providers
                     // any refresh attempt or status mapping.
                     if (!resp.ErrorMessage.IsNullOrEmpty() && resp.ErrorMessage.Contains("timed out"))
                     {
-                        ExceptionExtensions.Throw(XException.TIMEOUT);
+                        ExceptionExtensions.Throw(XException.Timeout);
                     }
 
                     #endregion Handling HTTP Timeouts
@@ -317,17 +318,17 @@ namespace xIdentityService.Providers
 
                     if (resp.StatusCode == HttpStatusCode.Unauthorized)
                     {
-                        ExceptionExtensions.Throw(XException.UNAUTHORIZED);
+                        ExceptionExtensions.Throw(XException.NotAuthorized);
                     }
                     if (resp.StatusCode == HttpStatusCode.NotFound)
                     {
-                        ExceptionExtensions.Throw(XException.CASE_NOT_FOUND);
+                        ExceptionExtensions.Throw(XException.NotFound);
                     }
 
                     #endregion Check 401 and 404 responses
 
-                    // Any other failure, including other status codes, becomes REMOTE_ERROR.
-                    ExceptionExtensions.Throw(XException.REMOTE_ERROR);
+                    // Any other failure, including other status codes, becomes ActionFailed.
+                    ExceptionExtensions.Throw(XException.ActionFailed);
                 }
 
                 var model = resp.Content.FromJSON<T>();
@@ -427,7 +428,7 @@ namespace xIdentityService.Providers
 
                     if (!resp.ErrorMessage.IsNullOrEmpty() && resp.ErrorMessage.Contains("timed out"))
                     {
-                        ExceptionExtensions.Throw(XException.TIMEOUT);
+                        ExceptionExtensions.Throw(XException.Timeout);
                     }
 
                     #endregion Handling HTTP Timeouts
@@ -486,16 +487,16 @@ namespace xIdentityService.Providers
 
                     if (resp.StatusCode == HttpStatusCode.Unauthorized)
                     {
-                        ExceptionExtensions.Throw(XException.UNAUTHORIZED);
+                        ExceptionExtensions.Throw(XException.NotAuthorized);
                     }
                     if (resp.StatusCode == HttpStatusCode.NotFound)
                     {
-                        ExceptionExtensions.Throw(XException.CASE_NOT_FOUND);
+                        ExceptionExtensions.Throw(XException.NotFound);
                     }
 
                     #endregion Check 401 and 404 responses
 
-                    ExceptionExtensions.Throw(XException.REMOTE_ERROR);
+                    ExceptionExtensions.Throw(XException.ActionFailed);
                 }
 
                 var model = resp.Content.FromJSON<T>();
@@ -523,7 +524,7 @@ namespace xIdentityService.Providers
             // An excluded value is cleared, so the next identifier in the order is used instead.
             if (excludes != null)
             {
-                if (excludes.Contains(XUserSelectBy.UserId))
+                if (excludes.Contains(XUserSelectBy.ID))
                 {
                     selectedUserKey = null;
                 }
@@ -535,7 +536,7 @@ namespace xIdentityService.Providers
                 {
                     selectedMobileNumber = null;
                 }
-                if (excludes.Contains(XUserSelectBy.UserName))
+                if (excludes.Contains(XUserSelectBy.Username))
                 {
                     selectedUserName = null;
                 }
@@ -549,7 +550,7 @@ namespace xIdentityService.Providers
             // throwing.
             if (forceNotNull && selectedBy.IsNullOrEmpty())
             {
-                ExceptionExtensions.Throw(XException.SELECTED_USER_KEY_IS_INVALID);
+                ExceptionExtensions.Throw(XException.InvalidArgs);
             }
 
             return selectedBy;

@@ -1,7 +1,6 @@
 using IdentityModel.Client;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Logging;
-using MongoDB.Bson;
 using Newtonsoft.Json.Serialization;
 using RestSharp;
 using System;
@@ -139,7 +138,7 @@ namespace xIdentityService.Providers
             }
             catch
             {
-                throw XException.IdentityServiceOperationFailed.ToException();
+                throw XException.ActionFailed.ToException();
             }
         }
 
@@ -161,7 +160,7 @@ namespace xIdentityService.Providers
             // An empty or null scope is rejected before any request is built.
             if (scopeName.IsNullOrEmpty())
             {
-                XException.IdentityServiceInvalidRequestDataError.Throw();
+                XException.InvalidData.Throw();
             }
 
             RestClient client = GetRestClient();
@@ -199,7 +198,7 @@ namespace xIdentityService.Providers
                 DiscoveryDocumentResponse discoDoc = await RequestDiscoveryDocument();
                 if (discoDoc.IsError)
                 {
-                    XException.IdentityServiceOperationFailed.Throw();
+                    XException.ActionFailed.Throw();
                 }
 
                 // Introspection authenticates as this client with the configured id and secret;
@@ -223,7 +222,7 @@ namespace xIdentityService.Providers
             }
             catch
             {
-                throw XException.IdentityServiceOperationFailed.ToException();
+                throw XException.ActionFailed.ToException();
             }
         }
 
@@ -334,7 +333,7 @@ namespace xIdentityService.Providers
                 .ValidateGroupAsync().ConfigureAwait(false);
 
             // With no excludes, any one of user id, user name, e-mail or mobile number satisfies
-            // this. With none of them, InvalidRequestOrModel is raised.
+            // this. With none of them, BadRequest is raised.
             string userSelectByParam = GetUserSelectByParam(model);
 
             RestClient client = GetRestClient(tokens);
@@ -828,13 +827,13 @@ namespace xIdentityService.Providers
             string responseToken = response.Response.Headers.First(h => h.Name == "token").Value.ToString();
             if (responseToken.IsNullOrEmpty())
             {
-                XException.IdentityServiceOperationFailed.Throw();
+                XException.ActionFailed.Throw();
             }
 
             string responseJson = response.Model;
             if (responseJson.IsNullOrEmpty())
             {
-                XException.IdentityServiceOperationFailed.Throw();
+                XException.ActionFailed.Throw();
             }
 
             // The result keeps the raw JSON and the response token. It is built before the checks
@@ -852,7 +851,7 @@ namespace xIdentityService.Providers
             if (responseModel.IsNull() || responseModel.Payload.IsNullOrEmpty() || responseToken != responseModel.Checksum ||
                 responseModel.Timestamp.FromTimestamp().IsExPired())
             {
-                XException.IdentityServiceOperationFailed.Throw();
+                XException.ActionFailed.Throw();
             }
 
             return result;
@@ -877,7 +876,7 @@ namespace xIdentityService.Providers
 
             if (!opaModel.Validate())
             {
-                XException.IdentityServiceInvalidRequestDataError.Throw();
+                XException.InvalidData.Throw();
             }
 
             // The token is computed while Checksum is still unset, so it covers the device,
@@ -885,7 +884,7 @@ namespace xIdentityService.Providers
             // for whatever verifies it.
             string token = opaModel.ToOpenActionToken();
             opaModel.Checksum = token;
-            string opaJson = opaModel.ToJson();
+            string opaJson = opaModel.ToJSON();
 
             // The whole serialized model, checksum included, is encrypted. The token travels in
             // clear as a header alongside it.
@@ -911,13 +910,13 @@ namespace xIdentityService.Providers
             XOpenActionInnerDto response = await OpenGet(token, request);
             if (response.IsNull() || response.Token.IsNullOrEmpty() || response.Payload.IsNullOrEmpty())
             {
-                XException.IdentityServiceOperationFailed.Throw();
+                XException.ActionFailed.Throw();
             }
 
             XOpenActionRequestDto requestModel = response.Payload.FromJSON<XOpenActionRequestDto>();
             if (requestModel.IsNull())
             {
-                XException.IdentityServiceOperationFailed.Throw();
+                XException.ActionFailed.Throw();
             }
 
             string resultJson = SecurityProvider.Decrypt(requestModel.Payload);
@@ -927,7 +926,7 @@ namespace xIdentityService.Providers
             {
                 // A reply that decrypts but does not deserialize into user info is reported as a
                 // missing item, not as a failed operation.
-                XException.ItemDosenotExist.Throw();
+                XException.NotFound.Throw();
             }
 
             return result;
@@ -953,12 +952,12 @@ namespace xIdentityService.Providers
 
             if (!opaModel.Validate())
             {
-                XException.IdentityServiceInvalidRequestDataError.Throw();
+                XException.InvalidData.Throw();
             }
 
             string token = opaModel.ToOpenActionToken();
             opaModel.Checksum = token;
-            string opaJson = opaModel.ToJson();
+            string opaJson = opaModel.ToJSON();
 
             string requestString = SecurityProvider.Encrypt(opaJson);
 
@@ -978,13 +977,13 @@ namespace xIdentityService.Providers
             XOpenActionInnerDto response = await OpenGet(token, request);
             if (response.IsNull() || response.Token.IsNullOrEmpty() || response.Payload.IsNullOrEmpty())
             {
-                XException.IdentityServiceOperationFailed.Throw();
+                XException.ActionFailed.Throw();
             }
 
             XOpenActionRequestDto requestModel = response.Payload.FromJSON<XOpenActionRequestDto>();
             if (requestModel.IsNull())
             {
-                XException.IdentityServiceOperationFailed.Throw();
+                XException.ActionFailed.Throw();
             }
 
             string resultJson = SecurityProvider.Decrypt(requestModel.Payload);
@@ -992,7 +991,7 @@ namespace xIdentityService.Providers
             IEnumerable<XOpenActionUserInfoDto> result = resultJson.FromJSON<IEnumerable<XOpenActionUserInfoDto>>();
             if (result.IsNull())
             {
-                XException.ItemDosenotExist.Throw();
+                XException.NotFound.Throw();
             }
 
             return result;
@@ -1247,7 +1246,7 @@ namespace xIdentityService.Providers
 
         /// <summary>
         /// The identifier's kind chooses both the endpoint and the parameter name. Only user names,
-        /// e-mails and mobile numbers can be checked; any other kind raises InvalidRequestOrModel
+        /// e-mails and mobile numbers can be checked; any other kind raises BadRequest
         /// before a request is made.
         /// </summary>
         public async Task<bool> CanRegister(string userSelectByParam)
@@ -1264,7 +1263,7 @@ namespace xIdentityService.Providers
             XUserSelectBy type = userSelectByParam.GetUserSelectByType(true, false);
             switch (type)
             {
-                case XUserSelectBy.XUserName:
+                case XUserSelectBy.Username:
                     endpoint = XApiAccountEndpoint.CanRegisterUserName;
                     break;
                 case XUserSelectBy.Email:
@@ -1282,7 +1281,7 @@ namespace xIdentityService.Providers
                     };
                     break;
                 default:
-                    throw XException.InvalidRequestOrModel.ToException();
+                    throw XException.BadRequest.ToException();
             }
 
             RestClient client = GetRestClient();
@@ -1454,7 +1453,7 @@ namespace xIdentityService.Providers
                 .ValidateGroupAsync().ConfigureAwait(false);
 
             // With e-mail and mobile excluded, the model must carry a user id or user name, or
-            // InvalidRequestOrModel is raised before anything is sent.
+            // BadRequest is raised before anything is sent.
             string userSelectByParam = GetUserSelectByParam(model, excludes: new List<XUserSelectBy>
             {
                 XUserSelectBy.Email,
@@ -1540,7 +1539,7 @@ namespace xIdentityService.Providers
                 .ValidateGroupAsync().ConfigureAwait(false);
 
             // The model must identify the user by id or user name. An e-mail or mobile number
-            // alone raises InvalidRequestOrModel here.
+            // alone raises BadRequest here.
             string userSelectByParam = GetUserSelectByParam(model, excludes: new List<XUserSelectBy>
             {
                 XUserSelectBy.Email,
@@ -1670,7 +1669,8 @@ namespace xIdentityService.Providers
                 client.AddDefaultHeader("expires_at", tokens.ExpiresAt.AsHttpParamString());
             }
 
-            client.Timeout = identityConfiguration.DefaultClientTimeout;
+            // RestSharp reads milliseconds; the setting is seconds.
+            client.Timeout = identityConfiguration.DefaultClientTimeout * 1000;
             // The server certificate is accepted only when the platform reports no policy errors.
             // Every check is logged.
             client.RemoteCertificateValidationCallback = (sender, cert, chain, sslPolicyErrors) =>
@@ -1770,7 +1770,7 @@ namespace xIdentityService.Providers
                     // failures.
                     if (!resp.ErrorMessage.IsNullOrEmpty() && resp.ErrorMessage.Contains("timed out"))
                     {
-                        XException.HttpRequestTimedOutError.Throw();
+                        XException.Timeout.Throw();
                     }
 
                     if (supportRefreshingTokens && resp.StatusCode == HttpStatusCode.Unauthorized)
@@ -1838,15 +1838,15 @@ namespace xIdentityService.Providers
 
                     if (resp.StatusCode == HttpStatusCode.Unauthorized)
                     {
-                        XException.IdentityNotAuthenticatedError.Throw();
+                        XException.NotAuthorized.Throw();
                     }
 
                     if (resp.StatusCode == HttpStatusCode.NotFound)
                     {
-                        XException.ItemDosenotExist.Throw();
+                        XException.NotFound.Throw();
                     }
 
-                    XException.IdentityServiceOperationFailed.Throw();
+                    XException.ActionFailed.Throw();
                 }
 
                 T result = resp.Content.FromJSON<T>();
@@ -1891,7 +1891,7 @@ namespace xIdentityService.Providers
 
                     if (!resp.ErrorMessage.IsNullOrEmpty() && resp.ErrorMessage.Contains("timed out"))
                     {
-                        XException.HttpRequestTimedOutError.Throw();
+                        XException.Timeout.Throw();
                     }
 
                     if (supportRefreshingTokens && resp.StatusCode == HttpStatusCode.Unauthorized)
@@ -1937,15 +1937,15 @@ namespace xIdentityService.Providers
 
                     if (resp.StatusCode == HttpStatusCode.Unauthorized)
                     {
-                        XException.IdentityNotAuthenticatedError.Throw();
+                        XException.NotAuthorized.Throw();
                     }
 
                     if (resp.StatusCode == HttpStatusCode.NotFound)
                     {
-                        XException.ItemDosenotExist.Throw();
+                        XException.NotFound.Throw();
                     }
 
-                    XException.IdentityServiceOperationFailed.Throw();
+                    XException.ActionFailed.Throw();
                 }
 
                 XBaseRestResponse<T> result = new XBaseRestResponse<T>
@@ -1966,7 +1966,7 @@ namespace xIdentityService.Providers
         /// Picks the first non-empty identifier in the order UserId, UserName, Email, MobileNumber,
         /// skipping kinds listed in excludes. For example, with excludes {Email, MobileNumber} and
         /// a model holding only an e-mail, nothing is left. With forceNotNull that raises
-        /// InvalidRequestOrModel; otherwise it returns null.
+        /// BadRequest; otherwise it returns null.
         /// </summary>
         public string GetUserSelectByParam(XActionRequest model, bool forceNotNull = true, ICollection<XUserSelectBy> excludes = null)
         {
@@ -1979,7 +1979,7 @@ namespace xIdentityService.Providers
 
             if (excludes != null)
             {
-                if (excludes.Contains(XUserSelectBy.XUserId))
+                if (excludes.Contains(XUserSelectBy.ID))
                 {
                     result = null;
                 }
@@ -1994,7 +1994,7 @@ namespace xIdentityService.Providers
                     result4 = null;
                 }
 
-                if (excludes.Contains(XUserSelectBy.XUserName))
+                if (excludes.Contains(XUserSelectBy.Username))
                 {
                     result2 = null;
                 }
@@ -2006,7 +2006,7 @@ namespace xIdentityService.Providers
 
             if (forceNotNull && resultString.IsNullOrEmpty())
             {
-                XException.InvalidRequestOrModel.Throw();
+                XException.BadRequest.Throw();
             }
 
             return resultString;

@@ -109,14 +109,14 @@ namespace xIdentityService.Providers
         public string PrepareActionUrlForXProxyRoute(string url, XProxyRouteDescriptor descriptor)
         { 
             if (!(url.IsValidUrl() && !url.IsNullOrEmpty() && this.ValidateConfiguration()))
-                throw XException.InvalidParameters.ToException();
+                throw XException.InvalidArgs.ToException();
             XProxyRouteDescriptor d = this.GetRoutes().
                        Where(r => r.IsSameContent(descriptor)).FirstOrDefault(); 
             if (d.IsNull() || d.Route.IsNullOrEmpty())
-                throw XException.InvalidParameters.ToException();
+                throw XException.InvalidArgs.ToException();
             string normalHost = NormalizeHost();
             if (!normalHost.IsValidUrl() || normalHost.IsNullOrEmpty())
-                throw XException.InvalidParameters.ToException();
+                throw XException.InvalidArgs.ToException();
             url = normalHost + d.Route + "/" + System.Web.HttpUtility.UrlEncode(url); 
             return url;
         }
@@ -130,7 +130,7 @@ namespace xIdentityService.Providers
         public string PrepareActionUrlForXProxyRoute(string url, Expression<Func<XProxyRouteDescriptor, bool>> whereClause)
         {
             if (!(url.IsValidUrl() && !url.IsNullOrEmpty() && !whereClause.IsNull() && this.ValidateConfiguration()))
-                throw XException.InvalidParameters.ToException();
+                throw XException.InvalidArgs.ToException();
             XProxyRouteDescriptor d = this.FindRoute(whereClause);         
             string finalUrl = this.PrepareActionUrlForXProxyRoute(url, d);
             return finalUrl;

@@ -4,7 +4,6 @@ using Microsoft.AspNetCore.Mvc;
 using xCommons.Attributes;
 using xCommons.Configurations;
 using xCommons.Providers;
-using xCommons.Results;
 using xIdentityService.Controllers;
 using xIdentityService.Interfaces;
 
