@@ -36,9 +36,10 @@ namespace xDataService.Constants
         };
 
         /// <summary>
-        /// The default XQuery object is created once, when this class is initialised.
+        /// Built anew on every read, with a new default XQuery: a schema binds the argument to its
+        /// own XGraphQueryType instance, and a scoped schema is built again for every request.
         /// </summary>
-        public static QueryArgument<XGraphQueryType> QueryArgument = new QueryArgument<XGraphQueryType>()
+        public static QueryArgument<XGraphQueryType> QueryArgument => new QueryArgument<XGraphQueryType>()
         {
             Name = "query",
             DefaultValue = new xModels.Dtos.XQuery(),

@@ -40,13 +40,6 @@ namespace xDataService.Db
         public XDbContext(string database, DbContextOptions options, XDataServiceConfiguration config, XEntityRegisterarHandlerService dynamicEntityHandlers, string[] dynamicEntityRegisterarsNames = null)
             : base(options)
         {
-            try
-            {
-                Database.EnsureCreated();
-                Database.Migrate();
-            }
-            catch { }
-
             this.config = config;
             this.database = database;
 
@@ -76,6 +69,14 @@ namespace xDataService.Db
                     catch { }
                 }
             }
+
+            // Runs last: building the model reads config and the registered entities set above.
+            try
+            {
+                Database.EnsureCreated();
+                Database.Migrate();
+            }
+            catch { }
         }
 
         #endregion Construction
