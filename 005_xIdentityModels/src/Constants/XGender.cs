@@ -6,6 +6,7 @@ namespace xIdentityModels.Constants
     public enum XGender
     {
         Male,
-        Female
+        Female,
+        NotDefined
     }
 }

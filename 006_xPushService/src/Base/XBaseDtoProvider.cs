@@ -3,7 +3,6 @@ using xModels.Base;
 using xPushService.Constants;
 using xPushService.Interfaces;
 
-using xIdentityModels.Base;
 using xIdentityService.Interfaces;
 
 using xDataService.Interfaces;

@@ -58,7 +58,7 @@ namespace xPushService.Controllers
 			{
 				if (!ModelState.IsValid)
 				{
-					XException._00103.Throw();
+					XException.InvalidArgs.Throw();
 				}
 
 				ValidationProvider.NotNull(id);
@@ -88,7 +88,7 @@ namespace xPushService.Controllers
 			{
 				if (!ModelState.IsValid)
 				{
-					XException._00103.Throw();
+					XException.InvalidArgs.Throw();
 				}
 
 				items = await provider.GetAll(
@@ -104,7 +104,7 @@ namespace xPushService.Controllers
 			}
 		}
 
-		[HttpGet("Find/One")]
+		[HttpGet("Find/One/{query}")]
 		public virtual async Task<ActionResult<TDto>> FindOne(
 			[FromRoute] string query,
 			[FromQuery] bool useDefaultIncludes = false,
@@ -116,15 +116,15 @@ namespace xPushService.Controllers
 			{
 				if (!ModelState.IsValid)
 				{
-					XException._00103.Throw();
+					XException.InvalidArgs.Throw();
 				}
 
 				await ValidationProvider.GroupValidationBuilder()
 					.AddNotNull(query)
 					.ValidateGroupAsync();
 
-				item = await provider.Find(
-					query,
+				item = await provider.FindOne(
+					query.Expression<TEntity>(),
 					includeBuilder: !useDefaultIncludes ? null : defaultIncludeBuilder,
 					cancellationToken: cancellationToken);
 
@@ -136,7 +136,7 @@ namespace xPushService.Controllers
 			}
 		}
 
-		[HttpGet("Find/Many")]
+		[HttpGet("Find/Many/{query}")]
 		public virtual async Task<ActionResult<IEnumerable<TDto>>> FindMany(
 			[FromRoute] string query,
 			[FromQuery] bool useDefaultOrders = false,
@@ -149,7 +149,7 @@ namespace xPushService.Controllers
 			{
 				if (!ModelState.IsValid)
 				{
-					XException._00103.Throw();
+					XException.InvalidArgs.Throw();
 				}
 
 				await ValidationProvider.GroupValidationBuilder()
@@ -157,7 +157,7 @@ namespace xPushService.Controllers
 					.ValidateGroupAsync();
 
 				items = await provider.FindMany(
-					query,
+					query.Expression<TEntity>(),
 					orderBuilder: !useDefaultOrders ? null : defaultOrderBuilder,
 					includeBuilder: !useDefaultIncludes ? null : defaultIncludeBuilder,
 					cancellationToken: cancellationToken);
@@ -183,7 +183,7 @@ namespace xPushService.Controllers
 			{
 				if (!ModelState.IsValid)
 				{
-					XException._00103.Throw();
+					XException.InvalidArgs.Throw();
 				}
 
 				await ValidationProvider.GroupValidationBuilder()
@@ -217,7 +217,7 @@ namespace xPushService.Controllers
 			{
 				if (!ModelState.IsValid)
 				{
-					XException._00103.Throw();
+					XException.InvalidArgs.Throw();
 				}
 
 				await ValidationProvider.GroupValidationBuilder()
@@ -252,7 +252,7 @@ namespace xPushService.Controllers
 			{
 				if (!ModelState.IsValid)
 				{
-					XException._00103.Throw();
+					XException.InvalidArgs.Throw();
 				}
 
 				await ValidationProvider.GroupValidationBuilder()
@@ -289,7 +289,7 @@ namespace xPushService.Controllers
 			{
 				if (!ModelState.IsValid)
 				{
-					XException._00103.Throw();
+					XException.InvalidArgs.Throw();
 				}
 
 				await ValidationProvider.GroupValidationBuilder()
@@ -326,7 +326,7 @@ namespace xPushService.Controllers
 			{
 				if (!ModelState.IsValid)
 				{
-					XException._00103.Throw();
+					XException.InvalidArgs.Throw();
 				}
 
 				await ValidationProvider.GroupValidationBuilder()

@@ -52,7 +52,7 @@ namespace xPushService.Controllers
         {
             try
             {
-                if (!this.ModelState.IsValid) Throw(XModelStateInvalidException);
+                if (!this.ModelState.IsValid) Throw(InvalidData);
 
                 this.ValidationProvider.NotNull(item);
 
@@ -71,7 +71,7 @@ namespace xPushService.Controllers
         {
             try
             {
-                if (!this.ModelState.IsValid) Throw(XModelStateInvalidException);
+                if (!this.ModelState.IsValid) Throw(InvalidData);
 
                 this.ValidationProvider.NotNull(item);
 
@@ -90,7 +90,7 @@ namespace xPushService.Controllers
         {
             try
             {
-                if (!this.ModelState.IsValid) Throw(XModelStateInvalidException);
+                if (!this.ModelState.IsValid) Throw(InvalidData);
 
                 var entity = await this.Provider.RemoveAsync(id, softDelete, saveChanges, this.GetConnectionId(), cancellationToken);
 
@@ -107,7 +107,7 @@ namespace xPushService.Controllers
         {
             try
             {
-                if (!this.ModelState.IsValid) Throw(XModelStateInvalidException);
+                if (!this.ModelState.IsValid) Throw(InvalidData);
 
                 var exists = await this.Provider.IsExistsAsync(id, ignoreSoftDeleteds, cancellationToken);
 
@@ -124,7 +124,7 @@ namespace xPushService.Controllers
         {
             try
             {
-                if (!this.ModelState.IsValid) Throw(XModelStateInvalidException);
+                if (!this.ModelState.IsValid) Throw(InvalidData);
 
                 var count = await this.Provider.CountAsync(ignoreSoftDeleteds, cancellationToken);
 
@@ -141,7 +141,7 @@ namespace xPushService.Controllers
         {
             try
             {
-                if (!this.ModelState.IsValid) Throw(XModelStateInvalidException);
+                if (!this.ModelState.IsValid) Throw(InvalidData);
 
                 var entity = await this.Provider.GetAsync(id, ignoreSoftDeleteds, useDefaultIncludes ? this.DefaultIncludeBuilder : null, cancellationToken);
 
@@ -164,7 +164,7 @@ namespace xPushService.Controllers
         {
             try
             {
-                if (!this.ModelState.IsValid) Throw(XModelStateInvalidException);
+                if (!this.ModelState.IsValid) Throw(InvalidData);
 
                 var entities = await this.Provider.GetAllAsync(
                     ignoreSoftDeleteds,
@@ -181,7 +181,7 @@ namespace xPushService.Controllers
             }
         }
 
-        [HttpGet("FindOne")]
+        [HttpGet("FindOne/{query}")]
         public virtual async Task<ActionResult<TEntity>> FindOne
             (
                 [FromRoute] String query,
@@ -192,14 +192,13 @@ namespace xPushService.Controllers
         {
             try
             {
-                if (!this.ModelState.IsValid) Throw(XModelStateInvalidException);
+                if (!this.ModelState.IsValid) Throw(InvalidData);
 
-                Expression<Func<TEntity, Boolean>> expression = x => x.Query(query);
+                Expression<Func<TEntity, Boolean>> expression = query.Expression<TEntity>();
 
-                var entity = await this.Provider.FindAsync(
+                var entity = await this.Provider.FindOneAsync(
                     expression,
                     ignoreSoftDeleteds,
-                    null,
                     useDefaultIncludes ? this.DefaultIncludeBuilder : null,
                     cancellationToken
                 );
@@ -212,7 +211,7 @@ namespace xPushService.Controllers
             }
         }
 
-        [HttpGet("FindMany")]
+        [HttpGet("FindMany/{query}")]
         public virtual async Task<ActionResult<IEnumerable<TEntity>>> FindMany
             (
                 [FromRoute] String query,
@@ -224,14 +223,13 @@ namespace xPushService.Controllers
         {
             try
             {
-                if (!this.ModelState.IsValid) Throw(XModelStateInvalidException);
+                if (!this.ModelState.IsValid) Throw(InvalidData);
 
-                Expression<Func<TEntity, Boolean>> expression = entity => entity.Query(query);
+                Expression<Func<TEntity, Boolean>> expression = query.Expression<TEntity>();
 
                 var entities = await this.Provider.FindManyAsync(
                     expression,
                     ignoreSoftDeleteds,
-                    null,
                     useDefaultOrders ? this.DefaultOrderBuilder : null,
                     useDefaultIncludes ? this.DefaultIncludeBuilder : null,
                     cancellationToken
@@ -257,7 +255,7 @@ namespace xPushService.Controllers
         {
             try
             {
-                if (!this.ModelState.IsValid) Throw(XModelStateInvalidException);
+                if (!this.ModelState.IsValid) Throw(InvalidData);
 
                 if (query.IsNullOrDefault()) query = query.NormalizeQuery(this.Provider.DataConfiguration);
 

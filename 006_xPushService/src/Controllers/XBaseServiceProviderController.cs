@@ -23,11 +23,9 @@ using xCommons.Configurations;
 using xCommons.Providers;
 using xCommons.Extensions;
 
-using xDataService.Services;
 using xDataService.Extensions;
 
 using xIdentityModels;
-using xIdentityModels.UserModule.Entities;
 
 using xIdentityService.Extensions;
 using xIdentityService.Controllers;
@@ -107,7 +105,7 @@ namespace xPushService.Controllers
 			try
 			{
 				if (!ModelState.IsValid)
-					XException.Validation.Throw();
+					XException.BadRequest.Throw();
 
 				ValidationProvider.NotNull(item);
 
@@ -149,7 +147,7 @@ namespace xPushService.Controllers
 			try
 			{
 				if (!ModelState.IsValid)
-					XException.Validation.Throw();
+					XException.BadRequest.Throw();
 
 				ValidationProvider.NotNull(item);
 
@@ -192,7 +190,7 @@ namespace xPushService.Controllers
 			try
 			{
 				if (!ModelState.IsValid)
-					XException.Validation.Throw();
+					XException.BadRequest.Throw();
 
 				var connectionId = GetConnectionId();
 
@@ -231,7 +229,7 @@ namespace xPushService.Controllers
 			try
 			{
 				if (!ModelState.IsValid)
-					XException.Validation.Throw();
+					XException.BadRequest.Throw();
 
 				var result = await Provider.IsExistsAsync(
 					id,
@@ -264,7 +262,7 @@ namespace xPushService.Controllers
 			try
 			{
 				if (!ModelState.IsValid)
-					XException.Validation.Throw();
+					XException.BadRequest.Throw();
 
 				var count = await Provider.CountAsync(
 					ignoreSoftDeleteds,
@@ -300,7 +298,7 @@ namespace xPushService.Controllers
 			try
 			{
 				if (!ModelState.IsValid)
-					XException.Validation.Throw();
+					XException.BadRequest.Throw();
 
 				var item = await Provider.GetAsync(
 					id,
@@ -338,7 +336,7 @@ namespace xPushService.Controllers
 			try
 			{
 				if (!ModelState.IsValid)
-					XException.Validation.Throw();
+					XException.BadRequest.Throw();
 
 				var result = await Provider.GetAllAsync(
 					ignoreSoftDeleteds,
@@ -365,7 +363,7 @@ namespace xPushService.Controllers
 		/// <param name="useDefaultIncludes">Use Default Includes configured on controller</param>
 		/// <param name="cancellationToken">The token to monitor for cancellation requests.</param>
 		/// <returns>A Task Dto</returns>
-		[HttpGet("FindOne")]
+		[HttpGet("FindOne/{query}")]
 		public virtual async Task<ActionResult<TDto>> FindOne(
 			[FromRoute] string query,
 			[FromQuery] bool ignoreSoftDeleteds = true,
@@ -376,7 +374,7 @@ namespace xPushService.Controllers
 			try
 			{
 				if (!ModelState.IsValid)
-					XException.Validation.Throw();
+					XException.BadRequest.Throw();
 
 				Expression<Func<TEntity, bool>> whereBuilder = q => true;
 
@@ -409,7 +407,7 @@ namespace xPushService.Controllers
 		/// <param name="useDefaultIncludes">Use Default Includes configured on controller</param>
 		/// <param name="cancellationToken">The token to monitor for cancellation requests.</param>
 		/// <returns>A Task List of Dto</returns>
-		[HttpGet("FindMany")]
+		[HttpGet("FindMany/{query}")]
 		public virtual async Task<ActionResult<IEnumerable<TDto>>> FindMany(
 			[FromRoute] string query,
 			[FromQuery] bool ignoreSoftDeleteds = true,
@@ -421,7 +419,7 @@ namespace xPushService.Controllers
 			try
 			{
 				if (!ModelState.IsValid)
-					XException.Validation.Throw();
+					XException.BadRequest.Throw();
 
 				Expression<Func<TEntity, bool>> whereBuilder = null;
 
@@ -429,7 +427,7 @@ namespace xPushService.Controllers
 					whereBuilder = query.Expression<TEntity>();
 
 				var result = await Provider.FindManyAsync(
-					whereBuilder: whereBuilder,
+					predicate: whereBuilder,
 					ignoreSoftDeleteds: ignoreSoftDeleteds,
 					orderBuilder: useDefaultOrders ? DefaultOrderBuilder : null,
 					includeBuilder: useDefaultIncludes ? DefaultIncludeBuilder : null,
@@ -467,7 +465,7 @@ namespace xPushService.Controllers
 			try
 			{
 				if (!ModelState.IsValid)
-					XException.Validation.Throw();
+					XException.BadRequest.Throw();
 
 				if (query.IsNullOrDefault())
 					query = query.NormalizeQuery(Provider.DataConfiguration);

@@ -30,7 +30,7 @@ namespace xPushService.DI
             if (helper.IsNull())
             {
                 Log("AddXPushServiceHelper failed, helper not provided ...");
-                throw XException._MISSING_PROPERTY_DESIGNED.ToException();
+                throw XException.InvalidArgs.ToException();
             }
 
             services.AddSingleton(helper);
@@ -53,7 +53,7 @@ namespace xPushService.DI
             if (!mustHelper)
             {
                 Log("AddXPushServiceHelper failed, helper not provided ...");
-                throw XException._MISSING_PROPERTY_DESIGNED.ToException();
+                throw XException.InvalidArgs.ToException();
             }
 
             using var serviceScope = app.ApplicationServices.CreateScope();
@@ -68,15 +68,15 @@ namespace xPushService.DI
             if (!mustConfig)
             {
                 Log("AddXPushServiceHelper failed, Configuration not provided ...");
-                throw XException._MISSING_CONFIG.ToException();
+                throw XException.InvalidConfiguration.ToException();
             }
 
             // This writes back into the singleton instance registered by AddXPushService, so later
             // consumers of the configuration see the normalised route.
             config.BaseRoute = config.BaseRoute.ToNormalString();
 
-            // PathString rejects a non-empty value without a leading slash. For example, "push"
-            // becomes "/push", so a hub with route "chat" maps to "/push/chat".
+            // The base route always starts with a slash. For example, "push" becomes "/push", so a
+            // hub with route "chat" maps to "/push/chat".
             if (!config.BaseRoute.StartsWith("/"))
             {
                 config.BaseRoute = $"/{config.BaseRoute}";
@@ -84,10 +84,11 @@ namespace xPushService.DI
 
             var hubRoutes = new List<string>();
 
-            // Each hub type is known only at run time, so the generic MapHub<THub>(PathString) is
-            // found by reflection and closed over that type. SingleOrDefault throws if more than
-            // one single-parameter MapHub exists, and finding none raises _INVALID_METHOD_INVOKE.
-            app.UseSignalR(routes =>
+            // Each hub type is known only at run time, so the generic endpoint-routing
+            // MapHub<THub>(endpoints, pattern) is found by reflection and closed over that type.
+            // SingleOrDefault throws if more than one two-parameter MapHub exists, and finding
+            // none raises ActionFailed. UseRouting must have run before this call.
+            app.UseEndpoints(routes =>
             {
                 helper.GetHubs().ForEach(hubDescriptor =>
                 {
@@ -99,22 +100,22 @@ namespace xPushService.DI
 
                     try
                     {
-                        var routesType = routes.GetType();
+                        var routesType = typeof(HubEndpointRouteBuilderExtensions);
 
-                        var method = routesType.GetMethods().SingleOrDefault(m => m.Name == "MapHub" && m.GetParameters().Length == 1);
+                        var method = routesType.GetMethods().SingleOrDefault(m => m.Name == "MapHub" && m.GetParameters().Length == 2);
 
                         if (method.IsNull())
                         {
-                            throw XException._INVALID_METHOD_INVOKE.ToException();
+                            throw XException.ActionFailed.ToException();
                         }
 
-                        var data = new object[] { new PathString(route) };
+                        var data = new object[] { routes, route };
 
                         var genericMethod = method.MakeGenericMethod(hubDescriptor.Hub);
 
                         // An exception thrown inside MapHub arrives wrapped in a
                         // TargetInvocationException.
-                        genericMethod.Invoke(routes, data);
+                        genericMethod.Invoke(null, data);
 
                         Log($"Register {hubDescriptor.Hub} Hub: {route}");
                     }
@@ -140,7 +141,7 @@ namespace xPushService.DI
         private static void AddPushService(IServiceCollection services, XPushServiceConfiguration config, ServiceLifetime lifeTime)
         {
             // All three checks below throw this one exception instance.
-            var ex = XException._MISSING_PROPERTY_DESIGNED.ToException();
+            var ex = XException.InvalidArgs.ToException();
 
             var mustServices = !services.IsNull();
 

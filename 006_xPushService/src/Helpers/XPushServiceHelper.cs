@@ -22,7 +22,7 @@ namespace xPushService.Helpers
             // Null, empty and whitespace-only routes are all rejected.
             if (route.IsNullOrEmpty() || route.Trim().IsNullOrEmpty())
             {
-                throw _103_ROUTE_CANNOT_BE_NULL_OR_WHITE_SPACE.ToException();
+                throw InvalidArgs.ToException();
             }
 
             // The duplicate check below compares the normalised form, so it must run after this.
@@ -34,7 +34,7 @@ namespace xPushService.Helpers
             // Registering the same hub under a second route is rejected too.
             if (isHub || isRoute)
             {
-                throw _401_CANNOT_CREATE_TWO_HUBS_IN_SAME_ROUTE.ToException();
+                throw Duplicate.ToException();
             }
 
             hubs.Add(new XHubDescriptor { Route = route, Hub = typeof(TXHub) });

@@ -153,7 +153,7 @@ namespace xPushService.Providers
 
             if (!hasPermission)
             {
-                _201_FORBIDDEN.Throw(null);
+                NotAllowed.Throw(null);
             }
 
             var result = await provider.UpdateAsync(id, item, true, connectionId, cancellationToken);
@@ -171,7 +171,7 @@ namespace xPushService.Providers
 
             if (!hasPermission)
             {
-                _201_FORBIDDEN.Throw(null);
+                NotAllowed.Throw(null);
             }
 
             var result = await provider.RemoveAsync(id, false, true, connectionId, cancellationToken);
