@@ -11,12 +11,18 @@ namespace xTests.xAiApi
     /// Runs the built program (007_xAiApi/src/bin/&lt;configuration&gt;/net10.0/xAiApi.dll with its
     /// appsettings.json) on a free local port for the tests of the class.
     /// </summary>
-    public sealed class XAiApiProcess : IDisposable
+    public class XAiApiProcess : IDisposable
     {
         private readonly Process process;
         public HttpClient Client { get; }
 
-        public XAiApiProcess()
+        public XAiApiProcess() : this(Path.Combine("007_xAiApi", "src"), "xAiApi", "", "/") { }
+
+        /// <summary>
+        /// Runs &lt;folder&gt;/bin/&lt;configuration&gt;/net10.0/&lt;name&gt;.dll with the arguments and waits
+        /// until readyPath answers with success.
+        /// </summary>
+        protected XAiApiProcess(string folder, string name, string arguments, string readyPath)
         {
             var bin = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar));
             var root = bin;
@@ -25,21 +31,21 @@ namespace xTests.xAiApi
             listener.Start();
             var url = $"http://127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}";
             listener.Stop();
-            process = Process.Start(new ProcessStartInfo("dotnet", $"xAiApi.dll --urls {url}")
+            process = Process.Start(new ProcessStartInfo("dotnet", $"{name}.dll --urls {url} {arguments}")
             {
-                WorkingDirectory = Path.Combine(root.FullName, "007_xAiApi", "src", "bin", bin.Parent.Name, bin.Name),
+                WorkingDirectory = Path.Combine(root.FullName, folder, "bin", bin.Parent.Name, bin.Name),
                 RedirectStandardOutput = true,
             });
             process.BeginOutputReadLine();
             Client = new HttpClient { BaseAddress = new Uri(url) };
             for (var i = 0; i < 60; i++)
             {
-                try { Client.GetAsync("/").Result.EnsureSuccessStatusCode(); return; } catch { Thread.Sleep(500); }
+                try { Client.GetAsync(readyPath).Result.EnsureSuccessStatusCode(); return; } catch { Thread.Sleep(500); }
             }
-            throw new TimeoutException("xAiApi did not start");
+            throw new TimeoutException($"{name} did not start");
         }
 
-        public void Dispose()
+        public virtual void Dispose()
         {
             process.Kill(true);
             process.Dispose();

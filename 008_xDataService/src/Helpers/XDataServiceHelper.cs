@@ -684,16 +684,15 @@ namespace xDataService.Helpers
 
       if ( withPlayGround )
        {
-        // Both explorer pages sit at fixed paths and send their requests to graphBasePath, not
-        // graphPath. The pages reach the endpoint above only when graphBasePath names the same
-        // address.
+        // Both explorer pages sit at fixed paths and send their queries to graphPath, where they
+        // are served; Playground's subscriptions stay on "/graphql".
         source.UseGraphQLPlayground( "/ui/playground", new()
                                       {
-                                       GraphQLEndPoint = graphBasePath
+                                       GraphQLEndPoint = graphPath
                                       } );
         source.UseGraphQLVoyager( "/ui/voyager", new()
                                    {
-                                    GraphQLEndPoint = graphBasePath
+                                    GraphQLEndPoint = graphPath
                                    } );
        }
      }
