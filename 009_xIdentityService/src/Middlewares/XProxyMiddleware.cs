@@ -102,10 +102,10 @@ namespace xIdentityService.Middlewares
                         }
                         if (isUserAuthenticated && routeDescriptor.AllowedRoles.HasChild())
                         {
-                            Claim roleClaim = context.User.Claims
-                                                             .Where(c => c.Type == "role")
-                                                             .FirstOrDefault();
-                            bool isRolePassed = !roleClaim.IsNull() && routeDescriptor.AllowedRoles.Any(role => role.ToNormalString() == roleClaim.Value.ToNormalString());
+                            IEnumerable<string> roleClaims = context.User.Claims
+                                                             .Where(c => c.Type == "role" || c.Type == ClaimTypes.Role)
+                                                             .Select(c => c.Value);
+                            bool isRolePassed = roleClaims.Any(roleClaim => routeDescriptor.AllowedRoles.Any(role => role.ToNormalString() == roleClaim.ToNormalString()));
                             if (!isRolePassed)
                                 ThrowNotAuthorizedException();
                         }
@@ -296,7 +296,9 @@ namespace xIdentityService.Middlewares
             {
                 this.SendLog(string.Format("Adding Header: {0} ...", header.Key));
 
-                message.Headers.Add(header.Key, header.Value.ToString());
+                // Content headers (Content-Type, Content-Length) belong on the content, not the request.
+                if (!message.Headers.TryAddWithoutValidation(header.Key, header.Value.ToString()))
+                    message.Content?.Headers.TryAddWithoutValidation(header.Key, header.Value.ToString());
             }
 
             // Process Forward Header
