@@ -94,7 +94,7 @@ public static class FriendshipEndpoints
             string Str(string name) => Get(name) is { ValueKind: JsonValueKind.String } v ? v.GetString() : null;
             string token = r.Headers["token"], action = Str("Action"), payload = Str("Payload"), timestamp = Str("Timestamp");
             if (string.IsNullOrEmpty(token) || token != Str("Checksum")) throw new XErr(400, 105);
-            if (!long.TryParse(timestamp, out long ts) || (ts > 100_000_000_000 ? ts / 1000 : ts) < Store.Now) throw new XErr(400, 403);
+            if (!long.TryParse(timestamp, out long ts) || ts < Store.Now) throw new XErr(400, 403); // unix seconds, as xCommons ToTimestamp
             object Info(User u) => new { Username = u.UserName, Firstname = u.FirstName, Lastname = u.LastName, Avatar = u.Avatar };
             object info = action switch
             {

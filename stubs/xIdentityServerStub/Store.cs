@@ -40,6 +40,7 @@ public class User
     public bool IsBanned { get; set; }
     public bool IsEnabled { get; set; } = true;
     public string TokenType { get; set; } = "Reference";
+    public int? TokenLifetimeSeconds { get; set; } // this user's access tokens, else Stub:TokenLifetimeSeconds
     public bool EmailConfirmed { get; set; }
     public bool PhoneNumberConfirmed { get; set; }
     public bool OpenToSearch { get; set; }
@@ -156,7 +157,7 @@ public class Store(StubSettings s)
     /// <summary>Issues an access token of the given kind ("Jwt" or reference) and a refresh token.</summary>
     public Tok Issue(string userId, List<string> scopes, string kind)
     {
-        var t = new Tok { UserId = userId, Scopes = scopes, Kind = kind, Exp = Now + s.TokenLifetimeSeconds,
+        var t = new Tok { UserId = userId, Scopes = scopes, Kind = kind, Exp = Now + (ById(userId)?.TokenLifetimeSeconds ?? s.TokenLifetimeSeconds),
             RefreshExp = Now + s.RefreshTokenLifetimeSeconds, Refresh = Rand() };
         t.Access = Eq(kind, "Jwt") ? Jwt(Claims(t, true)) : Rand();
         Tokens[t.Access] = t;
