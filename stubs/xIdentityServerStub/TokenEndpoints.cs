@@ -29,7 +29,7 @@ public static class TokenEndpoints
         });
 
         // The access token may have expired; the refresh token (body, else header) identifies the pair.
-        // A bad refresh token answers 400, not 401: a 401 here would make the client refresh again.
+        // A bad refresh token answers 400 InvalidToken.
         app.MapPost("Account/RefreshTokens", (Body b, HttpRequest r) =>
         {
             string refresh = string.IsNullOrEmpty(b?.RefreshToken) ? r.Headers["refresh_token"].FirstOrDefault() : b.RefreshToken;

@@ -297,7 +297,8 @@ namespace xIdentityService.Providers
 
         /// <summary>
         /// The tokens go out three ways: as the client's bearer and default headers, as request
-        /// headers and as the JSON body. The stored entry is updated with the new pair.
+        /// headers and as the JSON body. The new pair is stored under its own access token. A 401
+        /// answer here is not refreshed again, or a failed refresh would refresh itself without end.
         /// </summary>
         public async Task<XTokenResponse> RefreshTokens(XTokenResponse model)
         {
@@ -310,11 +311,11 @@ namespace xIdentityService.Providers
             RestRequest request = GetRestRequet(XApiAccountEndpoint.RefreshTokens, headers: model.ToHeaderDictionary());
             request.AddJsonBody(model);
 
-            XTokenResponse response = await RunRestRequest<XTokenResponse>(client, request, XHttpMethod.Post)
+            XTokenResponse response = await RunRestRequest<XTokenResponse>(client, request, XHttpMethod.Post, false)
                 .ConfigureAwait(false);
             if (!response.IsNull())
             {
-                await tokenProvider.UpdateToken(response).ConfigureAwait(false);
+                await tokenProvider.AddOrUpdateToken(response).ConfigureAwait(false);
             }
 
             return response;
