@@ -134,7 +134,7 @@ namespace xTests.xIdentityExample
 
         /// <summary>
         /// The stand-in revokes the old access token on a refresh, so the 200 of "/secure" also shows
-        /// that authentication saw the new one.
+        /// that authentication saw the new one; the client gets it in the response and goes on with it.
         /// </summary>
         [Theory]
         [InlineData(true)]
@@ -149,6 +149,8 @@ namespace xTests.xIdentityExample
             var auth = (await response.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("auth").GetString();
             Assert.StartsWith("Bearer ", auth);
             Assert.Equal(expiring, auth != "Bearer " + tokens["accessToken"]);
+            Assert.Equal(expiring ? auth : null, response.Headers.TryGetValues("Authorization", out var sent) ? sent.Single() : null);
+            Assert.Equal(HttpStatusCode.OK, (await Send("/secure/" + target, auth[7..])).StatusCode);
         }
     }
 }

@@ -87,6 +87,8 @@ namespace xIdentityService.Middlewares
             if (refreshedTokens.IsNull())
                 return;
             context.Request.Headers["Authorization"] = "Bearer " + refreshedTokens.AccessToken; 
+            // The client gets the new pair in the response headers Authorization, refresh_token and expires_at.
+            context.Response.OnStarting(() => { context.Response.SetXAuthenticationTokens(refreshedTokens, null); return Task.CompletedTask; });
         }
 
         /// <summary>
