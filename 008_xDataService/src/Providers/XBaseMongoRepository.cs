@@ -7,7 +7,6 @@ using System.Collections.Concurrent;
 using System.Reflection;
 using System.Threading;
 
-using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Query;
 
 using MongoDB.Bson;
@@ -84,9 +83,9 @@ namespace xDataService.Providers
         public async Task<T> AddOrUpdateAsync(T item, bool saveChanges = true, CancellationToken cancellationToken = default)
         {
 
-            // Existence is checked with soft-deleted records left out, so a soft-deleted record
-            // with the same key takes the insert branch.
-            var exists = await IsExistsAsync(GetKey(item), true, cancellationToken);
+            // Existence is checked with soft-deleted records included, so a soft-deleted record
+            // with the same key is replaced rather than inserted a second time.
+            var exists = await IsExistsAsync(GetKey(item), false, cancellationToken);
 
             var isNew = !exists;
 
@@ -261,7 +260,7 @@ namespace xDataService.Providers
             if (ignoreSoftDeleteds)
                 predicate = x => !x.Deleted;
 
-            var count = await AsQueryable(predicate: predicate).CountAsync(cancellationToken);
+            var count = await ((IMongoQueryable<T>)AsQueryable(predicate: predicate)).CountAsync(cancellationToken);
             return count;
         }
         public async Task<int> PagesCountAsync(int pageSize, int? totalItems = default, bool ignoreSoftDeleteds = true, CancellationToken cancellationToken = default)
@@ -306,10 +305,8 @@ namespace xDataService.Providers
             if (ignoreSoftDeleteds)
                 predicate = x => !x.Deleted;
 
-            var query = AsQueryable(predicate: predicate, includeBuilder: includeBuilder);
-            // Keys are matched by their string forms, so keys of different types with the same
-            // text match.
-            var result = await query.Where(x => GetKey(x).ToString() == id.ToString()).FirstOrDefaultAsync(cancellationToken);
+            var query = (IMongoQueryable<T>)AsQueryable(predicate: predicate, includeBuilder: includeBuilder);
+            var result = await query.Where(x => x.Id.Equals(id)).FirstOrDefaultAsync(cancellationToken);
 
             return result;
         }
@@ -322,7 +319,7 @@ namespace xDataService.Providers
             if (ignoreSoftDeleteds)
                 predicate = x => !x.Deleted;
 
-            var result = await AsQueryable(predicate:predicate, orderBuilder: orderBuilder, includeBuilder: includeBuilder).ToListAsync(cancellationToken);
+            var result = await ((IMongoQueryable<T>)AsQueryable(predicate:predicate, orderBuilder: orderBuilder, includeBuilder: includeBuilder)).ToListAsync(cancellationToken);
             return result;
         }
         public IAsyncEnumerable<T> GetAllAsAsyncEnumerable(bool ignoreSoftDeleteds = true,
@@ -333,7 +330,7 @@ namespace xDataService.Providers
             if (ignoreSoftDeleteds)
                 predicate = x => !x.Deleted;
 
-            var result = AsQueryable(predicate: predicate, orderBuilder: orderBuilder, includeBuilder: includeBuilder).AsAsyncEnumerable();
+            var result = XMongoDbExtensions.ToAsyncEnumerable((IMongoQueryable<T>)AsQueryable(predicate: predicate, orderBuilder: orderBuilder, includeBuilder: includeBuilder));
             return result;
         }
 
@@ -345,7 +342,7 @@ namespace xDataService.Providers
             if (ignoreSoftDeleteds)
                 _predicate = x => !x.Deleted;
 
-            var result = await AsQueryable(predicate:_predicate, includeBuilder: includeBuilder).Where(predicate).FirstOrDefaultAsync(cancellationToken);
+            var result = await ((IMongoQueryable<T>)AsQueryable(predicate:_predicate, includeBuilder: includeBuilder)).Where(predicate).FirstOrDefaultAsync(cancellationToken);
             return result;
         }
 
@@ -358,7 +355,7 @@ namespace xDataService.Providers
             if (ignoreSoftDeleteds)
                 _predicate = x => !x.Deleted;
 
-            var result = await AsQueryable(predicate:_predicate, orderBuilder: orderBuilder, includeBuilder: includeBuilder).Where(predicate).ToListAsync(cancellationToken);
+            var result = await ((IMongoQueryable<T>)AsQueryable(predicate:_predicate, orderBuilder: orderBuilder, includeBuilder: includeBuilder)).Where(predicate).ToListAsync(cancellationToken);
             return result;
         }
 
@@ -416,7 +413,7 @@ namespace xDataService.Providers
             if (ignoreSoftDeleteds)
                 predicate = x => !x.Deleted;
 
-            var result = await AsQueryable(predicate: predicate).Where(x => GetKey(x).ToString() == id.ToString()).AnyAsync(cancellationToken);
+            var result = await ((IMongoQueryable<T>)AsQueryable(predicate: predicate)).Where(x => x.Id.Equals(id)).AnyAsync(cancellationToken);
             return result;
         }
 
@@ -434,10 +431,9 @@ namespace xDataService.Providers
             {
                 var result = await collection.BulkWriteAsync(bulkCollection, null, cancellationToken);
 
-                // Replaced documents identical to the stored ones add nothing to ModifiedCount,
-                // and upserted inserts are reported in Upserts rather than in this sum. Callers
-                // that test for a count above zero read either case as not saved.
-                var changes = ((int)result.ModifiedCount + (int)result.InsertedCount + (int)result.DeletedCount);
+                // Matched replacements count even when identical to the stored document, and
+                // upserted inserts are reported in Upserts.
+                var changes = ((int)result.MatchedCount + result.Upserts.Count + (int)result.InsertedCount + (int)result.DeletedCount);
                 bulkCollection.Clear();
                 return (int)changes;
 
@@ -454,8 +450,8 @@ namespace xDataService.Providers
 
         /// <summary>
         /// Reads the key by reflection from a property named "Id". A missing property or an empty
-        /// value gives default(TKey). Guid keys are returned directly, and other types are parsed
-        /// from the string form.
+        /// value gives default(TKey). Guid and string keys are returned directly, and other types
+        /// are parsed from the string form.
         /// </summary>
         public TKey GetKey(T item)
         {
@@ -470,7 +466,7 @@ namespace xDataService.Providers
 
             if (propValue.IsNullOrEmpty()) return default;
 
-            if (propValue.IsGuid() && typeof(TKey) == typeof(Guid))
+            if ((propValue.IsGuid() && typeof(TKey) == typeof(Guid)) || typeof(TKey) == typeof(string))
                 return item.Id;
 
             return propValue.FromJSON<TKey>();
