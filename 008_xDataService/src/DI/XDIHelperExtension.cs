@@ -208,19 +208,18 @@ namespace xDataService.DI
         public static void AddXRepository(this IServiceCollection source, XRepositoryDescriptor descriptor, ServiceLifetime lifeTime = ServiceLifetime.Scoped)
         {
             // The descriptor's generic arguments become the generic arguments of
-            // XDataServiceHelper.AddXRepository, in the same order. The first one is logged as the
-            // entity.
+            // XDataServiceHelper.AddXRepository, in the same order.
             var args = descriptor.GetType().GenericTypeArguments;
 
             try
             {
                 XGenericHelper.InvokeGenericMethod(typeof(XDataServiceHelper), "AddXRepository", args, new object[] { source, descriptor, lifeTime });
 
-                Log($"Repository of: {args[0]}, Registered Successfully ...");
+                Log($"Repository of: {descriptor.Entity}, Registered Successfully ...");
             }
             catch (Exception ex)
             {
-                Log($"Repository of: {args[0]}, Registration failed due {ex.Message} ...");
+                Log($"Repository of: {descriptor.Entity}, Registration failed due {ex.Message} ...");
             }
         }
 

@@ -13,7 +13,7 @@ namespace xDataService.Extensions {
 		/// Reads every public property of the runtime type, not just those declared on T.
 		/// </summary>
 		public static string GetPropValues<T>(this T item) where T : class => item.GetType().GetProperties().Select(p => p.GetValue(item)).ToJSON();
-		public static bool PropValuesContains<T>(this T item, string value) where T : class => item.GetPropValues().ToNormalString().Contains(value);
+		public static bool PropValuesContains<T>(this T item, string value) where T : class => item.GetPropValues().ToNormalString().Contains(value.ToNormalString());
 
 		/// <summary>
 		/// A null item gives null, not an empty map.

@@ -39,7 +39,7 @@ namespace xDataService.Helpers
             if (type == typeof(Guid))
                 return Convert.ChangeType(new Guid(Convert.FromBase64String(cursor)).ToDynamicObject(), type);
 
-            return Convert.ChangeType(Convert.FromBase64String(cursor).ToDynamicObject(), type);
+            return Convert.ChangeType(Convert.FromBase64String(cursor).FromBytes().ToDynamicObject(), type);
         }
 
         /// <summary>

@@ -110,7 +110,7 @@ namespace xDataService.Providers
                         // excluded, then saves it.
                         case Constants.XDbSeedingMode.AddOrUpdate:
                             //Seeder aktualisieren
-                            seedingExitsItem = seedingExitsItem.UpdateData(entity,
+                            seedingExitsItem = (seedingExitsItem ?? entity).UpdateData(entity,
                                                                            otherPropertyNamesToIgnore:
                                                                            new List<string>
                                                                            {

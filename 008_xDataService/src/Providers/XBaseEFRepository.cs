@@ -119,7 +119,7 @@ namespace xDataService.Providers
             // The lookup includes soft-deleted rows and returns an untracked copy. Attaching it
             // and setting Modified marks every property as changed.
             var _item = await GetAsync (id, false, null, cancellationToken);
-            _item.UpdateData (item);
+            _item.UpdateData (item, ignorePropertyNames: new List<string> { "Id" });
             var entry = dbSet.Attach (_item);
             entry.State = EntityState.Modified;
             var isSucceed = false;
@@ -372,7 +372,7 @@ namespace xDataService.Providers
             // The query is normalized against the configuration before any count or page is worked
             // out.
             query = query.NormalizeQuery (configuration);
-            var items = await GetAllAsync ();
+            var items = await FindManyAsync (predicate ?? (x => true), ignoreSoftDeleteds, orderBuilder, includeBuilder, cancellationToken);
             // Filtering, sorting and paging all run in memory over the loaded list. TotalPages
             // uses the unfiltered count and TotalFilteredPages the filtered count.
             var totalItemsCount = items.Count ();
@@ -423,7 +423,10 @@ namespace xDataService.Providers
         }
 
         public async Task<int> SaveChangesAsync (CancellationToken cancellationToken = default) {
-            return await unitOfWorks.SaveChangesAsync (cancellationToken);
+            var result = await unitOfWorks.SaveChangesAsync (cancellationToken);
+            // Reads are untracked, so saved entries are let go for later writes to attach their copies.
+            if (!configuration.EnableTracking) { unitOfWorks.DbContext.ChangeTracker.Clear (); }
+            return result;
         }
 
         public TKey GetKey (

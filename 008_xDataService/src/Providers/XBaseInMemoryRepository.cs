@@ -151,7 +151,7 @@ namespace xDataService.Providers
             try
             {
                 // Id is excluded from the copy so the stored key cannot change.
-                exists = exists.UpdateData(exists, ignorePropertyNames: new List<string>() { "Id" });
+                exists = exists.UpdateData(item, ignorePropertyNames: new List<string>() { "Id" });
                 store[id] = exists;
                 isSucceed = true;
             }
@@ -254,7 +254,7 @@ namespace xDataService.Providers
                 notDeletedPredicate = Expression.Lambda<Func<TEntity, bool>>(Expression.Not(Expression.Property(parameter, typeof(XBaseEntity<TKey>).GetMethod("get_Deleted"))), parameter);
             }
 
-            var count = await AsQueryable(predicate: notDeletedPredicate).CountAsync(cancellationToken);
+            var count = AsQueryable(predicate: notDeletedPredicate).Count();
 
             return count;
         }
@@ -288,8 +288,8 @@ namespace xDataService.Providers
             // Keys are compared by their ToString forms, and GetKey reads each stored record's Id
             // by reflection, so a lookup scans every record rather than hashing into the
             // dictionary.
-            var exists = await AsQueryable(predicate: notDeletedPredicate)
-                .AnyAsync(x => GetKey(x).ToString() == id.ToString(), cancellationToken);
+            var exists = AsQueryable(predicate: notDeletedPredicate)
+                .Any(x => GetKey(x).ToString() == id.ToString());
 
             return exists;
         }
@@ -333,8 +333,8 @@ namespace xDataService.Providers
                 notDeletedPredicate = Expression.Lambda<Func<TEntity, bool>>(Expression.Not(Expression.Property(parameter, typeof(XBaseEntity<TKey>).GetMethod("get_Deleted"))), parameter);
             }
 
-            var entity = await AsQueryable(predicate: notDeletedPredicate, includeBuilder: includeBuilder)
-                .Where(x => GetKey(x).ToString() == id.ToString()).FirstOrDefaultAsync(cancellationToken);
+            var entity = AsQueryable(predicate: notDeletedPredicate, includeBuilder: includeBuilder)
+                .Where(x => GetKey(x).ToString() == id.ToString()).FirstOrDefault();
 
             return entity;
         }
@@ -349,7 +349,7 @@ namespace xDataService.Providers
                 notDeletedPredicate = Expression.Lambda<Func<TEntity, bool>>(Expression.Not(Expression.Property(parameter, typeof(XBaseEntity<TKey>).GetMethod("get_Deleted"))), parameter);
             }
 
-            var entities = await AsQueryable(predicate: notDeletedPredicate, orderBuilder: orderBuilder, includeBuilder: includeBuilder).ToListAsync(cancellationToken);
+            var entities = AsQueryable(predicate: notDeletedPredicate, orderBuilder: orderBuilder, includeBuilder: includeBuilder).ToList();
 
             return entities;
         }
@@ -365,7 +365,7 @@ namespace xDataService.Providers
             }
 
             var items = AsQueryable(predicate: notDeletedPredicate, orderBuilder: orderBuilder, includeBuilder: includeBuilder)
-                .AsAsyncEnumerable();
+                .ToAsyncEnumerable();
 
             return items;
         }
@@ -380,8 +380,8 @@ namespace xDataService.Providers
                 notDeletedPredicate = Expression.Lambda<Func<TEntity, bool>>(Expression.Not(Expression.Property(parameter, typeof(XBaseEntity<TKey>).GetMethod("get_Deleted"))), parameter);
             }
 
-            var entity = await AsQueryable(predicate: notDeletedPredicate, includeBuilder: includeBuilder)
-                .Where(predicate).FirstOrDefaultAsync(cancellationToken);
+            var entity = AsQueryable(predicate: notDeletedPredicate, includeBuilder: includeBuilder)
+                .Where(predicate).FirstOrDefault();
 
             return entity;
         }
@@ -396,8 +396,8 @@ namespace xDataService.Providers
                 notDeletedPredicate = Expression.Lambda<Func<TEntity, bool>>(Expression.Not(Expression.Property(parameter, typeof(XBaseEntity<TKey>).GetMethod("get_Deleted"))), parameter);
             }
 
-            var entities = await AsQueryable(predicate: notDeletedPredicate, orderBuilder: orderBuilder, includeBuilder: includeBuilder)
-                .Where(predicate).ToListAsync(cancellationToken);
+            var entities = AsQueryable(predicate: notDeletedPredicate, orderBuilder: orderBuilder, includeBuilder: includeBuilder)
+                .Where(predicate).ToList();
 
             return entities;
         }
@@ -407,7 +407,7 @@ namespace xDataService.Providers
             // The query is normalized against the configuration before any of its values are read.
             query = IQueryableExtensions.NormalizeQuery(query, configuration);
 
-            IEnumerable<TEntity> items = await GetAllAsync();
+            IEnumerable<TEntity> items = await FindManyAsync(predicate ?? (x => true), ignoreSoftDeleteds, orderBuilder, includeBuilder, cancellationToken);
             // The total is taken before filtering and the filtered count after, so both page
             // counts come from one load.
             var totalItemsCount = items.Count();
