@@ -24,7 +24,7 @@ namespace xPushService.Base
         {
         }
 
-        public async Task Add(TDto item, CancellationToken cancellationToken = default)
+        public async Task Add(TDto item, CancellationToken cancellationToken)
         {
             // A null or empty id skips the broadcast entirely, and the caller gets no error.
             string currentConnectionId = this.Context.ConnectionId;
@@ -42,7 +42,7 @@ namespace xPushService.Base
                     
         }
 
-        public async Task AddOrUpdate(TDto item, CancellationToken cancellationToken = default)
+        public async Task AddOrUpdate(TDto item, CancellationToken cancellationToken)
         {
             string currentConnectionId = this.Context.ConnectionId;
 
@@ -56,21 +56,21 @@ namespace xPushService.Base
             }
         }
 
-        public async Task AddMany(IEnumerable<TDto> items, CancellationToken cancellationToken = default)
+        public async Task AddMany(IEnumerable<TDto> items, CancellationToken cancellationToken)
         {
             string currentConnectionId = this.Context.ConnectionId;
 
             if (!currentConnectionId.IsNullOrEmpty())
             {
                 await this.Clients.AllExcept(currentConnectionId).SendAsync(
-                   XBaseEntityHubAction.AddOrUpdate.GetStringValue(),
+                   XBaseEntityHubAction.AddMany.GetStringValue(),
                    items.ToJSON(true),
                    currentConnectionId,
                    cancellationToken);
             }
         }
 
-        public async Task Delete(TDto item, CancellationToken cancellationToken = default)
+        public async Task Delete(TDto item, CancellationToken cancellationToken)
         {
             string currentConnectionId = this.Context.ConnectionId;
 
@@ -84,7 +84,7 @@ namespace xPushService.Base
             }
         }
 
-        public async Task DeleteMany(IEnumerable<TDto> items, CancellationToken cancellationToken = default)
+        public async Task DeleteMany(IEnumerable<TDto> items, CancellationToken cancellationToken)
         {
             string currentConnectionId = this.Context.ConnectionId;
 
@@ -100,7 +100,7 @@ namespace xPushService.Base
             }
         }
 
-        public async Task Update(TDto item, CancellationToken cancellationToken = default)
+        public async Task Update(TDto item, CancellationToken cancellationToken)
         {
             string currentConnectionId = this.Context.ConnectionId;
 
@@ -116,7 +116,7 @@ namespace xPushService.Base
             }
         }
 
-        public async Task UpdateMany(IEnumerable<TDto> items, CancellationToken cancellationToken = default)
+        public async Task UpdateMany(IEnumerable<TDto> items, CancellationToken cancellationToken)
         {
             string currentConnectionId = this.Context.ConnectionId;
 

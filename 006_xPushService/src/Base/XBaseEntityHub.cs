@@ -24,7 +24,7 @@ namespace xPushService.Base
 
         #region -- Public Methods --
 
-        public async Task Add(TEntity entity, CancellationToken cancellationToken = default)
+        public async Task Add(TEntity entity, CancellationToken cancellationToken)
         {
             string connectionId = this.Context.ConnectionId;
             if (!connectionId.IsNullOrEmpty())
@@ -33,7 +33,7 @@ namespace xPushService.Base
                                                                 connectionId, cancellationToken);
         }
 
-        public async Task AddOrUpdate(TEntity entity, CancellationToken cancellationToken = default)
+        public async Task AddOrUpdate(TEntity entity, CancellationToken cancellationToken)
         {
             string connectionId = this.Context.ConnectionId;
             if (!connectionId.IsNullOrEmpty())
@@ -42,7 +42,7 @@ namespace xPushService.Base
                                                                 connectionId, cancellationToken);
         }
 
-        public async Task AddMany(IEnumerable<TEntity> entities, CancellationToken cancellationToken = default)
+        public async Task AddMany(IEnumerable<TEntity> entities, CancellationToken cancellationToken)
         {
             string connectionId = this.Context.ConnectionId;
             if (!connectionId.IsNullOrEmpty())
@@ -51,7 +51,7 @@ namespace xPushService.Base
                                                                 connectionId, cancellationToken);
         }
 
-        public async Task Delete(TEntity entity, CancellationToken cancellationToken = default)
+        public async Task Delete(TEntity entity, CancellationToken cancellationToken)
         {
             string connectionId = this.Context.ConnectionId;
             if (!connectionId.IsNullOrEmpty())
@@ -60,7 +60,7 @@ namespace xPushService.Base
                                                                 connectionId, cancellationToken);
         }
 
-        public async Task DeleteMany(IEnumerable<TEntity> entities, CancellationToken cancellationToken = default)
+        public async Task DeleteMany(IEnumerable<TEntity> entities, CancellationToken cancellationToken)
         {
             string connectionId = this.Context.ConnectionId;
             if (!connectionId.IsNullOrEmpty())
@@ -69,7 +69,7 @@ namespace xPushService.Base
                                                                 connectionId, cancellationToken);
         }
 
-        public async Task Update(TEntity entity, CancellationToken cancellationToken = default)
+        public async Task Update(TEntity entity, CancellationToken cancellationToken)
         {
             string connectionId = this.Context.ConnectionId;
             if (!connectionId.IsNullOrEmpty())
@@ -78,7 +78,7 @@ namespace xPushService.Base
                                                                 connectionId, cancellationToken);
         }
 
-        public async Task UpdateMany(IEnumerable<TEntity> entities, CancellationToken cancellationToken = default)
+        public async Task UpdateMany(IEnumerable<TEntity> entities, CancellationToken cancellationToken)
         {
             string connectionId = this.Context.ConnectionId;
             if (!connectionId.IsNullOrEmpty())

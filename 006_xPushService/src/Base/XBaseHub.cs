@@ -39,7 +39,7 @@ namespace xPushService.Base
             await base.OnDisconnectedAsync(exception);
         }
 
-        public async Task SendCustomAction(string actionName, string payLoad, CancellationToken cancellationToken = default)
+        public async Task SendCustomAction(string actionName, string payLoad, CancellationToken cancellationToken)
         {
             string connectionId = this.Context.ConnectionId;
             await Clients.AllExcept(connectionId).SendAsync(actionName, payLoad, connectionId, cancellationToken);

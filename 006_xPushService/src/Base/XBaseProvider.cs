@@ -40,6 +40,23 @@ namespace xPushService.Base
 
 		#endregion
 
+		#region [ -------------------- Constructor -------------------- ]
+
+		/// <summary>
+		/// hub is the context of the mapped hub that derives XBaseEntityHub for the same entity and
+		/// key, for example IHubContext&lt;NoteHub&gt;. identityProvider is optional and may be null.
+		/// </summary>
+		protected XBaseProvider(IHubContext<XBaseEntityHub<TEntity, TKey>> hub, IXBaseRepositoryService<TEntity, TDto, TKey> repositoryService,
+			XDataServiceConfiguration dataConfiguration, xIdentityService.Interfaces.IXIdentityProvider identityProvider = null)
+		{
+			Hub = hub;
+			RepositoryService = repositoryService;
+			DataConfiguration = dataConfiguration;
+			IdentityProvider = identityProvider;
+		}
+
+		#endregion
+
 		#region [ -------------------- CRUD Operations -------------------- ]
 
 		/// <summary>
@@ -74,7 +91,7 @@ namespace xPushService.Base
 		{
 			var result = await RepositoryService.RemoveAsync(id: id, softDelete: softDelete, saveChanges: saveChanges, cancellationToken: cancellationToken);
 			if (!result.IsNullOrDefault())
-				await SendPush(action: XBaseEntityHubAction.Update.GetStringValue(),
+				await SendPush(action: XBaseEntityHubAction.Delete.GetStringValue(),
 									payLoad: result.ToJSON(ignoreCase: true),
 									connectionId: connectionId);
 

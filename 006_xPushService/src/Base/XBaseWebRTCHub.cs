@@ -22,17 +22,17 @@ namespace xPushService.Base
 		/// <summary>
 		/// Offer goes only to the connection named in "to", and the sender's id is not attached.
 		/// </summary>
-		public async Task Offer(string offer, string to, CancellationToken cancellationToken = default)
+		public async Task Offer(string offer, string to, CancellationToken cancellationToken)
 			=> await Clients.Client(to).SendAsync(XWebRTCAction.Offer.GetStringValue(), offer, cancellationToken);
 
-		public async Task Answer(string answer, CancellationToken cancellationToken = default)
+		public async Task Answer(string answer, CancellationToken cancellationToken)
 			=> await Clients.All.SendAsync(XWebRTCAction.Answer.GetStringValue(), answer, Context.ConnectionId, cancellationToken);
 
 		/// <summary>
 		/// With a target, the candidate goes to that connection only. Without one, it goes to every
 		/// client. The sender's connection id is attached in both cases.
 		/// </summary>
-		public async Task Candidate(string candidate, string to, CancellationToken cancellationToken = default)
+		public async Task Candidate(string candidate, string to, CancellationToken cancellationToken)
 		{
 			var actionName = XWebRTCAction.Candidate.GetStringValue();
 			if (!string.IsNullOrEmpty(to))

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.SignalR;
@@ -174,6 +175,13 @@ namespace xPushService.DI
                     options.KeepAliveInterval = TimeSpan.FromSeconds(10);
                     options.ClientTimeoutInterval = TimeSpan.FromSeconds(10);
                 });
+
+            // Every client-callable hub method ends with a CancellationToken, which SignalR supplies
+            // by itself only for streaming methods. As a registered service type it becomes a
+            // server-side argument, which SignalR fills with a token of the connection, so clients
+            // call the methods without it. This holds only for parameters without a default value,
+            // so the hubs declare the token without one.
+            services.AddSingleton(typeof(CancellationToken), CancellationToken.None);
 
             #region Add NewtonsoftJsonProtocol and XPushSerciceUserNameProvider
 
