@@ -268,7 +268,7 @@ namespace xTests.xDataService
                 var repo = Repo<Memo, int>(scope);
                 Assert.IsType<MemoRepository>(repo);
                 Assert.Equal("deux", (await repo.GetAsync(2)).Text);
-                Assert.Equal((2, false), (await repo.CountAsync(), await repo.IsExistsAsync(3)));
+                Assert.Equal((2, 2, false), (await repo.CountAsync(), await repo.GetAllAsAsyncEnumerable().CountAsync(), await repo.IsExistsAsync(3)));
                 Assert.Equal(1, (await repo.FindOneAsync(m => m.Text == "one")).Id);
                 var query = await repo.QueryAsync(new XQuery { SortBy = "Text", PageSize = 10 }, false, m => m.Id > 1);
                 Assert.Equal(new[] { "deux", "three" }, query.Items.Select(m => m.Text));
