@@ -364,11 +364,10 @@ namespace xDataService.Providers
             Func<IQueryable<T>, IOrderedQueryable<T>> orderBuilder = null,
             Func<IQueryable<T>, IIncludableQueryable<T, object>> includeBuilder = null, CancellationToken cancellationToken = default)
         {
-            // Filtering, sorting and paging all run in memory over every non-deleted record loaded
-            // here.
+            // Filtering, sorting and paging all run in memory over the records loaded here.
             query = query.NormalizeQuery(configuration);
 
-            var items = await GetAllAsync(true, null, null);
+            var items = await FindManyAsync(predicate ?? (x => true), ignoreSoftDeleteds, orderBuilder, includeBuilder, cancellationToken);
 
             // The total counts are taken before the filter and the filtered counts after it, so
             // both page totals use the same page size.
