@@ -159,8 +159,11 @@ namespace xTests.xPushService
             {
                 var listener = await Connect(route);
                 var pushed = Next(listener, "Add");
-                var added = await Read(Send(HttpMethod.Post, $"/api/v1.0/{path}", user, new { text = path, owner = "user" }));
-                Assert.Equal(added.GetProperty("id").GetInt32(), Payload(await pushed).Id);
+                var id = (await Read(Send(HttpMethod.Post, $"/api/v1.0/{path}", user, new { text = path, owner = "user" }))).GetProperty("id").GetInt32();
+                Assert.Equal(id, Payload(await pushed).Id);
+                var query = Uri.EscapeDataString($"Text == \"{path}\"");
+                var found = await Read(Send(HttpMethod.Get, $"/api/v1.0/{path}/{(path == "OwnedNotes" ? "Find/Many" : "FindMany")}/{query}", user));
+                Assert.Contains(id, found.EnumerateArray().Select(n => n.GetProperty("id").GetInt32()));
             }
 
             var mine = (await Read(Send(HttpMethod.Post, "/api/v1.0/OwnedNotes", user, new { text = "mine", owner = "user" }))).GetProperty("id").GetInt32();
@@ -174,7 +177,6 @@ namespace xTests.xPushService
             int[] Owned(JsonElement result) => result.GetProperty("items").EnumerateArray().Select(i => i.GetProperty("id").GetInt32()).ToArray();
             var userRows = await Read(Send(HttpMethod.Get, "/api/v1.0/OwnedNotes/Query/Owned?PageSize=100", user));
             Assert.Contains(mine, Owned(userRows));
-            Assert.DoesNotContain(theirs, Owned(userRows));
             Assert.All(userRows.GetProperty("items").EnumerateArray(), i => Assert.Equal("user", i.GetProperty("owner").GetString()));
             Assert.Contains(theirs, Owned(await Read(Send(HttpMethod.Get, "/api/v1.0/OwnedNotes/Query/Owned?PageSize=100", admin))));
         }
