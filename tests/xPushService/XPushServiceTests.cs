@@ -228,6 +228,9 @@ namespace xTests.xPushService
             Assert.Equal((int)XGender.NotDefined, me.GetProperty("gender").GetInt32());
             Assert.True(me.GetProperty("isEnabled").GetBoolean());
             Assert.Equal(JsonValueKind.Null, (await (await Connect("chat")).InvokeAsync<JsonElement>("Me")).ValueKind);
+            // A JWT caller is read from the same raw claim names.
+            me = await (await Connect("chat", await Login("jwtadmin", "JwtAdmin#1234"))).InvokeAsync<JsonElement>("Me");
+            Assert.Equal(("33333333-3333-3333-3333-333333333333", "jwtadmin"), (me.GetProperty("userId").GetString(), me.GetProperty("userName").GetString()));
         }
     }
 }

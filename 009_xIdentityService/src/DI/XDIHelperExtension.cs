@@ -115,6 +115,11 @@ namespace xIdentityService.DI
                         // The JWT header typ must be "at+jwt", so a JWT of any other type is
                         // rejected rather than introspected.
                         options.TokenValidationParameters.ValidTypes = new[] { "at+jwt" };
+                        // Claims keep their raw names (sub, unique_name, role, email), as they do
+                        // on the introspection path and as XUserClaimsInfoDto reads them.
+                        options.MapInboundClaims = false;
+                        options.TokenValidationParameters.NameClaimType = "name";
+                        options.TokenValidationParameters.RoleClaimType = "role";
 
                         // if token does not contain a dot, it is a reference token, forward it to introspection
                         options.ForwardDefaultSelector = (context =>
