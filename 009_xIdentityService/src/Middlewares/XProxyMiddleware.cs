@@ -103,7 +103,7 @@ namespace xIdentityService.Middlewares
                         if (isUserAuthenticated && routeDescriptor.AllowedRoles.HasChild())
                         {
                             IEnumerable<string> roleClaims = context.User.Claims
-                                                             .Where(c => c.Type == "role" || c.Type == ClaimTypes.Role)
+                                                             .Where(c => c.Type == "role")
                                                              .Select(c => c.Value);
                             bool isRolePassed = roleClaims.Any(roleClaim => routeDescriptor.AllowedRoles.Any(role => role.ToNormalString() == roleClaim.ToNormalString()));
                             if (!isRolePassed)
