@@ -44,5 +44,22 @@ namespace xTests.xModels
             Assert.Contains(41, removed);
             Assert.False(await store.Remove(new NoteDto { Id = 41 }));
         }
+
+        [Fact]
+        public async Task BulkEventsCarryTheAddedAndRemovedItems()
+        {
+            var events = new NoteEvents();
+            var store = new NoteStore(events);
+            List<int> addedMany = null, removedMany = null;
+            using var addSubscription = events.OnAddManyObservable.Subscribe(e => addedMany = e.Model.Select(n => n.Id).ToList());
+            using var removeSubscription = events.OnRemoveManyObservable.Subscribe(e => removedMany = e.Model.Select(n => n.Id).ToList());
+            await store.Add(new NoteDto { Id = 1 });
+
+            Assert.True(await store.AddMany(new XBaseRangeRequest<NoteDto> { Items = new[] { new NoteDto { Id = 1 }, new NoteDto { Id = 2 }, new NoteDto { Id = 3 } } }));
+            Assert.Equal(new[] { 2, 3 }, addedMany);
+
+            Assert.True(await store.RemoveMany(new XBaseRangeRequest<NoteDto> { Items = new[] { new NoteDto { Id = 2 }, new NoteDto { Id = 3 } } }));
+            Assert.Equal(new[] { 2, 3 }, removedMany);
+        }
     }
 }

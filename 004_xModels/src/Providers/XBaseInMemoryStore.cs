@@ -147,7 +147,7 @@ namespace xModels.Providers
                 return Task.FromResult(false);
             }
 
-            var notInStoreItems = items.Items.Where(i => !GetKey(i).IsNull() && !STORE.Any(si => GetKey(i).Equals(GetKey(si))));
+            var notInStoreItems = items.Items.Where(i => !GetKey(i).IsNull() && !STORE.Any(si => GetKey(i).Equals(GetKey(si)))).ToList();
 
             if (!notInStoreItems.HasChild())
             {
@@ -156,7 +156,7 @@ namespace xModels.Providers
 
             try
             {
-                notInStoreItems.ToList().ForEach(mi => STORE.Add(mi));
+                notInStoreItems.ForEach(mi => STORE.Add(mi));
                 OnAddMany(notInStoreItems);
 
                 return Task.FromResult(true);
@@ -238,7 +238,7 @@ namespace xModels.Providers
             }
 
 
-            var mustRemoveitems = items.Items.Where(i => STORE.Any(si => GetKey(si).Equals(GetKey(i))));
+            var mustRemoveitems = items.Items.Where(i => STORE.Any(si => GetKey(si).Equals(GetKey(i)))).ToList();
 
             if (!mustRemoveitems.HasChild())
             {
