@@ -44,7 +44,7 @@ namespace xTests.xDataServiceExample
 
             var id = (await Read(await client.PostAsJsonAsync(path, new { name }))).GetProperty("id").GetInt32();
             Assert.Equal(name, (await Read(await client.GetAsync($"{path}/{id}"))).GetProperty("name").GetString());
-            var updated = await Read(await client.PutAsJsonAsync($"{path}/{id}", new { id, name = name + "+" }));
+            var updated = await Read(await client.PutAsJsonAsync($"{path}/{id}", new { name = name + "+" }));
             Assert.Equal(name + "+", updated.GetProperty("name").GetString());
             Assert.Equal(controller == "ProductDtos" ? $"#{id} {name}+" : null, updated.TryGetProperty("label", out var label) ? label.GetString() : null);
             var found = await Read(await client.GetAsync($"{path}/FindOne/{Uri.EscapeDataString($"Name == \"{name}+\"")}"));

@@ -27,6 +27,16 @@ namespace xTests.xDataServiceMongo
             : base(configuration.Databases["Songs"], configuration, "songs", keyGenerator, events) { }
     }
 
+    public class SongDto : XBaseEntityDto<string>
+    {
+        public string Title { get; set; }
+    }
+
+    public class SongService : XBaseRepositoryService<Song, SongDto, string>
+    {
+        public SongService(IXBaseRepository<Song, string> repository) : base(repository) { }
+    }
+
     public class SongEvents : XBaseRepositoryEvents<Song> { }
 
     public class SongGraph : XBaseGraphObjectType<Song, string> { }
@@ -110,6 +120,10 @@ namespace xTests.xDataServiceMongo
 
             Assert.Equal("Navy", (await repository.GetAsync(song.Id)).Title);
             Assert.Equal("Teal", (await repository.GetAsync(added.Id)).Title);
+
+            // A DTO without an Id updates the document named by the id.
+            Assert.NotNull(await new SongService(repository).UpdateAsync(song.Id, new SongDto { Title = "Cyan" }));
+            Assert.Equal("Cyan", (await repository.GetAsync(song.Id)).Title);
         }
 
         [Fact]

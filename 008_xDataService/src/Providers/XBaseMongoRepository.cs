@@ -143,6 +143,8 @@ namespace xDataService.Providers
 
         public async Task<T> UpdateAsync(TKey id, T item, bool saveChanges = true, CancellationToken cancellationToken = default)
         {
+            // The replacement keeps the stored _id, which the server refuses to alter.
+            item.Id = id;
             var filter = Builders<T>.Filter.Eq(i => i.Id, id);
             bulkCollection.Add(new ReplaceOneModel<T>(filter, item) { IsUpsert = false });
 

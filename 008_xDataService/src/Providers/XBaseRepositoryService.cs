@@ -157,12 +157,12 @@ namespace xDataService.Providers
 
             try
             {
-                // The item is not checked for null first. Any exception from mapping or from
-                // reading item.Id is caught, and null is returned.
+                // The item is not checked for null first. Any exception from mapping is caught,
+                // and null is returned.
                 TEntity entity = Mapper.Map<TEntity>(item);
 
-                // The key passed to the repository is read from item.Id.
-                entity = await this.Repository.UpdateAsync(item.Id, entity, saveChanges, cancellationToken);
+                // The key passed to the repository is the given id, not item.Id.
+                entity = await this.Repository.UpdateAsync(id, entity, saveChanges, cancellationToken);
 
                 result = Mapper.Map<TDto>(entity);
             }
