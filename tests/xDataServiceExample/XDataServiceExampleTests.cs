@@ -56,9 +56,11 @@ namespace xTests.xDataServiceExample
         [Fact]
         public async Task GraphQLQueryAnswersTheSeededRows()
         {
-            var response = await client.PostAsJsonAsync("/graphql/products", new { query = "{ products { id name } }" });
-            var rows = (await response.EnsureSuccessStatusCode().Content.ReadFromJsonAsync<JsonElement>()).GetProperty("data").GetProperty("products");
-            Assert.Subset(rows.EnumerateArray().Select(r => r.GetProperty("name").GetString()).ToHashSet(), new HashSet<string> { "Apple", "Pear" });
+            var response = await client.PostAsJsonAsync("/graphql/products", new { query = "{ products { id name } findProduct(searchQuery:\"Pear\") { name } findProducts(searchQuery:\"Apple\") { name } }" });
+            var data = (await response.EnsureSuccessStatusCode().Content.ReadFromJsonAsync<JsonElement>()).GetProperty("data");
+            Assert.Subset(data.GetProperty("products").EnumerateArray().Select(r => r.GetProperty("name").GetString()).ToHashSet(), new HashSet<string> { "Apple", "Pear" });
+            Assert.Equal("Pear", data.GetProperty("findProduct").GetProperty("name").GetString());
+            Assert.Equal("Apple", Assert.Single(data.GetProperty("findProducts").EnumerateArray()).GetProperty("name").GetString());
         }
 
         [Theory]

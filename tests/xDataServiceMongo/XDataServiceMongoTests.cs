@@ -1,4 +1,7 @@
 using System.Text;
+using System.Text.Json;
+using GraphQL;
+using GraphQL.SystemTextJson;
 using GraphQL.Types;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
@@ -77,7 +80,9 @@ namespace xTests.xDataServiceMongo
 
         // Each call gets its own database on the stand-in (127.0.0.1:27017), so state left by other
         // runs does not matter.
-        private static IXBaseRepository<Song, string> Repository()
+        private static IXBaseRepository<Song, string> Repository() => Services().GetRequiredService<IXBaseRepository<Song, string>>();
+
+        private static IServiceProvider Services()
         {
             var json = "{\"DataServiceConfiguration\":{\"EnableSoftDelete\":true,\"PagingConfiguration\":{\"MinAvailablePageSize\":1},\"Databases\":{\"Songs\":{\"Provider\":\"MongoDB\",\"ConnectionString\":\"Uri=mongodb://127.0.0.1:27017;Database=t" + Guid.NewGuid().ToString("N") + "\"}}}}";
             var configuration = new ConfigurationBuilder().AddJsonStream(new MemoryStream(Encoding.UTF8.GetBytes(json))).Build();
@@ -88,7 +93,7 @@ namespace xTests.xDataServiceMongo
                 database.Context = null;
             var services = new ServiceCollection().AddLogging();
             services.AddXDatabase(configuration, database);
-            return services.BuildServiceProvider().CreateScope().ServiceProvider.GetRequiredService<IXBaseRepository<Song, string>>();
+            return services.BuildServiceProvider().CreateScope().ServiceProvider;
         }
 
         private static Song[] Songs(params string[] titles) => titles.Select((t, i) => new Song { Title = t, Year = 1990 + i }).ToArray();
@@ -167,6 +172,26 @@ namespace xTests.xDataServiceMongo
 
             Assert.Equal(new[] { "Bronze" }, page.Items.Select(s => s.Title));
             Assert.Equal((5, 3, 3, 2), (page.TotalItems, page.TotalFilteredItems, page.TotalPages, page.TotalFilteredPages));
+        }
+
+        [Fact]
+        public async Task GraphQLFindFieldsAnswerTheMatchingSongs()
+        {
+            var services = Services();
+            var repository = services.GetRequiredService<IXBaseRepository<Song, string>>();
+            await repository.AddRangeAsync(Songs("Teal", "Blue", "Teal"));
+
+            var result = await new DocumentExecuter().ExecuteAsync(o =>
+            {
+                o.Schema = services.GetRequiredService<SongSchema>();
+                o.Query = "{ findSong(searchQuery:\"Teal\") { id } findSongs(searchQuery:\"Teal\") { id } }";
+                o.RequestServices = services;
+            });
+            var data = JsonDocument.Parse(new GraphQLSerializer().Serialize(result)).RootElement.GetProperty("data");
+
+            var teals = (await repository.FindManyAsync(s => s.Title == "Teal")).Select(s => s.Id).Order();
+            Assert.Contains(data.GetProperty("findSong").GetProperty("id").GetString(), teals);
+            Assert.Equal(teals, data.GetProperty("findSongs").EnumerateArray().Select(s => s.GetProperty("id").GetString()).Order());
         }
     }
 }

@@ -92,12 +92,7 @@ namespace xDataService.GraphQL
             {
                 return null;
             }
-            // The helper's property name is looked up by reflection on each entity. It must name a
-            // public string property: a missing name makes GetProperty return null and then
-            // throws, and a non-string value makes the cast throw.
-            return await repository.FindOneAsync(
-                entity => !entity.Deleted
-                    && (string)entity.GetType().GetProperty(this.helper.GetGraphQLFindSearchProperty()).GetValue(entity) == searchQuery).ToDynamicObject();
+            return await repository.FindOneAsync(GetSearchPredicate(searchQuery)).ToDynamicObject();
         }
         /// <summary>
         /// Same rules as FindSingleAsync, but returns every exact match rather than one.
@@ -109,9 +104,19 @@ namespace xDataService.GraphQL
             {
                 return null;
             }
-            return await repository.FindManyAsync(
-                entity => !entity.Deleted
-                    && (string)entity.GetType().GetProperty(this.helper.GetGraphQLFindSearchProperty()).GetValue(entity) == searchQuery).ToDynamicObject();
+            return await repository.FindManyAsync(GetSearchPredicate(searchQuery)).ToDynamicObject();
+        }
+        /// <summary>
+        /// entity => !entity.Deleted &amp;&amp; entity.[search property] == searchQuery, built as an
+        /// expression tree that EF Core and the MongoDB driver can translate. The helper's property
+        /// name must name a public string property, or building the predicate throws.
+        /// </summary>
+        private Expression<Func<TEntity, bool>> GetSearchPredicate(string searchQuery)
+        {
+            Expression<Func<TEntity, bool>> notDeleted = entity => !entity.Deleted;
+            Expression<Func<string>> value = () => searchQuery;
+            var property = Expression.Property(notDeleted.Parameters[0], this.helper.GetGraphQLFindSearchProperty());
+            return Expression.Lambda<Func<TEntity, bool>>(Expression.AndAlso(notDeleted.Body, Expression.Equal(property, value.Body)), notDeleted.Parameters);
         }
         private async Task<object> QueryAsync(IResolveFieldContext<object> context)
         {
