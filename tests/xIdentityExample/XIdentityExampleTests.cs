@@ -135,6 +135,7 @@ namespace xTests.xIdentityExample
         /// <summary>
         /// The stand-in revokes the old access token on a refresh, so the 200 of "/secure" also shows
         /// that authentication saw the new one; the client gets it in the response and goes on with it.
+        /// The spent token sent again is not refreshed a second time.
         /// </summary>
         [Theory]
         [InlineData(true)]
@@ -151,6 +152,9 @@ namespace xTests.xIdentityExample
             Assert.Equal(expiring, auth != "Bearer " + tokens["accessToken"]);
             Assert.Equal(expiring ? auth : null, response.Headers.TryGetValues("Authorization", out var sent) ? sent.Single() : null);
             Assert.Equal(HttpStatusCode.OK, (await Send("/secure/" + target, auth[7..])).StatusCode);
+            // A spent pair has left the store, so its token goes on as it is and is refused.
+            var again = await Send("/secure/" + target, (string)tokens["accessToken"]);
+            Assert.Equal(expiring ? HttpStatusCode.Unauthorized : HttpStatusCode.OK, again.StatusCode);
         }
     }
 }

@@ -178,8 +178,8 @@ namespace xPushService.DI
 
             // Every client-callable hub method ends with a CancellationToken, which SignalR supplies
             // by itself only for streaming methods. As a registered service type it becomes a
-            // server-side argument, which SignalR fills with a token of the connection, so clients
-            // call the methods without it. This holds only for parameters without a default value,
+            // server-side argument, which SignalR fills with this CancellationToken.None, so the
+            // methods get a token that never cancels and clients call them without it. This holds only for parameters without a default value,
             // so the hubs declare the token without one.
             services.AddSingleton(typeof(CancellationToken), CancellationToken.None);
 
