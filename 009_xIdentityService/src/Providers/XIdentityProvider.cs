@@ -298,8 +298,8 @@ namespace xIdentityService.Providers
         /// <summary>
         /// The tokens go out three ways: as the client's bearer and default headers, as request
         /// headers and as the JSON body. The new pair is stored under its own access token, and the
-        /// spent pair leaves the store. A 401
-        /// answer here is not refreshed again, or a failed refresh would refresh itself without end.
+        /// spent pair leaves the store. A 401 answer here is not refreshed again, or a failed
+        /// refresh would refresh itself without end.
         /// </summary>
         public async Task<XTokenResponse> RefreshTokens(XTokenResponse model)
         {
