@@ -1,5 +1,7 @@
 using System.Security.Claims;
+using Microsoft.AspNetCore.Authentication.Cookies;
 using Microsoft.AspNetCore.Http;
+using Microsoft.Extensions.DependencyInjection;
 using xCommons.Exceptions;
 using xCommons.Extensions;
 using xIdentityModels.Constants;
@@ -44,6 +46,19 @@ namespace xTests.xIdentityModels
             // Expired long ago, so it is due for a refresh; one far ahead is not.
             Assert.True(read.IsRefreshable());
             Assert.False(new XTokenResponse { AccessToken = "a", RefreshToken = "r", ExpiresAt = DateTime.UtcNow.AddHours(1).ToTimestamp() }.IsRefreshable());
+        }
+
+        [Fact]
+        public async Task ContextTokensFallBackToTheHeadersWhenAuthenticationHoldsNone()
+        {
+            var services = new ServiceCollection().AddLogging();
+            services.AddAuthentication(CookieAuthenticationDefaults.AuthenticationScheme).AddCookie();
+            var context = new DefaultHttpContext { RequestServices = services.BuildServiceProvider() };
+            context.Request.Headers["Authorization"] = "Bearer hdr-token";
+            context.Request.Headers["refresh_token"] = "hdr-rt";
+            context.Request.Headers["expires_at"] = "123";
+            var read = await global::xIdentityModels.Extensions.XTokenExtensions.RetrieveTokens(context);
+            Assert.Equal(("hdr-token", "hdr-rt", 123L), (read.AccessToken, read.RefreshToken, read.ExpiresAt));
         }
 
         [Fact]

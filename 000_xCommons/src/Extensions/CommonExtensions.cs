@@ -44,7 +44,7 @@ namespace xCommons.Extensions
         /// <summary>
         /// The canonical form for comparisons: trimmed and lower case.
         /// </summary>
-        public static string ToNormalString(this string source) => source?.Trim().ToLowerInvariant();
+        public static string ToNormalString(this string source) => source?.Trim().ToLowerInvariant() ?? string.Empty;
 
         public static string Capitalize(this string source) =>
             source.IsNullOrEmpty() ? source : char.ToUpperInvariant(source[0]) + source.Substring(1);
