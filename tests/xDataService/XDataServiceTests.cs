@@ -38,7 +38,10 @@ namespace xTests.xDataService
 
     public class NoteEvents : XBaseRepositoryEvents<Note> { }
 
-    public class NoteGraph : XBaseGraphObjectType<Note, int> { }
+    public class NoteGraph : XBaseGraphObjectType<Note, int>
+    {
+        public NoteGraph() => Field(x => x.Text);
+    }
 
     public class NoteTypeHelper : XBaseGraphQLTypeHelper<Note, int>
     {

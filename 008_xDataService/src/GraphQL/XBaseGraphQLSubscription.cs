@@ -28,7 +28,7 @@ namespace xDataService.GraphQL {
 				// per entity.
 				AddField(new FieldType {
 					Name = "AddManyEvent",
-					Type = typeof(XBaseGraphQLEventType<TEntity, TKey, TGraph>),
+					Type = typeof(XBaseGraphQLManyEventType<TEntity, TKey, TGraph>),
 					Resolver = new FuncFieldResolver<XBaseEventModel<System.Collections.Generic.IEnumerable<TEntity>>>(context => context.Source as XBaseEventModel<System.Collections.Generic.IEnumerable<TEntity>>),
 					StreamResolver = new SourceStreamResolver<XBaseEventModel<System.Collections.Generic.IEnumerable<TEntity>>>(context => eventProvider.OnAddManyObservable)
 				});
@@ -42,7 +42,7 @@ namespace xDataService.GraphQL {
 
 				AddField(new FieldType {
 					Name = "UpdateManyEvent",
-					Type = typeof(XBaseGraphQLEventType<TEntity, TKey, TGraph>),
+					Type = typeof(XBaseGraphQLManyEventType<TEntity, TKey, TGraph>),
 					Resolver = new FuncFieldResolver<XBaseEventModel<System.Collections.Generic.IEnumerable<TEntity>>>(context => context.Source as XBaseEventModel<System.Collections.Generic.IEnumerable<TEntity>>),
 					StreamResolver = new SourceStreamResolver<XBaseEventModel<System.Collections.Generic.IEnumerable<TEntity>>>(context => eventProvider.OnUpdateManyObservable)
 				});
@@ -56,7 +56,7 @@ namespace xDataService.GraphQL {
 
 				AddField(new FieldType {
 					Name = "RemoveManyEvent",
-					Type = typeof(XBaseGraphQLEventType<TEntity, TKey, TGraph>),
+					Type = typeof(XBaseGraphQLManyEventType<TEntity, TKey, TGraph>),
 					Resolver = new FuncFieldResolver<XBaseEventModel<System.Collections.Generic.IEnumerable<TEntity>>>(context => context.Source as XBaseEventModel<System.Collections.Generic.IEnumerable<TEntity>>),
 					StreamResolver = new SourceStreamResolver<XBaseEventModel<System.Collections.Generic.IEnumerable<TEntity>>>(context => eventProvider.OnRemoveManyObservable)
 				});

@@ -42,7 +42,8 @@ namespace xDataService.Helpers
        return;
 
       source.TryAdd( new ServiceDescriptor( typeof( TGraphTypeHelperService ), typeof( TGraphTypeHelperImplementation ), lifetime ) );
-      foreach ( var graphType in new[] { typeof( TGraph ), typeof( TGraphKey ), typeof( TGraphQuery ), typeof( XGraphQueryResult< TEntity, TGraph > ), typeof( XGraphQueryType ) } )
+      foreach ( var graphType in new[] { typeof( TGraph ), typeof( TGraphKey ), typeof( TGraphQuery ), typeof( XGraphQueryResult< TEntity, TGraph > ), typeof( XGraphQueryType ),
+                                         typeof( XBaseGraphQLEventType< TEntity, TKey, TGraph > ), typeof( XBaseGraphQLManyEventType< TEntity, TKey, TGraph > ) } )
        source.TryAdd( new ServiceDescriptor( graphType, graphType, lifetime ) );
 
       var schemaLifetime = lifetime == ServiceLifetime.Singleton ? global::GraphQL.DI.ServiceLifetime.Singleton : global::GraphQL.DI.ServiceLifetime.Scoped;
