@@ -41,15 +41,15 @@ namespace xIdentityHelper
 				.Build());
 			// Write Scope
 			xAuthorizationPolicies.Add(XPolicies.WriteAccess, new AuthorizationPolicyBuilder()
-				.RequireClaim("scope", XApiScopes.Read, XApiScopes.Write)
+				.RequireClaim("scope", XApiScopes.Write)
 				.Build());
 			// AdminScope
 			xAuthorizationPolicies.Add(XPolicies.AdminAccess, new AuthorizationPolicyBuilder()
-				.RequireClaim("scope", XApiScopes.Read, XApiScopes.Write, XApiScopes.Admin)
+				.RequireClaim("scope", XApiScopes.Admin)
 				.Build());
 			// ManageScope
 			xAuthorizationPolicies.Add(XPolicies.ManageAccess, new AuthorizationPolicyBuilder()
-				.RequireClaim("scope", XApiScopes.Read, XApiScopes.Write, XApiScopes.Admin, XApiScopes.Manage)
+				.RequireClaim("scope", XApiScopes.Manage)
 				.Build());
 			#endregion // Authorization Policy for Scopes 
 

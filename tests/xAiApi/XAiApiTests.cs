@@ -110,10 +110,10 @@ namespace xTests.xAiApi
         /// entry, its last digit (0 for 200, 3 for 403).
         /// </summary>
         [Theory]
-        [InlineData("user", "User#1234", "00000003333")]        // reference token, scope XAPI.read, role user
-        [InlineData("banned", "Banned#1234", "00000033333")]    // reference token, banned and disabled
-        [InlineData("admin", "Admin#1234", "00000000000")]      // reference token, role admin
-        [InlineData("jwtadmin", "JwtAdmin#1234", "00000000000")] // at+jwt token, role admin
+        [InlineData("user", "User#1234", "03330003333")]        // reference token, scope XAPI.read, role user
+        [InlineData("banned", "Banned#1234", "03330033333")]    // reference token, banned and disabled
+        [InlineData("admin", "Admin#1234", "00330000000")]      // reference token, scopes XAPI.read and XAPI.write, role admin
+        [InlineData("jwtadmin", "JwtAdmin#1234", "00330000000")] // at+jwt token, role admin
         [InlineData("agent", "Agent#1234", "33300000033")]      // at+jwt token, scope manage, role agent
         public async Task PolicyEndpointsAnswerByTheClaimsOfTheStandInToken(string userName, string password, string expected)
         {

@@ -34,10 +34,14 @@ namespace xTests.xIdentityHelper
         }
 
         [Fact]
-        public async Task ScopePoliciesAcceptTheirListedScopes()
+        public async Task ScopePoliciesAcceptOnlyTheirOwnScope()
         {
             Assert.True(await Passes(XPolicies.ReadAccess, ("scope", "XAPI.read")));
             Assert.False(await Passes(XPolicies.ReadAccess, ("scope", "XAPI.write")));
+            Assert.True(await Passes(XPolicies.WriteAccess, ("scope", "XAPI.read"), ("scope", "XAPI.write")));
+            Assert.False(await Passes(XPolicies.WriteAccess, ("scope", "XAPI.read")));
+            Assert.False(await Passes(XPolicies.AdminAccess, ("scope", "XAPI.read"), ("scope", "XAPI.write")));
+            Assert.False(await Passes(XPolicies.ManageAccess, ("scope", "XAPI.read")));
             Assert.True(await Passes(XPolicies.ManageAccess, ("scope", "manage")));
             Assert.False(await Passes(XPolicies.AdminAccess, ("scope", "manage")));
         }
