@@ -19,7 +19,8 @@ namespace xIdentityModels.Dtos
                 !Timestamp.IsNull() &&
                 !Action.IsNullOrEmpty() &&
                 (Action == "HandShake" || Action == "GetUserInfo" || Action == "GetUserInfos") &&
-                !long.Parse(Timestamp).FromTimestamp().IsExPired();
+                long.TryParse(Timestamp, out long timestamp) &&
+                !timestamp.FromTimestamp().IsExPired();
 
             return result;
         }
@@ -30,7 +31,7 @@ namespace xIdentityModels.Dtos
             if (!Validate())
                 return result;
 
-            var clone = this;
+            var clone = (XOpenActionRequestDto)this.MemberwiseClone();
             clone.Checksum = string.Empty;
 
             result = (clone.ToJSON() ?? "").ToMd5String();

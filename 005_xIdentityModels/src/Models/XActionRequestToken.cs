@@ -22,11 +22,11 @@ namespace xIdentityModels.Models
 
         /// <summary>
         /// Recomputes with the current Context, so it passes only if the context serializes exactly
-        /// as it did at Prepare.
+        /// as it did at Prepare. The hex strings are compared in fixed time.
         /// </summary>
         public bool Validate(string secret)
         {
-            return ComputeToken(secret) == this.Token;
+            return CryptographicOperations.FixedTimeEquals(Encoding.UTF8.GetBytes(ComputeToken(secret)), Encoding.UTF8.GetBytes(this.Token ?? ""));
         }
 
         /// <summary>
