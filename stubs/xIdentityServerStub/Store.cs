@@ -17,6 +17,7 @@ public class StubSettings
     public int RefreshTokenLifetimeSeconds { get; set; } = 86400;
     public int ActionTokenLifetimeSeconds { get; set; } = 3600;
     public string ScopeTokenType { get; set; } = "Reference";
+    public string Audience { get; set; } = "xapi"; // the API a JWT access token is issued for (aud)
     public List<string> Scopes { get; set; } = new();
     public Dictionary<string, string> ApiClients { get; set; } = new();
     public string XRevisionSecretKey { get; set; } = "";
@@ -41,6 +42,7 @@ public class User
     public bool IsEnabled { get; set; } = true;
     public string TokenType { get; set; } = "Reference";
     public int? TokenLifetimeSeconds { get; set; } // this user's access tokens, else Stub:TokenLifetimeSeconds
+    public string Audience { get; set; } // the API of this user's JWT access tokens, else Stub:Audience
     public bool EmailConfirmed { get; set; }
     public bool PhoneNumberConfirmed { get; set; }
     public bool OpenToSearch { get; set; }
@@ -176,7 +178,7 @@ public class Store(StubSettings s)
             ["iss"] = s.Issuer, ["exp"] = t.Exp, ["iat"] = t.Exp - s.TokenLifetimeSeconds, ["client_id"] = "xIdentityServerStub",
             ["scope"] = jwt ? t.Scopes : string.Join(' ', t.Scopes),
         };
-        if (jwt) { c["nbf"] = c["iat"]; c["jti"] = Guid.NewGuid().ToString("N"); }
+        if (jwt) { c["nbf"] = c["iat"]; c["jti"] = Guid.NewGuid().ToString("N"); c["aud"] = u?.Audience ?? s.Audience; }
         if (u != null)
         {
             c["sub"] = u.Id; c["unique_name"] = u.UserName; c["name"] = u.UserName; c["given_name"] = u.FirstName;

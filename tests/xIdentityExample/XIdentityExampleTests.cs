@@ -108,9 +108,10 @@ namespace xTests.xIdentityExample
         [InlineData("/proxy/", "other", null)]    // X-PoweredBy wrong
         [InlineData("/secure/", null, "agent")]   // scope manage, not XAPI.read
         [InlineData("/secure/", null, "user")]    // scope XAPI.read, role user
+        [InlineData("/secure/", null, "foreign")] // scope XAPI.read, role journalist, but a JWT for another API
         public async Task ProxyRefusesCallsThatFailTheRouteRules(string route, string poweredBy, string user)
         {
-            var token = user == null ? null : await Token(user, user == "user" ? "User#1234" : "Agent#1234");
+            var token = user == null ? null : await Token(user, char.ToUpper(user[0]) + user[1..] + "#1234");
             Assert.Equal(HttpStatusCode.Unauthorized, (await Send(route + target, token, poweredBy)).StatusCode);
         }
 

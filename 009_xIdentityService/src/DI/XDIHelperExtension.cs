@@ -109,9 +109,9 @@ namespace xIdentityService.DI
                     options =>
                     {
                         options.Authority = config.Authority;
-                        // Tokens are accepted for any audience. Only the authority, signature and
-                        // type are checked.
-                        options.TokenValidationParameters.ValidateAudience = false;
+                        // Tokens are accepted only for this API: the audience must be the API name.
+                        options.Audience = config.ApiName;
+                        options.TokenValidationParameters.ValidateAudience = true;
                         // The JWT header typ must be "at+jwt", so a JWT of any other type is
                         // rejected rather than introspected.
                         options.TokenValidationParameters.ValidTypes = new[] { "at+jwt" };
