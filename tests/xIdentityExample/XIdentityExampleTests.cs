@@ -11,8 +11,8 @@ namespace xTests.xIdentityExample
 {
     /// <summary>
     /// Runs the built example host (examples/xIdentityExample) and a relay target (HttpListener on a
-    /// free loopback port) that answers each request with a JSON echo of it: 201 for a POST, 200
-    /// otherwise, header X-Target.
+    /// free loopback port) that answers each request with a JSON echo of it, or with its own body and
+    /// content type for an html body: 201 for a POST, 200 otherwise, header X-Target.
     /// </summary>
     public sealed class XIdentityExampleHost : XAiApiProcess
     {
@@ -36,11 +36,15 @@ namespace xTests.xIdentityExample
             {
                 var context = await target.GetContextAsync();
                 var request = context.Request;
-                var body = await new StreamReader(request.InputStream).ReadToEndAsync();
-                var reply = JsonSerializer.SerializeToUtf8Bytes(new { method = request.HttpMethod, url = request.Url.PathAndQuery,
-                    auth = request.Headers["Authorization"], type = request.ContentType, body });
+                using var input = new MemoryStream();
+                await request.InputStream.CopyToAsync(input);
+                var html = request.ContentType?.StartsWith("text/html") == true;
+                var reply = html ? input.ToArray() : JsonSerializer.SerializeToUtf8Bytes(new { method = request.HttpMethod,
+                    url = request.Url.PathAndQuery, auth = request.Headers["Authorization"], type = request.ContentType,
+                    body = System.Text.Encoding.UTF8.GetString(input.ToArray()) });
                 context.Response.StatusCode = request.HttpMethod == "POST" ? 201 : 200;
-                context.Response.ContentType = "application/json";
+                context.Response.ContentType = html ? request.ContentType : "application/json";
+                context.Response.ContentLength64 = reply.Length;
                 context.Response.AddHeader("X-Target", "echo");
                 await context.Response.OutputStream.WriteAsync(reply);
                 context.Response.Close();
@@ -93,14 +97,20 @@ namespace xTests.xIdentityExample
         public async Task ProxyRelaysGetAndPostWithBodyToTheTarget()
         {
             var address = await client.GetStringAsync("/proxy-url?url=" + Uri.EscapeDataString(Uri.UnescapeDataString(target) + "?a=1"));
-            var get = await Send(new Uri(address).PathAndQuery, poweredBy: "xai");
+            var get = await Send(new Uri(address).PathAndQuery + "?b=%2B1", poweredBy: "xai");
             var post = await Send("/proxy/" + target, poweredBy: "xai", content: JsonContent.Create(new { name = "x" }));
             Assert.Equal((HttpStatusCode.OK, HttpStatusCode.Created), (get.StatusCode, post.StatusCode));
             Assert.Equal("echo", post.Headers.GetValues("X-Target").Single());
             var (echoGet, echoPost) = (await get.Content.ReadFromJsonAsync<JsonElement>(), await post.Content.ReadFromJsonAsync<JsonElement>());
-            Assert.Equal("GET /echo?a=1", echoGet.GetProperty("method") + " " + echoGet.GetProperty("url"));
+            Assert.Equal("GET /echo?a=1&b=%2B1", echoGet.GetProperty("method") + " " + echoGet.GetProperty("url"));
             Assert.Equal("{\"name\":\"x\"}", echoPost.GetProperty("body").GetString());
             Assert.StartsWith("application/json", echoPost.GetProperty("type").GetString());
+            // Text in another charset comes back byte for byte.
+            var latin1 = System.Text.Encoding.Latin1.GetBytes("<p>café</p>");
+            var page = new ByteArrayContent(latin1) { Headers = { ContentType = MediaTypeHeaderValue.Parse("text/html; charset=iso-8859-1") } };
+            Assert.Equal(latin1, await (await Send("/proxy/" + target, poweredBy: "xai", content: page)).Content.ReadAsByteArrayAsync());
+            // An endpoint that throws (an invalid address for /proxy-url) fails through the refresher.
+            Assert.Equal(HttpStatusCode.InternalServerError, (await client.GetAsync("/proxy-url?url=abc")).StatusCode);
         }
 
         [Theory]

@@ -58,6 +58,7 @@ namespace xIdentityService.Middlewares
             catch (Exception exc)
             {
                 logger.LogError($"Error: {exc.Message}");
+                throw;
             }  
             await HandleResponse(context);
         }

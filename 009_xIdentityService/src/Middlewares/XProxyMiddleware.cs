@@ -207,7 +207,7 @@ namespace xIdentityService.Middlewares
             XProxyRouteDescriptor routeDescriptor = this.GetRouteDescriptor(request);
             if (!routeDescriptor.IsNull() && request.Path.StartsWithSegments(routeDescriptor.Route))
             {
-                uriString = request.Path.ToString().Replace(routeDescriptor.Route, "");
+                uriString = request.Path.ToString().Substring(routeDescriptor.Route.Length);
                 if (uriString.StartsWith("/"))
                     uriString = uriString.Substring(1);
                 uriString = System.Web.HttpUtility.UrlDecode(uriString);
@@ -246,7 +246,8 @@ namespace xIdentityService.Middlewares
             foreach (var query in context.Request.Query)
             {
                 var queryKey = query.Key;
-                var queryValue = System.Web.HttpUtility.UrlDecode((string)query.Value);
+                // Request.Query holds decoded values already; AddQueryString encodes them again.
+                var queryValue = (string)query.Value;
                 uri = new Uri(QueryHelpers.AddQueryString(uri.OriginalString,
                     new Dictionary<string, string> { { queryKey, queryValue } }));
                 this.SendLog("Query : " + queryKey + ":" + queryValue + " was Processed ...");
@@ -368,8 +369,8 @@ namespace xIdentityService.Middlewares
                 || this.IsContentOfType(message, "application/json")
                 || this.IsContentOfType(message, "text/javascript"))
             {
-                var stringContent = System.Text.Encoding.UTF8.GetString(contentBytes);
-                await context.Response.WriteAsync(stringContent, System.Text.Encoding.UTF8);
+                // Text goes out as the upstream bytes too, in the charset and length its copied headers name.
+                await context.Response.Body.WriteAsync(contentBytes, 0, contentBytes.Length);
             }
             else
             {
