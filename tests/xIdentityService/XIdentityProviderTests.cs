@@ -1,6 +1,10 @@
+using System.Globalization;
+using System.Security.Claims;
 using System.Text;
+using Microsoft.AspNetCore.Authentication;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using xCommons.Exceptions;
@@ -10,7 +14,9 @@ using xIdentityModels.Constants;
 using xIdentityModels.Dtos;
 using xIdentityModels.Models;
 using xIdentityModels.Navigations;
+using xIdentityService.Controllers;
 using xIdentityService.DI;
+using xIdentityService.Extensions;
 using xIdentityService.Interfaces;
 using xModels.Dtos;
 using Xunit;
@@ -241,6 +247,33 @@ namespace xTests.xIdentityService
             request.Checksum = request.ToOpenActionToken();
             XOpenActionInnerDto reply = await idp.OpenGet(new XOpenActionInnerDto { Token = request.Checksum, Payload = idp.SecurityProvider.Encrypt(request.ToJSON()) });
             Assert.Equal("admin", idp.SecurityProvider.Decrypt(reply.Payload.FromJSON<XOpenActionRequestDto>().Payload).FromJSON<XOpenActionUserInfoDto>().Username);
+        }
+
+        /// <summary>Authentication whose ticket holds the given stored tokens.</summary>
+        private sealed class StoredTokens(AuthenticationProperties properties) : IAuthenticationService
+        {
+            public Task<AuthenticateResult> AuthenticateAsync(HttpContext context, string scheme) =>
+                Task.FromResult(AuthenticateResult.Success(new AuthenticationTicket(new ClaimsPrincipal(), properties, "stored")));
+            public Task ChallengeAsync(HttpContext context, string scheme, AuthenticationProperties p) => Task.CompletedTask;
+            public Task ForbidAsync(HttpContext context, string scheme, AuthenticationProperties p) => Task.CompletedTask;
+            public Task SignInAsync(HttpContext context, string scheme, ClaimsPrincipal principal, AuthenticationProperties p) => Task.CompletedTask;
+            public Task SignOutAsync(HttpContext context, string scheme, AuthenticationProperties p) => Task.CompletedTask;
+        }
+
+        private sealed class IdentityController() : XBaseIdentityController(null, null, null, null);
+
+        /// <summary>Without an expires_at header the stored value is used; sign-in stores it as a round-trip date.</summary>
+        [Fact]
+        public async Task StoredExpiryIsReadAsUnixSeconds()
+        {
+            var expiresAt = DateTimeOffset.UtcNow.AddHours(1);
+            var properties = new AuthenticationProperties();
+            properties.StoreTokens(new[] { new AuthenticationToken { Name = "expires_at", Value = expiresAt.ToString("o", CultureInfo.InvariantCulture) } });
+            var context = new DefaultHttpContext { RequestServices = new ServiceCollection().AddSingleton<IAuthenticationService>(new StoredTokens(properties)).BuildServiceProvider() };
+            var controller = new IdentityController { ControllerContext = new ControllerContext { HttpContext = context } };
+            Assert.Equal(expiresAt.ToUnixTimeSeconds(), await controller.GetTokenExpiresAt());
+            Assert.Equal(expiresAt.ToUnixTimeSeconds(), await context.GetTokenExpiresAt());
+            Assert.Equal(expiresAt.ToUnixTimeSeconds(), (await context.RetrieveTokens()).ExpiresAt);
         }
 
         [Fact]

@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Net;
 using System.Net.Http;
 using System.Threading.Tasks;
@@ -138,6 +139,9 @@ namespace xIdentityService.Controllers
                 );
             }
             long expiresAt = expiresAtStr.ConvertTo<long>();
+            // Authentication stores expires_at as a round-trip date; it is read as unix seconds.
+            if (expiresAt == 0 && DateTimeOffset.TryParse(expiresAtStr, CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out DateTimeOffset expiry))
+                expiresAt = expiry.ToUnixTimeSeconds();
 
             return expiresAt;
         }

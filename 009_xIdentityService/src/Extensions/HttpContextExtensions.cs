@@ -1,3 +1,5 @@
+using System;
+using System.Globalization;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Authentication;
 using Microsoft.AspNetCore.Http;
@@ -76,7 +78,7 @@ namespace xIdentityService.Extensions
 
         /// <summary>
         /// Reads the header first, then the stored "expires_at". ConvertTo decides the result for
-        /// missing or non-numeric text.
+        /// missing or non-numeric text other than a date.
         /// </summary>
         public static async Task<long> GetTokenExpiresAt(this HttpContext context)
         {
@@ -88,6 +90,9 @@ namespace xIdentityService.Extensions
             }
 
             long expiresAt = expiresAtStr.ConvertTo<long>();
+            // Authentication stores expires_at as a round-trip date; it is read as unix seconds.
+            if (expiresAt == 0 && DateTimeOffset.TryParse(expiresAtStr, CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out DateTimeOffset expiry))
+                expiresAt = expiry.ToUnixTimeSeconds();
             return expiresAt;
         }
 
