@@ -1,4 +1,5 @@
 using System.Net.Http;
+using System.Threading;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
@@ -58,11 +59,11 @@ namespace xIdentityService.Middlewares
             httpHandler.AllowAutoRedirect = configuration.AllowAutoRedirect;
 
             // Consumers must ask the factory for "XProxyHttpClient" by name to get this handler as
-            // the primary handler.
+            // the primary handler. The one handler is never rotated, so the factory never disposes it.
             services.AddHttpClient("XProxyHttpClient").ConfigurePrimaryHttpMessageHandler(() =>
             {
                 return httpHandler;
-            });
+            }).SetHandlerLifetime(Timeout.InfiniteTimeSpan);
         }
 
         public static void AddXProxyServer(this IServiceCollection services,

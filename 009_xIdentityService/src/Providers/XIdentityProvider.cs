@@ -191,7 +191,7 @@ namespace xIdentityService.Providers
                 .AddNotEmpty(model.AccessToken)
                 .ValidateGroupAsync().ConfigureAwait(false);
 
-            HttpClient httpClient = GetHttpClient();
+            using HttpClient httpClient = GetHttpClient();
 
             try
             {
