@@ -68,6 +68,7 @@ namespace xIdentityService.Extensions
                 if (jsonData.IsNullOrEmpty())
                 {
                     yield return entity;
+                    continue;
                 }
 
                 // Parse errors are swallowed, and the item for that chunk is default(T).

@@ -292,7 +292,7 @@ namespace xIdentityService.Providers
                             // original client is left as it was.
                             client = GetRestClient(refreshedTokens);
 
-                            client.Timeout = -1;
+                            client.Timeout = timeout;
 
                             // The same request is resent through a recursive call, so it goes
                             // through all the same checks again.
@@ -370,7 +370,13 @@ namespace xIdentityService.Providers
             // read as it streams.
             var response = await client.GetAsync(url, HttpCompletionOption.ResponseHeadersRead, cancellationToken);
 
-            // A non-2xx status throws HttpRequestException before any stream is returned.
+            // A non-2xx status throws HttpRequestException before any stream is returned, and
+            // releases the response and the client first.
+            if (!response.IsSuccessStatusCode)
+            {
+                response.Dispose();
+                client.Dispose();
+            }
             response.EnsureSuccessStatusCode();
             var stream = await response.Content.ReadAsStreamAsync();
 
@@ -465,7 +471,7 @@ namespace xIdentityService.Providers
 
                             client = GetRestClient(refreshedTokens);
 
-                            client.Timeout = -1;
+                            client.Timeout = timeout;
 
                             return await RunRestRequestByResponse<T>(client, request, method);
                         }
