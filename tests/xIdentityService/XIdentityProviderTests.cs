@@ -274,6 +274,7 @@ namespace xTests.xIdentityService
             Assert.Equal(expiresAt.ToUnixTimeSeconds(), await controller.GetTokenExpiresAt());
             Assert.Equal(expiresAt.ToUnixTimeSeconds(), await context.GetTokenExpiresAt());
             Assert.Equal(expiresAt.ToUnixTimeSeconds(), (await context.RetrieveTokens()).ExpiresAt);
+            Assert.Equal(expiresAt.ToUnixTimeSeconds(), (await global::xIdentityModels.Extensions.XTokenExtensions.RetrieveTokens(context)).ExpiresAt);
         }
 
         [Fact]

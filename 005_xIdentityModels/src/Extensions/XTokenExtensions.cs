@@ -4,6 +4,7 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc.Filters;
 using Microsoft.IdentityModel.Tokens;
 using System;
+using System.Globalization;
 using System.IdentityModel.Tokens.Jwt;
 using System.Linq;
 using System.Net.Http;
@@ -159,6 +160,9 @@ namespace xIdentityModels.Extensions
             string refreshToken = await source.GetTokenAsync("refresh_token");
             string expiresAtStr = await source.GetTokenAsync("expires_at");
             long expiresAt = expiresAtStr.ConvertTo<long>();
+            // Authentication stores expires_at as a round-trip date; it is read as unix seconds.
+            if (expiresAt == 0 && DateTimeOffset.TryParse(expiresAtStr, CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out DateTimeOffset expiry))
+                expiresAt = expiry.ToUnixTimeSeconds();
 
             var headerRequestTokens = source.Request.RetrieveTokens();
 

@@ -1824,7 +1824,7 @@ namespace xIdentityService.Providers
                             // ones. The same request object is reused, marker included.
                             XTokenResponse refreshedTokens = await RefreshTokens(tokens).ConfigureAwait(false);
                             client = GetRestClient(refreshedTokens);
-                            client.Timeout = -1;
+                            client.Timeout = identityConfiguration.DefaultClientTimeout * 1000;
                             // ReSharper disable once RedundantArgumentDefaultValue
                             return await RunRestRequest<T>(client, request, method, true).ConfigureAwait(false);
                         }
@@ -1926,7 +1926,7 @@ namespace xIdentityService.Providers
 
                             XTokenResponse refreshedTokens = await RefreshTokens(tokens).ConfigureAwait(false);
                             client = GetRestClient(refreshedTokens);
-                            client.Timeout = -1;
+                            client.Timeout = identityConfiguration.DefaultClientTimeout * 1000;
                             // ReSharper disable once RedundantArgumentDefaultValue
                             return await RunRestRequestByResponse<T>(client, request, method, true).ConfigureAwait(false);
                         }
