@@ -61,5 +61,30 @@ namespace xTests.xModels
             Assert.True(await store.RemoveMany(new XBaseRangeRequest<NoteDto> { Items = new[] { new NoteDto { Id = 2 }, new NoteDto { Id = 3 } } }));
             Assert.Equal(new[] { 2, 3 }, removedMany);
         }
+
+        [Fact]
+        public async Task ConcurrentWritesKeepEveryItemOnce()
+        {
+            var store = new NoteStore(new NoteEvents());
+            var ids = Enumerable.Range(1000, 200).ToList();
+            await store.AddMany(new XBaseRangeRequest<NoteDto> { Items = ids.Select(i => new NoteDto { Id = i }).ToList() });
+
+            // Each new key is added twice, alongside removes of half the stored items and an update of the rest.
+            var updated = store.UpdateMany(new XBaseRangeRequest<NoteDto> { Items = ids.Skip(100).Select(i => new NoteDto { Id = i, Text = "u" }).ToList() });
+            var adds = new List<Task<bool>>();
+            var removes = new List<Task<bool>>();
+            foreach (var i in ids)
+            {
+                adds.Add(Task.Run(() => store.Add(new NoteDto { Id = i + 1000 })));
+                adds.Add(Task.Run(() => store.Add(new NoteDto { Id = i + 1000 })));
+                if (i < 1100) removes.Add(Task.Run(() => store.RemoveByKey(i)));
+            }
+            Assert.Equal(200, (await Task.WhenAll(adds)).Count(added => added));
+            Assert.All(await Task.WhenAll(removes), Assert.True);
+            Assert.True(await updated);
+
+            var stored = (await store.FindMany(n => n.Id >= 1000)).Select(n => n.Id).OrderBy(i => i);
+            Assert.Equal(ids.Skip(100).Concat(ids.Select(i => i + 1000)), stored);
+        }
     }
 }

@@ -25,6 +25,10 @@ namespace xModels.Providers
         /// subclasses. Removals replace the bag rather than taking items out of it.
         /// </summary>
         private static ConcurrentBag<T> STORE = new ConcurrentBag<T>();
+        /// <summary>
+        /// Taken by every write, so an add is not made to a bag that a removal is replacing.
+        /// </summary>
+        private static readonly object STORE_LOCK = new object();
         private readonly IXBaseStoreEvents<T, TKey> events;
         #endregion
 
@@ -126,7 +130,16 @@ namespace xModels.Providers
                 }
                 else
                 {
-                    STORE.Add(item);
+                    lock (STORE_LOCK)
+                    {
+                        // Checked again under the lock, so two Adds of one key do not both store it.
+                        if (STORE.Any(i => GetKey(i).Equals(GetKey(item))))
+                        {
+                            return false;
+                        }
+
+                        STORE.Add(item);
+                    }
 
                     OnAdd(item);
 
@@ -156,7 +169,10 @@ namespace xModels.Providers
 
             try
             {
-                notInStoreItems.ForEach(mi => STORE.Add(mi));
+                lock (STORE_LOCK)
+                {
+                    notInStoreItems.ForEach(mi => STORE.Add(mi));
+                }
                 OnAddMany(notInStoreItems);
 
                 return Task.FromResult(true);
@@ -280,8 +296,11 @@ namespace xModels.Providers
                    // This is the same reference as storedItem, not a copy.
                    var updatedStoredItem = storedItem;
                    updatedStoredItem.UpdateData(item, propertyWhiteList, propertyBlackList, propertyValueProviders, updateWithNullOrEmptyValues);
-                   RemoveItemFromStore(storedItem);
-                   STORE.Add(updatedStoredItem);
+                   lock (STORE_LOCK)
+                   {
+                       RemoveItemFromStore(storedItem);
+                       STORE.Add(updatedStoredItem);
+                   }
 
                    OnUpdate(item);
 
@@ -436,14 +455,20 @@ namespace xModels.Providers
         /// </summary>
         private void RemoveItemFromStore(T item)
         {
-            STORE = new ConcurrentBag<T>(STORE.Where(i => !GetKey(i).Equals(GetKey(item))));
+            lock (STORE_LOCK)
+            {
+                STORE = new ConcurrentBag<T>(STORE.Where(i => !GetKey(i).Equals(GetKey(item))));
+            }
             OnRemove(item);
         }
 
         private void RemoveItemsFromStore(IEnumerable<T> items)
         {
             var keys = items.Select(GetKey).ToList();
-            STORE = new ConcurrentBag<T>(STORE.Where(i => !keys.Contains(GetKey(i))));
+            lock (STORE_LOCK)
+            {
+                STORE = new ConcurrentBag<T>(STORE.Where(i => !keys.Contains(GetKey(i))));
+            }
             OnRemoveMany(items);
         }
 
