@@ -15,6 +15,13 @@ namespace xTests.xModels
 
     public class NoteEvents : XBaseStoreEvent<NoteDto, int> { }
 
+    public class TagDto : XBaseStorableDto<string>
+    {
+        public override string Id { get; set; }
+    }
+
+    public class TagStore : XBaseInMemoryStore<TagDto, string> { }
+
     public class NoteStore : XBaseInMemoryStore<NoteDto, int>
     {
         public NoteStore(NoteEvents events) : base(events) { }
@@ -37,6 +44,11 @@ namespace xTests.xModels
             Assert.True(await store.Add(new NoteDto { Id = 41, Text = "a" }));
             Assert.Equal("a", (await store.Get(41)).Text);
             Assert.Contains(41, added);
+            // An update raises no remove event.
+            Assert.Equal("b", (await store.Update(new NoteDto { Id = 41, Text = "b" })).Text);
+            Assert.Empty(removed);
+            // An item without a key is refused.
+            Assert.False(await new TagStore().Add(new TagDto()));
 
             // A copy with the same key removes the stored item.
             Assert.True(await store.Remove(new NoteDto { Id = 41 }));

@@ -200,6 +200,7 @@ namespace xModels.Providers
             try
             {
                 RemoveItemFromStore(item);
+                OnRemove(item);
 
                 return Task.FromResult(true);
             }
@@ -338,7 +339,7 @@ namespace xModels.Providers
             return Task.WhenAll(updateItemTasks).ContinueWith(updateTasks =>
            {
                var updateResults = updateTasks.RunTask();
-               if (!updateResults.HasChild())
+               if (!updateResults.HasChild() || updateResults.Any(r => r.IsNull()))
                {
                    return false;
                }
@@ -420,7 +421,7 @@ namespace xModels.Providers
             }
             else
             {
-                idStr = idProp.GetValue(item).ToString();
+                idStr = idProp.GetValue(item)?.ToString();
             }
 
             if (idStr.IsNullOrEmpty())
@@ -451,7 +452,8 @@ namespace xModels.Providers
 
         #region Private
         /// <summary>
-        /// Removes the stored items with the same key.
+        /// Removes the stored items with the same key. It raises no event, as Update removes and
+        /// adds back the item it changes.
         /// </summary>
         private void RemoveItemFromStore(T item)
         {
@@ -459,7 +461,6 @@ namespace xModels.Providers
             {
                 STORE = new ConcurrentBag<T>(STORE.Where(i => !GetKey(i).Equals(GetKey(item))));
             }
-            OnRemove(item);
         }
 
         private void RemoveItemsFromStore(IEnumerable<T> items)
