@@ -196,6 +196,15 @@ namespace xTests.xPushService
         }
 
         [Fact]
+        public async Task IdleClientsWithTheDefaultKeepAliveStayConnected()
+        {
+            // The client pings after 15 s without a message of its own.
+            var idle = await Connect("chat");
+            await Task.Delay(TimeSpan.FromSeconds(12));
+            Assert.Equal(HubConnectionState.Connected, idle.State);
+        }
+
+        [Fact]
         public async Task WebRTCSignalsReachTheirAddressees()
         {
             var (a, b, c) = (await Connect("call"), await Connect("call"), await Connect("call"));

@@ -173,7 +173,7 @@ namespace xPushService.DI
             var signalBuilder = services.AddSignalR(options =>
                 {
                     options.KeepAliveInterval = TimeSpan.FromSeconds(10);
-                    options.ClientTimeoutInterval = TimeSpan.FromSeconds(10);
+                    options.ClientTimeoutInterval = TimeSpan.FromSeconds(30);
                 });
 
             // Every client-callable hub method ends with a CancellationToken, which SignalR supplies
