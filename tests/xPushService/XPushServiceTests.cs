@@ -164,6 +164,8 @@ namespace xTests.xPushService
                 var query = Uri.EscapeDataString($"Text == \"{path}\"");
                 var found = await Read(Send(HttpMethod.Get, $"/api/v1.0/{path}/{(path == "OwnedNotes" ? "Find/Many" : "FindMany")}/{query}", user));
                 Assert.Contains(id, found.EnumerateArray().Select(n => n.GetProperty("id").GetInt32()));
+                var one = await Read(Send(HttpMethod.Get, $"/api/v1.0/{path}/{(path == "OwnedNotes" ? "Find/One" : "FindOne")}/{query}", user));
+                Assert.Equal(id, one.GetProperty("id").GetInt32());
             }
 
             var mine = (await Read(Send(HttpMethod.Post, "/api/v1.0/OwnedNotes", user, new { text = "mine", owner = "user" }))).GetProperty("id").GetInt32();
