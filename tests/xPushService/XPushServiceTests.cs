@@ -1,9 +1,16 @@
 using System.Net;
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
+using System.Reflection;
 using System.Text.Json;
 using Microsoft.AspNetCore.SignalR.Client;
+using Microsoft.EntityFrameworkCore.Query;
 using xIdentityModels.Constants;
+using xIdentityModels.Models;
+using xModels.Base;
+using xPushService.Base;
+using xPushService.Interfaces;
+using xPushService.Providers;
 using xTests.xAiApi;
 using Xunit;
 
@@ -242,6 +249,46 @@ namespace xTests.xPushService
             // A JWT caller is read from the same raw claim names.
             me = await (await Connect("chat", await Login("jwtadmin", "JwtAdmin#1234"))).InvokeAsync<JsonElement>("Me");
             Assert.Equal(("33333333-3333-3333-3333-333333333333", "jwtadmin"), (me.GetProperty("userId").GetString(), me.GetProperty("userName").GetString()));
+        }
+    }
+
+    public class RowHub : XBaseDtoHub<XBaseGuidIDEntity, XBaseGuidIDEntityDto, Guid>
+    {
+        public RowHub() : base(null) { }
+    }
+
+    public class RowProvided : XBaseProvided<XBaseGuidIDEntity, XBaseGuidIDEntityDto, Guid, RowHub>
+    {
+        public RowProvided(IXBaseDtoProvider<XBaseGuidIDEntity, XBaseGuidIDEntityDto, Guid, RowHub> provider) : base(provider) { }
+
+        public override bool IsOwned(XBaseGuidIDEntityDto item, XUserClaimsInfoDto userInfo) => false;
+
+        public override bool IsOwned(XBaseGuidIDEntity item, XUserClaimsInfoDto userInfo) => false;
+    }
+
+    /// <summary>
+    /// A provider that keeps the arguments of its last call and finds nothing.
+    /// </summary>
+    public class RecordingProvider : DispatchProxy
+    {
+        public object[] Args { get; private set; }
+
+        protected override object Invoke(MethodInfo method, object[] args)
+        {
+            Args = args;
+            return Task.FromResult<XBaseGuidIDEntityDto>(null);
+        }
+    }
+
+    public class XBaseProvidedTests
+    {
+        [Fact]
+        public async Task GetPassesTheIncludeBuilderOn()
+        {
+            var provider = DispatchProxy.Create<IXBaseDtoProvider<XBaseGuidIDEntity, XBaseGuidIDEntityDto, Guid, RowHub>, RecordingProvider>();
+            Func<IQueryable<XBaseGuidIDEntity>, IIncludableQueryable<XBaseGuidIDEntity, object>> include = rows => null;
+            await new RowProvided(provider).Get(Guid.NewGuid(), include);
+            Assert.Same(include, ((RecordingProvider)(object)provider).Args[2]);
         }
     }
 }

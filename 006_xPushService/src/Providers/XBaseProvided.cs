@@ -53,7 +53,7 @@ namespace xPushService.Providers
             , IIncludableQueryable<TEntity, object>> includeBuilder = null
             , CancellationToken cancellationToken = default)
         {
-            var result = await provider.GetAsync(id, true, null, cancellationToken);
+            var result = await provider.GetAsync(id, true, includeBuilder, cancellationToken);
 
             return result;
         }
