@@ -81,14 +81,14 @@ namespace xTests.xModels
             var ids = Enumerable.Range(1000, 200).ToList();
             await store.AddMany(new XBaseRangeRequest<NoteDto> { Items = ids.Select(i => new NoteDto { Id = i }).ToList() });
 
-            // Each new key is added twice, alongside removes of half the stored items and an update of the rest.
+            // Each new key is added twice (Add and AddMany), alongside removes of half the stored items and an update of the rest.
             var updated = store.UpdateMany(new XBaseRangeRequest<NoteDto> { Items = ids.Skip(100).Select(i => new NoteDto { Id = i, Text = "u" }).ToList() });
             var adds = new List<Task<bool>>();
             var removes = new List<Task<bool>>();
             foreach (var i in ids)
             {
                 adds.Add(Task.Run(() => store.Add(new NoteDto { Id = i + 1000 })));
-                adds.Add(Task.Run(() => store.Add(new NoteDto { Id = i + 1000 })));
+                adds.Add(Task.Run(() => store.AddMany(new XBaseRangeRequest<NoteDto> { Items = new[] { new NoteDto { Id = i + 1000 } } })));
                 if (i < 1100) removes.Add(Task.Run(() => store.RemoveByKey(i)));
             }
             Assert.Equal(200, (await Task.WhenAll(adds)).Count(added => added));

@@ -171,6 +171,13 @@ namespace xModels.Providers
             {
                 lock (STORE_LOCK)
                 {
+                    // Checked again under the lock, so a concurrent add of one key does not store it twice.
+                    notInStoreItems = notInStoreItems.Where(i => !STORE.Any(si => GetKey(i).Equals(GetKey(si)))).ToList();
+                    if (!notInStoreItems.HasChild())
+                    {
+                        return Task.FromResult(false);
+                    }
+
                     notInStoreItems.ForEach(mi => STORE.Add(mi));
                 }
                 OnAddMany(notInStoreItems);
