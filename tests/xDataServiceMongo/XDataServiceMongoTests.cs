@@ -5,6 +5,7 @@ using GraphQL.SystemTextJson;
 using GraphQL.Types;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
+using MongoDB.Driver;
 using xDataService.Configuration;
 using xDataService.DI;
 using xDataService.GraphQL;
@@ -109,6 +110,10 @@ namespace xTests.xDataServiceMongo
             Assert.Equal("Blue", (await repository.GetAsync(added.Id)).Title);
             Assert.Equal(new[] { "Blue", "Green", "Red" }, (await repository.GetAllAsync()).Select(s => s.Title).Order());
             Assert.Equal(3, await repository.CountAsync());
+
+            // A refused write reaches the caller and is not sent again with the next one.
+            await Assert.ThrowsAsync<MongoBulkWriteException<Song>>(() => repository.AddAsync(new Song { Id = added.Id, Title = "Twin" }));
+            Assert.NotNull(await repository.AddAsync(new Song { Title = "Next" }));
         }
 
         [Fact]

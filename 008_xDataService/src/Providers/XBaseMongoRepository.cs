@@ -422,9 +422,9 @@ namespace xDataService.Providers
 
         /// <summary>
         /// Runs every queued write in one bulk call and returns the affected count. On any
-        /// exception it logs, returns -1 and leaves the queue untouched, so the same writes are
-        /// sent again on the next call. With nothing queued the driver rejects the empty request,
-        /// which also ends in -1.
+        /// exception it logs, empties the queue, so the failed writes are not sent again on the
+        /// next call, and rethrows. With nothing queued the driver rejects the empty request,
+        /// which ends in -1.
         /// </summary>
         public async Task<int> SaveChangesAsync(CancellationToken cancellationToken = default)
         {
@@ -442,7 +442,11 @@ namespace xDataService.Providers
             catch (Exception ex)
             {
                 Console.WriteLine($"XMongo Repository Exception: {ex.Message} ...");
-                return -1;
+                if (!bulkCollection.HasChild())
+                    return -1;
+
+                bulkCollection.Clear();
+                throw;
             }
         }
 
