@@ -5,6 +5,8 @@ using GraphQL.SystemTextJson;
 using GraphQL.Types;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
+using MongoDB.Bson.Serialization;
+using MongoDB.Bson.Serialization.Conventions;
 using MongoDB.Driver;
 using xDataService.Configuration;
 using xDataService.DI;
@@ -72,7 +74,7 @@ namespace xTests.xDataServiceMongo
             new XMongoRepositoryDescriptor<Song, string, IXKeyGenerator<Song, string>, XStringKeyGenerator<Song>, IXBaseRepositoryEvents<Song>, SongEvents,
                 SongGraph, IdGraphType, SongQuery, IXBaseGraphQLTypeHelper<Song, string>, SongTypeHelper, SongSchema,
                 IXBaseRepository<Song, string>, SongRepository>()
-        }) { }
+        }) => ConventionPacks = new ConventionPack { new CamelCaseElementNameConvention() };
     }
 
     public class XDataServiceMongoTests
@@ -110,6 +112,8 @@ namespace xTests.xDataServiceMongo
             Assert.Equal("Blue", (await repository.GetAsync(added.Id)).Title);
             Assert.Equal(new[] { "Blue", "Green", "Red" }, (await repository.GetAllAsync()).Select(s => s.Title).Order());
             Assert.Equal(3, await repository.CountAsync());
+            // The conventions shape the base entity's members too.
+            Assert.Equal("deleted", BsonClassMap.LookupClassMap(typeof(XBaseEntity<string>)).GetMemberMap(nameof(Song.Deleted)).ElementName);
 
             // A refused write reaches the caller and is not sent again with the next one.
             await Assert.ThrowsAsync<MongoBulkWriteException<Song>>(() => repository.AddAsync(new Song { Id = added.Id, Title = "Twin" }));

@@ -111,6 +111,14 @@ namespace xDataService.Helpers
         // provider.
         case XDbProviders.MongoDB:
          {
+          // Conventions are looked up when a class map is auto-mapped, so they are registered
+          // before the four base maps below, which are auto-mapped inside RegisterClassMap.
+          // The filter admits every type whose FullName is set; types that report a null full
+          // name, such as generic type parameters, are left out.
+          if ( databaseDescriptor.HasConventionPacks() )
+           ConventionRegistry.Register( "ConventionPacks",
+                                        databaseDescriptor.ConventionPacks,
+                                        type => !type.FullName.IsNullOrEmpty() );
           // Class maps live in the driver's process-wide registry, not in the service collection.
           // BsonClassMap.RegisterClassMap throws when a map for the same type already exists,
           // including one the driver built on its own during an earlier serialization of that
@@ -138,15 +146,6 @@ namespace xDataService.Helpers
                                                                     cm.AutoMap();
                                                                     cm.MapIdMember( c => c.Id );
                                                                    } );
-          // Conventions are looked up when a class map is auto-mapped. Each initializer above runs
-          // inside RegisterClassMap, so the four base maps were auto-mapped before this
-          // registration. These packs therefore shape maps built after this point, not those four.
-          // The filter admits every type whose FullName is set; types that report a null full
-          // name, such as generic type parameters, are left out.
-          if ( databaseDescriptor.HasConventionPacks() )
-           ConventionRegistry.Register( "ConventionPacks",
-                                        databaseDescriptor.ConventionPacks,
-                                        type => !type.FullName.IsNullOrEmpty() );
           break;
          }
        }
