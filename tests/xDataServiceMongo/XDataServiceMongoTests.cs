@@ -10,9 +10,11 @@ using MongoDB.Bson.Serialization.Conventions;
 using MongoDB.Driver;
 using xDataService.Configuration;
 using xDataService.DI;
+using xDataService.Extensions;
 using xDataService.GraphQL;
 using xDataService.Interfaces;
 using xDataService.Models;
+using xDataService.Mongo;
 using xDataService.Providers;
 using xModels.Base;
 using xModels.Dtos;
@@ -118,6 +120,13 @@ namespace xTests.xDataServiceMongo
             // A refused write reaches the caller and is not sent again with the next one.
             await Assert.ThrowsAsync<MongoBulkWriteException<Song>>(() => repository.AddAsync(new Song { Id = added.Id, Title = "Twin" }));
             Assert.NotNull(await repository.AddAsync(new Song { Title = "Next" }));
+        }
+
+        [Fact]
+        public async Task AQueryableEnumeratesThroughTheCursorAdapterOnce()
+        {
+            var songs = new XMongoQueryable<Song, string>(Songs("Red", "Blue", "Green").AsQueryable(), null);
+            Assert.Equal(new[] { "Red", "Blue", "Green" }, await XMongoDbExtensions.ToAsyncEnumerable(songs).Select(s => s.Title).ToArrayAsync());
         }
 
         [Fact]

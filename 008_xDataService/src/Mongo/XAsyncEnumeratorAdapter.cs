@@ -39,12 +39,16 @@ namespace xDataService.Mongo
                 return true;
             }
 
-            if(this.asyncCursor != null && await this.asyncCursor.MoveNextAsync(this.cancellationToken))
+            // An empty batch is passed over, so the batches after it are still read.
+            while(this.asyncCursor != null && await this.asyncCursor.MoveNextAsync(this.cancellationToken))
             {
                 // Release the finished batch's enumerator before replacing it.
                 this.batchEnumerator?.Dispose();
                 this.batchEnumerator = this.asyncCursor.Current.GetEnumerator();
-                return this.batchEnumerator.MoveNext();
+                if(this.batchEnumerator.MoveNext())
+                {
+                    return true;
+                }
             }
 
             return false;

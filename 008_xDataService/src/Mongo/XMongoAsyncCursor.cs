@@ -4,18 +4,17 @@ using MongoDB.Driver;
 namespace xDataService.Mongo
 {
     /// <summary>
-    /// Wraps an in-memory sequence as an IAsyncCursor. Current always returns the whole source,
-    /// while MoveNext advances a private enumerator once per element.
+    /// Wraps an in-memory sequence as an IAsyncCursor. MoveNext advances a private enumerator once
+    /// per element, and Current is a batch holding that element.
     /// </summary>
     public class XMongoAsyncCursor<T> : IAsyncCursor<T>
     {
-        public IEnumerable<T> Current { get; }
+        public IEnumerable<T> Current => new[] { CurrentEnumerator.Current };
         
         private IEnumerator<T> CurrentEnumerator { get; }
     
         public XMongoAsyncCursor(IEnumerable<T> source)
         {
-            Current = source;
             CurrentEnumerator = source.GetEnumerator();
         }
 
