@@ -291,6 +291,20 @@ namespace xTests.xDataService
         }
 
         [Fact]
+        public async Task DtoServiceReportsAnUnavailableDatabase()
+        {
+            using var services = Services(new MainDb(), connection: "Data Source=" + Path.Combine(file, "none.db"));
+            using var scope = services.CreateScope();
+            var service = ActivatorUtilities.CreateInstance<NoteService>(scope.ServiceProvider);
+            var notes = new[] { new NoteDto { Id = 1, Text = "a" } };
+
+            await Assert.ThrowsAnyAsync<Exception>(() => service.AddRangeAsync(notes));
+            await Assert.ThrowsAnyAsync<Exception>(() => service.RemoveRangeAsync(notes));
+            await Assert.ThrowsAnyAsync<Exception>(() => service.GetAllAsync());
+            await Assert.ThrowsAnyAsync<Exception>(() => service.FindManyAsync(n => true));
+        }
+
+        [Fact]
         public void ReferencesAndCursorsRoundTrip()
         {
             var reference = "Order_42_3".FromXReference<int>();

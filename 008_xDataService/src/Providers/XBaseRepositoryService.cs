@@ -69,8 +69,7 @@ namespace xDataService.Providers
         public async Task<TDto> AddAsync(TDto item, bool saveChanges = true, CancellationToken cancellationToken = default)
 
         {
-            // Null comes back both for a null item and for any failure, so callers cannot tell the
-            // two apart.
+            // Null comes back for a null item; a failure reaches the caller.
             TDto result = null;
 
             bool isValid = !item.IsNull();
@@ -91,6 +90,7 @@ namespace xDataService.Providers
             catch
                 (Exception)
             {
+                throw;
             }
 
             return result;
@@ -100,7 +100,7 @@ namespace xDataService.Providers
         public async Task<TDto> AddOrUpdateAsync(TDto item, bool saveChanges = true, CancellationToken cancellationToken = default)
 
         {
-            // Null comes back for a null item or any failure.
+            // Null comes back for a null item; a failure reaches the caller.
             TDto result = null;
 
             bool isValid = !item.IsNull();
@@ -121,6 +121,7 @@ namespace xDataService.Providers
             catch
                 (Exception)
             {
+                throw;
             }
 
             return result;
@@ -146,6 +147,7 @@ namespace xDataService.Providers
             catch
                 (Exception)
             {
+                throw;
             }
         }
 
@@ -157,8 +159,8 @@ namespace xDataService.Providers
 
             try
             {
-                // The item is not checked for null first. Any exception from mapping is caught,
-                // and null is returned.
+                // The item is not checked for null first. Any exception from mapping reaches
+                // the caller.
                 TEntity entity = Mapper.Map<TEntity>(item);
 
                 // The key passed to the repository is the given id, not item.Id.
@@ -169,6 +171,7 @@ namespace xDataService.Providers
             catch
                 (Exception)
             {
+                throw;
             }
 
             return result;
@@ -207,8 +210,8 @@ namespace xDataService.Providers
         public async Task<TDto> RemoveAsync(TKey id, bool softDelete = true, bool saveChanges = true, CancellationToken cancellationToken = default)
 
         {
-            // Null on any failure. The repository decides between soft and hard removal by the
-            // softDelete flag, which defaults to soft.
+            // A failure reaches the caller. The repository decides between soft and hard removal
+            // by the softDelete flag, which defaults to soft.
             TDto result = null;
 
             try
@@ -220,6 +223,7 @@ namespace xDataService.Providers
             catch
                 (Exception)
             {
+                throw;
             }
 
             return result;
@@ -243,6 +247,7 @@ namespace xDataService.Providers
             catch
                 (Exception)
             {
+                throw;
             }
 
             return result;
@@ -258,8 +263,8 @@ namespace xDataService.Providers
                 return;
             }
             
-            // Unlike the other methods, mapping here sits outside the try, so a mapping exception
-            // reaches the caller while repository exceptions are swallowed.
+            // Unlike the other methods, mapping here sits outside the try; a mapping exception
+            // and a repository exception both reach the caller.
             IEnumerable<TEntity> entities = Mapper.Map<IEnumerable<TEntity>>(items);
 
             try
@@ -269,6 +274,7 @@ namespace xDataService.Providers
             catch
                 (Exception)
             {
+                throw;
             }
         }
 
@@ -312,7 +318,8 @@ namespace xDataService.Providers
         public async Task<TDto> GetAsync(TKey id, bool ignoreSoftDeleteds = true, Func<IQueryable<TEntity>, IIncludableQueryable<TEntity, object>>? includeBuilder = null, CancellationToken cancellationToken = default)
  
         {
-            // Null on any failure, including exceptions from includeBuilder.
+            // Null when nothing is found; any failure, including exceptions from includeBuilder,
+            // reaches the caller.
             TDto result = null;
 
             try
@@ -333,6 +340,7 @@ namespace xDataService.Providers
             catch
                 (Exception)
             {
+                throw;
             }
 
             return result;
@@ -341,8 +349,7 @@ namespace xDataService.Providers
         public async Task<IEnumerable<TDto>> GetAllAsync(bool ignoreSoftDeleteds = true, Func<IQueryable<TEntity>, IOrderedQueryable<TEntity>>? orderBuilder = null, Func<IQueryable<TEntity>, IIncludableQueryable<TEntity, object>>? includeBuilder = null, CancellationToken cancellationToken = default)
 
         {
-            // Starts empty so that a failure returns an empty sequence rather than null. An error
-            // looks the same as no records.
+            // Starts empty; a failure reaches the caller rather than looking like no records.
             IEnumerable<TDto> result = Enumerable.Empty<TDto>();
 
             try
@@ -363,6 +370,7 @@ namespace xDataService.Providers
             catch
                 (Exception)
             {
+                throw;
             }
 
             return result;
@@ -389,7 +397,7 @@ namespace xDataService.Providers
         public async Task<TDto> FindOneAsync(Expr.Expression<Func<TEntity, bool>>? predicate, bool ignoreSoftDeleteds = true, Func<IQueryable<TEntity>, IIncludableQueryable<TEntity, object>>? includeBuilder = null, CancellationToken cancellationToken = default)
 
         {
-            // Null on failure, the same as when nothing matches.
+            // Null when nothing matches; a failure reaches the caller.
             TDto result = null;
 
             try
@@ -410,6 +418,7 @@ namespace xDataService.Providers
             catch
                 (Exception)
             {
+                throw;
             }
 
             return result;
@@ -418,7 +427,7 @@ namespace xDataService.Providers
         public async Task<IEnumerable<TDto>> FindManyAsync(Expr.Expression<Func<TEntity, bool>>? predicate, bool ignoreSoftDeleteds = true, Func<IQueryable<TEntity>, IOrderedQueryable<TEntity>>? orderBuilder = null, Func<IQueryable<TEntity>, IIncludableQueryable<TEntity, object>>? includeBuilder = null, CancellationToken cancellationToken = default)
 
         {
-            // Empty on failure, the same as a predicate that matches nothing.
+            // Empty when nothing matches; a failure reaches the caller.
             IEnumerable<TDto> result = Enumerable.Empty<TDto>();
 
             try
@@ -441,6 +450,7 @@ namespace xDataService.Providers
             catch
                 (Exception)
             {
+                throw;
             }
 
             return result;
@@ -448,8 +458,7 @@ namespace xDataService.Providers
 
         public async Task<XQueryResult<TDto>> QueryAsync(XQuery query, bool ignoreSoftDeleteds = true, Expr.Expression<Func<TEntity, bool>>? predicate = null, Func<IQueryable<TEntity>, IOrderedQueryable<TEntity>>? orderBuilder = null, Func<IQueryable<TEntity>, IIncludableQueryable<TEntity, object>>? includeBuilder = null, CancellationToken cancellationToken = default)
         {
-            // Unlike the list methods, a failure here returns null rather than an empty result, so
-            // callers must null-check.
+            // A failure reaches the caller.
             XQueryResult<TDto> result = null;
 
             try
@@ -474,6 +483,7 @@ namespace xDataService.Providers
             catch
                 (Exception)
             {
+                throw;
             }
 
             return result;
