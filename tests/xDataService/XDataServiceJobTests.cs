@@ -170,6 +170,10 @@ namespace xTests.xDataService
                 Assert.Equal(new[] { "A", "b", "D" }, all.OrderBy(n => n.Id).Select(n => n.Text.Substring(run.Length)));
                 Assert.False(await repo.IsExistsAsync(all[1].Id));
                 Assert.True(await repo.IsExistsAsync(all[1].Id, ignoreSoftDeleteds: false));
+                // An unknown id updates nothing; a soft-deleted row's key updates that row.
+                Assert.Null(await repo.UpdateAsync(-1, new Note { Text = run }));
+                await repo.AddOrUpdateAsync(new Note { Id = all[1].Id, Text = run + "B" });
+                Assert.True(await repo.IsExistsAsync(all[1].Id));
             }
         }
 
@@ -210,6 +214,7 @@ namespace xTests.xDataService
 
             Assert.NotEqual(Guid.Empty, tag.Id);
             Assert.True(Guid.TryParse(label.Id, out _));
+            Assert.Equal("l", (await Repo<Label, string>(scope).GetAsync(label.Id)).Name);
             Assert.Equal(new[] { "add t", "update u", "remove u" }, seen);
         }
 

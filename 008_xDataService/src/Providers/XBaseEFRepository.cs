@@ -79,9 +79,9 @@ namespace xDataService.Providers
             bool saveChanges = true,
             CancellationToken cancellationToken = default
         ) {
-            // Soft-deleted rows are ignored by this check, so an item whose key matches only a
-            // soft-deleted row is passed to AddAsync.
-            var isExists = await IsExistsAsync (GetKey (item), true, cancellationToken);
+            // Soft-deleted rows count in this check, so an item whose key matches a soft-deleted
+            // row updates it rather than being added a second time.
+            var isExists = await IsExistsAsync (GetKey (item), false, cancellationToken);
             return !isExists
                 ? await AddAsync (item, saveChanges, cancellationToken)
                 : await UpdateAsync (GetKey (item), item, saveChanges, cancellationToken);
@@ -117,8 +117,11 @@ namespace xDataService.Providers
             CancellationToken cancellationToken = default
         ) {
             // The lookup includes soft-deleted rows and returns an untracked copy. Attaching it
-            // and setting Modified marks every property as changed.
+            // and setting Modified marks every property as changed. An unknown id updates nothing.
             var _item = await GetAsync (id, false, null, cancellationToken);
+            if (_item.IsNullOrDefault ()) {
+                return default;
+            }
             _item.UpdateData (item, ignorePropertyNames: new List<string> { "Id" });
             var entry = dbSet.Attach (_item);
             entry.State = EntityState.Modified;
@@ -432,9 +435,9 @@ namespace xDataService.Providers
         public TKey GetKey (
             T item
         ) {
-            // The key is read by reflection from the runtime type's "Id" property. An int Id of 42
-            // becomes "42" and is parsed back to 42. A missing property, null or empty string
-            // yields default(TKey).
+            // The key is read by reflection from the runtime type's "Id" property. Guid and string
+            // keys are returned directly; an int Id of 42 becomes "42" and is parsed back to 42. A
+            // missing property, null or empty string yields default(TKey).
             var properties = item.GetType ().GetProperties ();
             var idProperty = properties.FirstOrDefault (p => p.Name == "Id");
             var idAsJson = string.Empty;
@@ -447,7 +450,7 @@ namespace xDataService.Providers
 
             if (idAsJson.IsNullOrEmpty ()) {
                 return default;
-            } else if(idAsJson.IsGuid() && typeof(TKey) == typeof(Guid)) {
+            } else if((idAsJson.IsGuid() && typeof(TKey) == typeof(Guid)) || typeof(TKey) == typeof(string)) {
                 return item.Id;
             } else return idAsJson.FromJSON<TKey> ();
             
