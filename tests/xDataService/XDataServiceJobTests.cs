@@ -74,6 +74,11 @@ namespace xTests.xDataService
             : base(configuration, keyGenerator, events) { }
     }
 
+    public class LabelMemory : XBaseInMemoryRepository<Label, string>
+    {
+        public LabelMemory(XDataServiceConfiguration configuration, IXBaseRepositoryEvents<Label> events) : base(configuration, null, events) { }
+    }
+
     public class NoteSeeder : XBaseDbSeeder<Note, int>
     {
         public NoteSeeder(IXBaseRepository<Note, int> repository, XDataServiceConfiguration configuration)
@@ -278,6 +283,22 @@ namespace xTests.xDataService
                 var query = await repo.QueryAsync(new XQuery { SortBy = "Text", PageSize = 10 }, false, m => m.Id > 1);
                 Assert.Equal(new[] { "deux", "three" }, query.Items.Select(m => m.Text));
             }
+        }
+
+        [Fact]
+        public async Task InMemoryStringKeysWithoutAGeneratorRaiseOneEventAChange()
+        {
+            var events = new Events<Label>();
+            var seen = new List<string>();
+            using var added = events.OnAddObservable.Subscribe(e => seen.Add("add " + e.Model.Name));
+            using var updated = events.OnUpdateObservable.Subscribe(e => seen.Add("update " + e.Model.Name));
+            var repo = new LabelMemory(new XDataServiceConfiguration(), events);
+
+            await repo.AddOrUpdateAsync(new Label { Id = "red", Name = "Red" });
+            await repo.AddOrUpdateAsync(new Label { Id = "red", Name = "Rouge" });
+
+            Assert.Equal("Rouge", (await repo.GetAsync("red")).Name);
+            Assert.Equal(new[] { "add Red", "update Rouge" }, seen);
         }
 
         [Fact]

@@ -98,18 +98,7 @@ namespace xDataService.Providers
                 }
             }
 
-            if (isSucceed && !baseRepositoryEvents.IsNull())
-            {
-                if (isExists)
-                {
-                    baseRepositoryEvents.UpdateEvent(new XBaseEventModel<TEntity>(item));
-                }
-                else
-                {
-                    baseRepositoryEvents.AddEvent(new XBaseEventModel<TEntity>(item));
-                }
-            }
-            
+            // UpdateAsync and AddAsync raise the event themselves.
             return item;
         }
 
@@ -456,8 +445,8 @@ namespace xDataService.Providers
 
         /// <summary>
         /// Reads the "Id" property of the runtime type by reflection. An empty string yields
-        /// default(TKey), a Guid-shaped string with a Guid key returns item.Id directly, and
-        /// anything else goes through FromJSON into TKey.
+        /// default(TKey), a Guid-shaped string with a Guid key and any string key return item.Id
+        /// directly, and anything else goes through FromJSON into TKey.
         /// </summary>
         public TKey GetKey(TEntity item)
         {
@@ -478,7 +467,7 @@ namespace xDataService.Providers
             {
                 return default(TKey);
             }
-            else if (key.IsGuid() && typeof(TKey) == typeof(Guid))
+            else if ((key.IsGuid() && typeof(TKey) == typeof(Guid)) || typeof(TKey) == typeof(string))
             {
                 return item.Id;
             }
@@ -511,9 +500,9 @@ namespace xDataService.Providers
         {
             var keyType = typeof(TKey);
 
-            // Only Guid and string keys are generated, and only when the generator reports the
-            // current Id as empty. Other key types are stored as supplied.
-            if ((keyType == typeof(Guid) || keyType == typeof(string)) && keyGenerator.IsEmpty(item.Id))
+            // Only Guid and string keys are generated, and only when a generator is present and
+            // reports the current Id as empty. Other key types are stored as supplied.
+            if ((keyType == typeof(Guid) || keyType == typeof(string)) && !keyGenerator.IsNull() && keyGenerator.IsEmpty(item.Id))
             {
                 var newKey = await keyGenerator.GenerateKey(this, default);
                 SetKey(ref item, newKey);
