@@ -53,6 +53,17 @@ namespace xTests.xDataService
 
     public class XDataServiceSubscriptionTests
     {
+        [Fact]
+        public void EventTypesOfTwoEntitiesShareASchema()
+        {
+            var root = new ObjectGraphType { Name = "Subscription" };
+            root.Field<XBaseGraphQLEventType<Note, int, NoteGraph>>("note");
+            root.Field<XBaseGraphQLEventType<Tag, Guid, Graph<Tag, Guid>>>("tag");
+            root.Field<XBaseGraphQLManyEventType<Note, int, NoteGraph>>("notes");
+            root.Field<XBaseGraphQLManyEventType<Tag, Guid, Graph<Tag, Guid>>>("tags");
+            new Schema { Query = root }.Initialize();
+        }
+
         /// <summary>
         /// Built like examples/xDataServiceExample, on SQLite, with the Singleton lifetime that
         /// subscriptions need; a graphql-transport-ws client on "/graphql" gets each REST change.

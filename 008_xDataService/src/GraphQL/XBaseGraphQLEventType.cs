@@ -11,7 +11,8 @@ namespace xDataService.GraphQL
     {
         public XBaseGraphQLEventType()
         {
-            Name = "XBaseGraphQLEventType";
+            // An entity class named Order gives the GraphQL type name OrderEventType.
+            Name = typeof(TEntity).Name + "EventType";
             // TGraphType is passed explicitly because TEntity is a model class, not a GraphQL
             // type.
             Field<TEntity>(x => x.Model, type: typeof(TGraphType));

@@ -15,7 +15,7 @@ namespace xDataService.GraphQL
     {
         public XBaseGraphQLManyEventType()
         {
-            Name = "XBaseGraphQLManyEventType";
+            Name = typeof(TEntity).Name + "ManyEventType";
             Field<IEnumerable<TEntity>>(x => x.Model, type: typeof(ListGraphType<TGraphType>));
         }
     }
