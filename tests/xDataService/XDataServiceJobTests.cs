@@ -255,6 +255,9 @@ namespace xTests.xDataService
             var context = scope.ServiceProvider.GetRequiredService<JobContext>();
 
             Assert.NotNull(context.Model.FindEntityType(typeof(Tag)));
+            // Entity configurations are looked for only where entities are.
+            Assert.Contains(typeof(Tag).Assembly, XDataServiceHelper.ExtractEntityAssemblies());
+            Assert.DoesNotContain(typeof(object).Assembly, XDataServiceHelper.ExtractEntityAssemblies());
             Assert.Equal(1, context.Database.SqlQueryRaw<int>("SELECT COUNT(*) AS Value FROM Labels").AsEnumerable().Single());
         }
 

@@ -35,9 +35,9 @@ namespace xDataService.Extensions {
 		}
 
 		public static bool IsXEntity(this Type source) {
-			var isItEntity = !source.IsNull();
+			var isItEntity = false;
 
-			if (!isItEntity) {
+			if (source.IsNull()) {
 				return isItEntity;
 			}
 
