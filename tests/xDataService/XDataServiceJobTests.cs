@@ -343,6 +343,7 @@ namespace xTests.xDataService
             Assert.Equal(ids.Select(r => r.ReferencedTo), ids.ToXReferenceString().ParseXReferenceList<Guid>().Select(r => r.ReferencedTo));
 
             Assert.Equal(7, XCursorHelper.FromCursor<int>(XCursorHelper.ToCursor(7)));
+            Assert.Equal(1L << 40, XCursorHelper.FromCursor<long>(XCursorHelper.ToCursor(1L << 40)));
             Assert.Equal(ids[0].ReferencedTo, XCursorHelper.FromCursor<Guid>(XCursorHelper.ToCursor(ids[0].ReferencedTo)));
             Assert.Equal("note-7", XCursorHelper.FromCursor<string>(XCursorHelper.ToCursor("note-7")));
         }

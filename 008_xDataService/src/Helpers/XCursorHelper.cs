@@ -9,14 +9,13 @@ namespace xDataService.Helpers
     public class XCursorHelper
     {
         /// <summary>
-        /// A null id throws on ToString. Ids whose text is all digits become four Int32 bytes, so
-        /// values above Int32.MaxValue throw OverflowException. On a little-endian machine, 1 gives
-        /// "AQAAAA==".
+        /// A null id throws on ToString. Ids whose text is all digits become eight Int64 bytes, so
+        /// long ids keep their whole range. On a little-endian machine, 1 gives "AQAAAAAAAAA=".
         /// </summary>
         public static string ToCursor<T>(T id)
         {
             if (id.ToString().IsDigits())
-                return Convert.ToBase64String(BitConverter.GetBytes(Convert.ToInt32(id)));
+                return Convert.ToBase64String(BitConverter.GetBytes(Convert.ToInt64(id)));
 
             if (id.ToString().IsGuid())
                 return Convert.ToBase64String(new Guid(id.ToString()).ToByteArray());
@@ -31,10 +30,10 @@ namespace xDataService.Helpers
         {
             var type = typeof(T);
 
-            // Long and decimal cursors are also read back as Int32. A cursor shorter than four
+            // Int, long and decimal cursors are all read back as Int64. A cursor shorter than eight
             // bytes throws.
             if (type == typeof(int) || type == typeof(long) || type == typeof(decimal))
-                return Convert.ChangeType(BitConverter.ToInt32(Convert.FromBase64String(cursor), 0).ToDynamicObject(), type);
+                return Convert.ChangeType(BitConverter.ToInt64(Convert.FromBase64String(cursor), 0).ToDynamicObject(), type);
 
             if (type == typeof(Guid))
                 return Convert.ChangeType(new Guid(Convert.FromBase64String(cursor)).ToDynamicObject(), type);
