@@ -47,8 +47,10 @@ namespace xTests.xDataServiceExample
             var updated = await Read(await client.PutAsJsonAsync($"{path}/{id}", new { name = name + "+" }));
             Assert.Equal(name + "+", updated.GetProperty("name").GetString());
             Assert.Equal(controller == "ProductDtos" ? $"#{id} {name}+" : null, updated.TryGetProperty("label", out var label) ? label.GetString() : null);
-            var found = await Read(await client.GetAsync($"{path}/FindOne/{Uri.EscapeDataString($"Name == \"{name}+\"")}"));
+            var query = Uri.EscapeDataString($"Name == \"{name}+\"");
+            var found = await Read(await client.GetAsync($"{path}/FindOne/{query}"));
             Assert.Equal(id, found.GetProperty("id").GetInt32());
+            Assert.Equal(id, Assert.Single((await Read(await client.GetAsync($"{path}/FindMany/{query}"))).EnumerateArray()).GetProperty("id").GetInt32());
             await Read(await client.DeleteAsync($"{path}/{id}?softDelete=false"));
             Assert.Equal(HttpStatusCode.NoContent, (await client.GetAsync($"{path}/{id}")).StatusCode);
         }
