@@ -74,6 +74,11 @@ namespace xTests.xDataService
             : base(configuration, keyGenerator, events) { }
     }
 
+    public class LabelMemory : XBaseInMemoryRepository<Label, string>
+    {
+        public LabelMemory(XDataServiceConfiguration configuration, IXBaseRepositoryEvents<Label> events) : base(configuration, null, events) { }
+    }
+
     public class NoteSeeder : XBaseDbSeeder<Note, int>
     {
         public NoteSeeder(IXBaseRepository<Note, int> repository, XDataServiceConfiguration configuration)
@@ -170,6 +175,10 @@ namespace xTests.xDataService
                 Assert.Equal(new[] { "A", "b", "D" }, all.OrderBy(n => n.Id).Select(n => n.Text.Substring(run.Length)));
                 Assert.False(await repo.IsExistsAsync(all[1].Id));
                 Assert.True(await repo.IsExistsAsync(all[1].Id, ignoreSoftDeleteds: false));
+                // An unknown id updates nothing; a soft-deleted row's key updates that row.
+                Assert.Null(await repo.UpdateAsync(-1, new Note { Text = run }));
+                await repo.AddOrUpdateAsync(new Note { Id = all[1].Id, Text = run + "B" });
+                Assert.True(await repo.IsExistsAsync(all[1].Id));
             }
         }
 
@@ -210,6 +219,7 @@ namespace xTests.xDataService
 
             Assert.NotEqual(Guid.Empty, tag.Id);
             Assert.True(Guid.TryParse(label.Id, out _));
+            Assert.Equal("l", (await Repo<Label, string>(scope).GetAsync(label.Id)).Name);
             Assert.Equal(new[] { "add t", "update u", "remove u" }, seen);
         }
 
@@ -245,6 +255,9 @@ namespace xTests.xDataService
             var context = scope.ServiceProvider.GetRequiredService<JobContext>();
 
             Assert.NotNull(context.Model.FindEntityType(typeof(Tag)));
+            // Entity configurations are looked for only where entities are.
+            Assert.Contains(typeof(Tag).Assembly, XDataServiceHelper.ExtractEntityAssemblies());
+            Assert.DoesNotContain(typeof(object).Assembly, XDataServiceHelper.ExtractEntityAssemblies());
             Assert.Equal(1, context.Database.SqlQueryRaw<int>("SELECT COUNT(*) AS Value FROM Labels").AsEnumerable().Single());
         }
 
@@ -276,6 +289,22 @@ namespace xTests.xDataService
         }
 
         [Fact]
+        public async Task InMemoryStringKeysWithoutAGeneratorRaiseOneEventAChange()
+        {
+            var events = new Events<Label>();
+            var seen = new List<string>();
+            using var added = events.OnAddObservable.Subscribe(e => seen.Add("add " + e.Model.Name));
+            using var updated = events.OnUpdateObservable.Subscribe(e => seen.Add("update " + e.Model.Name));
+            var repo = new LabelMemory(new XDataServiceConfiguration(), events);
+
+            await repo.AddOrUpdateAsync(new Label { Id = "red", Name = "Red" });
+            await repo.AddOrUpdateAsync(new Label { Id = "red", Name = "Rouge" });
+
+            Assert.Equal("Rouge", (await repo.GetAsync("red")).Name);
+            Assert.Equal(new[] { "add Red", "update Rouge" }, seen);
+        }
+
+        [Fact]
         public async Task DtoServiceMapsThroughItsProfiles()
         {
             using var services = Services(new MainDb());
@@ -291,6 +320,20 @@ namespace xTests.xDataService
         }
 
         [Fact]
+        public async Task DtoServiceReportsAnUnavailableDatabase()
+        {
+            using var services = Services(new MainDb(), connection: "Data Source=" + Path.Combine(file, "none.db"));
+            using var scope = services.CreateScope();
+            var service = ActivatorUtilities.CreateInstance<NoteService>(scope.ServiceProvider);
+            var notes = new[] { new NoteDto { Id = 1, Text = "a" } };
+
+            await Assert.ThrowsAnyAsync<Exception>(() => service.AddRangeAsync(notes));
+            await Assert.ThrowsAnyAsync<Exception>(() => service.RemoveRangeAsync(notes));
+            await Assert.ThrowsAnyAsync<Exception>(() => service.GetAllAsync());
+            await Assert.ThrowsAnyAsync<Exception>(() => service.FindManyAsync(n => true));
+        }
+
+        [Fact]
         public void ReferencesAndCursorsRoundTrip()
         {
             var reference = "Order_42_3".FromXReference<int>();
@@ -300,6 +343,7 @@ namespace xTests.xDataService
             Assert.Equal(ids.Select(r => r.ReferencedTo), ids.ToXReferenceString().ParseXReferenceList<Guid>().Select(r => r.ReferencedTo));
 
             Assert.Equal(7, XCursorHelper.FromCursor<int>(XCursorHelper.ToCursor(7)));
+            Assert.Equal(1L << 40, XCursorHelper.FromCursor<long>(XCursorHelper.ToCursor(1L << 40)));
             Assert.Equal(ids[0].ReferencedTo, XCursorHelper.FromCursor<Guid>(XCursorHelper.ToCursor(ids[0].ReferencedTo)));
             Assert.Equal("note-7", XCursorHelper.FromCursor<string>(XCursorHelper.ToCursor("note-7")));
         }
