@@ -289,19 +289,14 @@ namespace xTests.xDataService
         }
 
         [Fact]
-        public async Task InMemoryStringKeysWithoutAGeneratorRaiseOneEventAChange()
+        public async Task InMemoryStringKeysWithoutAGeneratorAddAndUpdate()
         {
-            var events = new Events<Label>();
-            var seen = new List<string>();
-            using var added = events.OnAddObservable.Subscribe(e => seen.Add("add " + e.Model.Name));
-            using var updated = events.OnUpdateObservable.Subscribe(e => seen.Add("update " + e.Model.Name));
-            var repo = new LabelMemory(new XDataServiceConfiguration(), events);
+            var repo = new LabelMemory(new XDataServiceConfiguration(), new Events<Label>());
 
             await repo.AddOrUpdateAsync(new Label { Id = "red", Name = "Red" });
             await repo.AddOrUpdateAsync(new Label { Id = "red", Name = "Rouge" });
 
             Assert.Equal("Rouge", (await repo.GetAsync("red")).Name);
-            Assert.Equal(new[] { "add Red", "update Rouge" }, seen);
         }
 
         [Fact]

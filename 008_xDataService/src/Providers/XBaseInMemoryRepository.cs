@@ -98,7 +98,18 @@ namespace xDataService.Providers
                 }
             }
 
-            // UpdateAsync and AddAsync raise the event themselves.
+            if (isSucceed && !baseRepositoryEvents.IsNull())
+            {
+                if (isExists)
+                {
+                    baseRepositoryEvents.UpdateEvent(new XBaseEventModel<TEntity>(item));
+                }
+                else
+                {
+                    baseRepositoryEvents.AddEvent(new XBaseEventModel<TEntity>(item));
+                }
+            }
+            
             return item;
         }
 
