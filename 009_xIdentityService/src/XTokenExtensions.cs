@@ -4,7 +4,6 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc.Filters;
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Threading.Tasks;
@@ -47,10 +46,7 @@ public static class XTokenExtensions
         
         string refreshToken = await source.GetTokenAsync("refresh_token");
         string expiresAtStr = await source.GetTokenAsync("expires_at");
-        long expiresAt = expiresAtStr.ConvertTo<long>();
-        // Authentication stores expires_at as a round-trip date; it is read as unix seconds.
-        if (expiresAt == 0 && DateTimeOffset.TryParse(expiresAtStr, CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out DateTimeOffset expiry))
-            expiresAt = expiry.ToUnixTimeSeconds();
+        long expiresAt = xIdentityModels.Extensions.XTokenExtensions.ToExpiresAt(expiresAtStr);
 
         XLoginResponse headerRequestTokens = source.Request.RetrieveTokens();
 

@@ -150,6 +150,19 @@ namespace xIdentityModels.Extensions
             };
         }
 
+        /// <summary>
+        /// Reads an expires_at value as unix seconds. Authentication stores it as a round-trip
+        /// date, which is converted; other text goes through ConvertTo.
+        /// </summary>
+        public static long ToExpiresAt(this string expiresAtStr)
+        {
+            long expiresAt = expiresAtStr.ConvertTo<long>();
+            if (expiresAt == 0 && DateTimeOffset.TryParse(expiresAtStr, CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out DateTimeOffset expiry))
+                expiresAt = expiry.ToUnixTimeSeconds();
+
+            return expiresAt;
+        }
+
         public static async Task<XTokenResponse> RetrieveTokens(this HttpContext source)
         {
             string accessToken = await source.GetTokenAsync("access_token");
@@ -159,10 +172,7 @@ namespace xIdentityModels.Extensions
 
             string refreshToken = await source.GetTokenAsync("refresh_token");
             string expiresAtStr = await source.GetTokenAsync("expires_at");
-            long expiresAt = expiresAtStr.ConvertTo<long>();
-            // Authentication stores expires_at as a round-trip date; it is read as unix seconds.
-            if (expiresAt == 0 && DateTimeOffset.TryParse(expiresAtStr, CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out DateTimeOffset expiry))
-                expiresAt = expiry.ToUnixTimeSeconds();
+            long expiresAt = expiresAtStr.ToExpiresAt();
 
             var headerRequestTokens = source.Request.RetrieveTokens();
 

@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using System.Collections.Generic;
-using System.Globalization;
 using System.Net;
 using System.Net.Http;
 using System.Threading.Tasks;
@@ -138,10 +137,7 @@ namespace xIdentityService.Controllers
                     "expires_at"
                 );
             }
-            long expiresAt = expiresAtStr.ConvertTo<long>();
-            // Authentication stores expires_at as a round-trip date; it is read as unix seconds.
-            if (expiresAt == 0 && DateTimeOffset.TryParse(expiresAtStr, CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out DateTimeOffset expiry))
-                expiresAt = expiry.ToUnixTimeSeconds();
+            long expiresAt = xIdentityModels.Extensions.XTokenExtensions.ToExpiresAt(expiresAtStr);
 
             return expiresAt;
         }

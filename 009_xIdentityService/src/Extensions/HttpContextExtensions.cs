@@ -1,5 +1,3 @@
-using System;
-using System.Globalization;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Authentication;
 using Microsoft.AspNetCore.Http;
@@ -89,10 +87,7 @@ namespace xIdentityService.Extensions
                 expiresAtStr = await context.GetTokenAsync("expires_at");
             }
 
-            long expiresAt = expiresAtStr.ConvertTo<long>();
-            // Authentication stores expires_at as a round-trip date; it is read as unix seconds.
-            if (expiresAt == 0 && DateTimeOffset.TryParse(expiresAtStr, CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out DateTimeOffset expiry))
-                expiresAt = expiry.ToUnixTimeSeconds();
+            long expiresAt = xIdentityModels.Extensions.XTokenExtensions.ToExpiresAt(expiresAtStr);
             return expiresAt;
         }
 
