@@ -50,16 +50,16 @@ namespace xHttpService.Extensions
 
             if (query.Page > 0)
             {
-                var maxDepthQueryName = Uri.EscapeDataString("Page");
-                var maxDepthQueryValue = query.Page.AsHttpParamString();
-                source.AddQueryParameter(maxDepthQueryName, maxDepthQueryValue);
+                var pageQueryName = Uri.EscapeDataString("Page");
+                var pageQueryValue = query.Page.AsHttpParamString();
+                source.AddQueryParameter(pageQueryName, pageQueryValue);
             }
 
             if (query.PageSize > 0)
             {
-                var optimalQueryName = Uri.EscapeDataString("PageSize");
-                var optimalQueryValue = query.PageSize.AsHttpParamString();
-                source.AddQueryParameter(optimalQueryName, optimalQueryValue);
+                var pageSizeQueryName = Uri.EscapeDataString("PageSize");
+                var pageSizeQueryValue = query.PageSize.AsHttpParamString();
+                source.AddQueryParameter(pageSizeQueryName, pageSizeQueryValue);
             }
 
             return source;
@@ -76,9 +76,9 @@ namespace xHttpService.Extensions
                 return source;
             }
 
-            var containsDetailQueryName = Uri.EscapeDataString("destUser");
-            var containsDetailQueryValue = destUser.AsHttpParamString();
-            source.AddQueryParameter(containsDetailQueryName, containsDetailQueryValue);
+            var destUserQueryName = Uri.EscapeDataString("destUser");
+            var destUserQueryValue = destUser.AsHttpParamString();
+            source.AddQueryParameter(destUserQueryName, destUserQueryValue);
 
             return source;
         }
