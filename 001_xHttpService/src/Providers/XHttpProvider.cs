@@ -46,8 +46,7 @@ namespace xHttpService.Providers
 
         public HttpClient GetHttpClient()
         {
-            HttpClient result = null;
-            result = new HttpClient();
+            var result = new HttpClient();
 
             if (configuration.DisableSSLCheck)
             {
