@@ -57,7 +57,7 @@ namespace xIdentityModels.Models
                 var openToSearch = claims.FirstOrDefault(c => c.Type == "open_to_search")?.Value;
                 // Each boolean flag is false when missing or unparseable. Boolean.TryParse accepts
                 // "true" in any case but not "1", so "1" gives false.
-                OpenToSearch = openToSearch.IsNullOrEmpty() ? false : Boolean.TryParse(openToSearch, out bool res) ? res : false;
+                OpenToSearch = openToSearch.IsNullOrEmpty() ? false : Boolean.TryParse(openToSearch, out bool parsedOpenToSearch) ? parsedOpenToSearch : false;
 
 
                 var genders = ObjectHelper.ToEnumerableKeys<XGender>();
@@ -66,24 +66,24 @@ namespace xIdentityModels.Models
                 Gender = gender.IsNullOrEmpty() ? XGender.Male : gender.GetValue<XGender>();
 
                 var isBanned = claims.FirstOrDefault(c => c.Type == "is_banned")?.Value ?? "";
-                IsBanned = isBanned.IsNullOrEmpty() ? false : Boolean.TryParse(isBanned, out bool res2) ? res2 : false;
+                IsBanned = isBanned.IsNullOrEmpty() ? false : Boolean.TryParse(isBanned, out bool parsedIsBanned) ? parsedIsBanned : false;
 
                 var isEnabled = claims.FirstOrDefault(c => c.Type == "is_enabled")?.Value ?? "";
-                IsEnabled = isEnabled.IsNullOrEmpty() ? false : Boolean.TryParse(isEnabled, out bool res3) ? res3 : false;
+                IsEnabled = isEnabled.IsNullOrEmpty() ? false : Boolean.TryParse(isEnabled, out bool parsedIsEnabled) ? parsedIsEnabled : false;
 
                 var emailConfirmed = claims.FirstOrDefault(c => c.Type == "email_verified")?.Value ?? "";
-                EmailConfirmed = emailConfirmed.IsNullOrEmpty() ? false : Boolean.TryParse(emailConfirmed, out bool res4) ? res4 : false;
+                EmailConfirmed = emailConfirmed.IsNullOrEmpty() ? false : Boolean.TryParse(emailConfirmed, out bool parsedEmailConfirmed) ? parsedEmailConfirmed : false;
 
                 var phoneConfirmed = claims.FirstOrDefault(c => c.Type == "phone_number_verified")?.Value ?? "";
-                PhoneNumberConfirmed = phoneConfirmed.IsNullOrEmpty() ? false : Boolean.TryParse(phoneConfirmed, out bool res5) ? res5 : false;
+                PhoneNumberConfirmed = phoneConfirmed.IsNullOrEmpty() ? false : Boolean.TryParse(phoneConfirmed, out bool parsedPhoneConfirmed) ? parsedPhoneConfirmed : false;
                 
 
                 var exp = claims.FirstOrDefault(c => c.Type == "exp")?.Value ?? "";
                 // A missing exp or auth_time gives null, while an unparseable one gives 0. For
                 // example, "abc" gives 0 and "1700000000" gives 1700000000.
-                ExpiredOn = exp.IsNullOrEmpty() ? null : (long?)(long.TryParse(exp, out long res6) ? res6 : 0L);
+                ExpiredOn = exp.IsNullOrEmpty() ? null : (long?)(long.TryParse(exp, out long parsedExp) ? parsedExp : 0L);
                 var authTime = claims.FirstOrDefault(c => c.Type == "auth_time")?.Value ?? "";
-                AuthenticatedOn = authTime.IsNullOrEmpty() ? null : (long?)(long.TryParse(authTime, out long res7) ? res7 : 0L);
+                AuthenticatedOn = authTime.IsNullOrEmpty() ? null : (long?)(long.TryParse(authTime, out long parsedAuthTime) ? parsedAuthTime : 0L);
 
                 var birthDate = claims.FirstOrDefault(c => c.Type == "birthdate")?.Value ?? "";
                 // A missing birthdate gives null. An unparseable one gives default(DateTime).
