@@ -112,12 +112,12 @@ namespace xIdentityModels.Extensions
         {
             XAction action = source.Action;
             XActionRequestContext requestContext = source.Context;
-            string jwt = source.Token;
+            string token = source.Token;
             Claim[] result = new Claim[]
             {
                 new Claim("Action", ((int)action).ToString(), "http://www.w3.org/2001/XMLSchema#integer"),
                 new Claim("Context", requestContext == null ? "" : requestContext.ToJSON(), "http://www.w3.org/2001/XMLSchema#string"),
-                new Claim("Token", jwt.IsNullOrEmpty() ? "" : jwt, "http://www.w3.org/2001/XMLSchema#string")
+                new Claim("Token", token.IsNullOrEmpty() ? "" : token, "http://www.w3.org/2001/XMLSchema#string")
             };
 
             return result;
@@ -389,13 +389,13 @@ namespace xIdentityModels.Extensions
 
         public static bool ValidateRevisionChecksum(this XLoginResponse source, string checksum, string secret)
         {
-            string optimal = source.GetRevisionChecksum(secret);
-            return FixedTimeEquals(checksum, optimal);
+            string expectedChecksum = source.GetRevisionChecksum(secret);
+            return FixedTimeEquals(checksum, expectedChecksum);
         }
         public static bool ValidateRevisionChecksum(this XTokenResponse source, string checksum, string secret)
         {
-            string optimal = source.GetRevisionChecksum(secret);
-            return FixedTimeEquals(checksum, optimal);
+            string expectedChecksum = source.GetRevisionChecksum(secret);
+            return FixedTimeEquals(checksum, expectedChecksum);
         }
 
         private static bool FixedTimeEquals(string left, string right)
