@@ -18,7 +18,7 @@ namespace xIdentityModels.Dtos
                 !Device.IsNull() &&
                 !Timestamp.IsNull() &&
                 !Action.IsNullOrEmpty() &&
-                (Action == "HandShake" || Action == "GetUserInfo" || Action == "GetUserInfos") &&
+                (Action == XOpenActions.HandShake || Action == XOpenActions.GetUserInfo || Action == XOpenActions.GetUserInfos) &&
                 long.TryParse(Timestamp, out long timestamp) &&
                 !timestamp.FromTimestamp().IsExPired();
 
