@@ -262,16 +262,16 @@ namespace xModels.Providers
             }
 
 
-            var mustRemoveitems = items.Items.Where(i => STORE.Any(si => GetKey(si).Equals(GetKey(i)))).ToList();
+            var mustRemoveItems = items.Items.Where(i => STORE.Any(si => GetKey(si).Equals(GetKey(i)))).ToList();
 
-            if (!mustRemoveitems.HasChild())
+            if (!mustRemoveItems.HasChild())
             {
                 return Task.FromResult(false);
             }
 
             try
             {
-                RemoveItemsFromStore(mustRemoveitems);
+                RemoveItemsFromStore(mustRemoveItems);
                 return Task.FromResult(true);
             }
             catch
@@ -367,8 +367,8 @@ namespace xModels.Providers
                 return Task.FromResult(false);
             }
 
-            var compiledfunc = condition.Compile();
-            var result = STORE.Any(compiledfunc);
+            var compiledFunc = condition.Compile();
+            var result = STORE.Any(compiledFunc);
 
             return Task.FromResult(result);
         }
