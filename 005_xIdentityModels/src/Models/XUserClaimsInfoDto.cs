@@ -60,7 +60,6 @@ namespace xIdentityModels.Models
                 OpenToSearch = openToSearch.IsNullOrEmpty() ? false : Boolean.TryParse(openToSearch, out bool parsedOpenToSearch) ? parsedOpenToSearch : false;
 
 
-                var genders = ObjectHelper.ToEnumerableKeys<XGender>();
                 var gender = claims.FirstOrDefault(c => c.Type == "gender")?.Value ?? "";
                 // A missing gender claim becomes Male. Any other value goes through GetValue.
                 Gender = gender.IsNullOrEmpty() ? XGender.Male : gender.GetValue<XGender>();
