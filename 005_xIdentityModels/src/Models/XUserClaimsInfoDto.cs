@@ -30,7 +30,7 @@ namespace xIdentityModels.Models
             IEnumerable<Claim> claims
             )
         {
-            // Throws InvalidClaims when claims is null or the access token is null or empty. No
+            // Throws InvalidToken when claims is null or the access token is null or empty. No
             // object is built from such input.
             if (claims.IsNull() || accessToken.IsNullOrEmpty())
             {
