@@ -1975,44 +1975,44 @@ namespace xIdentityService.Providers
         {
             validationProvider.NotNull(model);
 
-            string result = model.UserId;
-            string result2 = model.UserName;
-            string result3 = model.Email;
-            string result4 = model.MobileNumber;
+            string selectedUserKey = model.UserId;
+            string selectedUserName = model.UserName;
+            string selectedEmail = model.Email;
+            string selectedMobileNumber = model.MobileNumber;
 
             if (excludes != null)
             {
                 if (excludes.Contains(XUserSelectBy.ID))
                 {
-                    result = null;
+                    selectedUserKey = null;
                 }
 
                 if (excludes.Contains(XUserSelectBy.Email))
                 {
-                    result3 = null;
+                    selectedEmail = null;
                 }
 
                 if (excludes.Contains(XUserSelectBy.MobileNumber))
                 {
-                    result4 = null;
+                    selectedMobileNumber = null;
                 }
 
                 if (excludes.Contains(XUserSelectBy.Username))
                 {
-                    result2 = null;
+                    selectedUserName = null;
                 }
             }
 
             // The nesting fixes the precedence: a user id beats a user name, which beats an
             // e-mail, which beats a mobile number.
-            string resultString = result.IsNullOrEmpty() ? (result2.IsNullOrEmpty() ? (result3.IsNullOrEmpty() ? (result4.IsNullOrEmpty() ? null : result4) : result3) : result2) : result;
+            string selectedBy = selectedUserKey.IsNullOrEmpty() ? (selectedUserName.IsNullOrEmpty() ? (selectedEmail.IsNullOrEmpty() ? (selectedMobileNumber.IsNullOrEmpty() ? null : selectedMobileNumber) : selectedEmail) : selectedUserName) : selectedUserKey;
 
-            if (forceNotNull && resultString.IsNullOrEmpty())
+            if (forceNotNull && selectedBy.IsNullOrEmpty())
             {
                 XException.BadRequest.Throw();
             }
 
-            return resultString;
+            return selectedBy;
         }
 
         #endregion
