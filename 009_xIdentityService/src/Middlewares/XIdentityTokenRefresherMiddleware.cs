@@ -110,9 +110,9 @@ namespace xIdentityService.Middlewares
         /// <returns></returns>
         private bool HasAccessToken(HttpContext context)
         {
-            bool h = context.IsNull() || context.Request.IsNull() || context.Request.Headers.IsNull() ? false :
+            bool hasAccessToken = context.IsNull() || context.Request.IsNull() || context.Request.Headers.IsNull() ? false :
                      context.Request.Headers.ContainsKey("Authorization") ? true : false;
-            return h;
+            return hasAccessToken;
         }
 
         /// <summary>

@@ -34,11 +34,11 @@ namespace xIdentityService.Providers
         /// <returns></returns> 
         public bool ValidateConfiguration()
         {
-            bool c = this.Configuration.IsNull() ||
+            bool isValid = this.Configuration.IsNull() ||
                      this.Configuration.Host.IsNullOrEmpty() ||
                              !this.Configuration.Host.IsValidUrl() ||
                              !this.Configuration.Routes.HasChild() ? false : true;
-            return c;
+            return isValid;
         }
 
         /// <summary>
@@ -47,17 +47,17 @@ namespace xIdentityService.Providers
         /// <returns></returns>
         public string NormalizeHost()
         {
-            string h = string.Empty;
+            string host = string.Empty;
             if (!(this.Configuration.IsNull() ||
                      this.Configuration.Host.IsNullOrEmpty() ||
                      !this.Configuration.Host.IsValidUrl()))
             {
-                h = this.Configuration.Host.ToNormalString();
+                host = this.Configuration.Host.ToNormalString();
 
-                if (h.EndsWith("/"))
-                    h = h.Substring(0, h.Length - 1);
+                if (host.EndsWith("/"))
+                    host = host.Substring(0, host.Length - 1);
             }
-            return h;
+            return host;
         }
 
         /// <summary>
@@ -80,9 +80,9 @@ namespace xIdentityService.Providers
             string normalHost = NormalizeHost();
             if (normalHost.IsNullOrEmpty())
                 return null;
-            IEnumerable<string> descriptors =
+            IEnumerable<string> routeUrls =
                 this.GetRoutes().Select(r => normalHost + r.Route);          
-            return descriptors;
+            return routeUrls;
         }
 
         /// <summary>
@@ -110,14 +110,14 @@ namespace xIdentityService.Providers
         { 
             if (!(url.IsValidUrl() && !url.IsNullOrEmpty() && this.ValidateConfiguration()))
                 throw XException.InvalidArgs.ToException();
-            XProxyRouteDescriptor d = this.GetRoutes().
+            XProxyRouteDescriptor matchedRoute = this.GetRoutes().
                        Where(r => r.IsSameContent(descriptor)).FirstOrDefault(); 
-            if (d.IsNull() || d.Route.IsNullOrEmpty())
+            if (matchedRoute.IsNull() || matchedRoute.Route.IsNullOrEmpty())
                 throw XException.InvalidArgs.ToException();
             string normalHost = NormalizeHost();
             if (!normalHost.IsValidUrl() || normalHost.IsNullOrEmpty())
                 throw XException.InvalidArgs.ToException();
-            url = normalHost + d.Route + "/" + System.Web.HttpUtility.UrlEncode(url); 
+            url = normalHost + matchedRoute.Route + "/" + System.Web.HttpUtility.UrlEncode(url); 
             return url;
         }
 
@@ -131,8 +131,8 @@ namespace xIdentityService.Providers
         {
             if (!(url.IsValidUrl() && !url.IsNullOrEmpty() && !whereClause.IsNull() && this.ValidateConfiguration()))
                 throw XException.InvalidArgs.ToException();
-            XProxyRouteDescriptor d = this.FindRoute(whereClause);         
-            string finalUrl = this.PrepareActionUrlForXProxyRoute(url, d);
+            XProxyRouteDescriptor descriptor = this.FindRoute(whereClause);         
+            string finalUrl = this.PrepareActionUrlForXProxyRoute(url, descriptor);
             return finalUrl;
         }
 
