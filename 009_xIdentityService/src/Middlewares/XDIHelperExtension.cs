@@ -6,6 +6,7 @@ using Microsoft.Extensions.DependencyInjection;
 using xCommons.Extensions;
 using xExceptions.Constants;
 using xIdentityService.Configuration;
+using xIdentityService.Constants;
 using xIdentityService.Interfaces;
 using xIdentityService.Providers;
 
@@ -22,7 +23,7 @@ namespace xIdentityService.Middlewares
         /// </summary>
         public static XProxyConfiguration GetXProxyConfiguration(this IConfiguration config)
         {
-            var configurationSection = config.GetSection("ProxyConfiguration");
+            var configurationSection = config.GetSection(ConfigurationNodeNames.XPROXY_CONFIGURATION_NODE_NAME);
             return configurationSection.Get<XProxyConfiguration>();
         }
 
@@ -60,7 +61,7 @@ namespace xIdentityService.Middlewares
 
             // Consumers must ask the factory for "XProxyHttpClient" by name to get this handler as
             // the primary handler. The one handler is never rotated, so the factory never disposes it.
-            services.AddHttpClient("XProxyHttpClient").ConfigurePrimaryHttpMessageHandler(() =>
+            services.AddHttpClient(XProxyConstants.XPROXY_HTTP_CLIENT).ConfigurePrimaryHttpMessageHandler(() =>
             {
                 return httpHandler;
             }).SetHandlerLifetime(Timeout.InfiniteTimeSpan);

@@ -11,6 +11,7 @@ using System.Threading.Tasks;
 using xCommons.Extensions;
 using xExceptions.Constants;
 using xIdentityService.Configuration;
+using xIdentityService.Constants;
 using xModels.Base;
 
 namespace xIdentityService.Middlewares
@@ -50,7 +51,7 @@ namespace xIdentityService.Middlewares
         {
             CONFIGURATION = configuration; 
             NEXT_MIDDLEWARE = nextMiddleware;
-            HTTP_CLIENT = httpClientFactory.CreateClient("XProxyHttpClient");
+            HTTP_CLIENT = httpClientFactory.CreateClient(XProxyConstants.XPROXY_HTTP_CLIENT);
             LogXProxyServerConfig();                     
         }
 
@@ -278,12 +279,12 @@ namespace xIdentityService.Middlewares
 
             //Process Headers
             IEnumerable<KeyValuePair<string, Microsoft.Extensions.Primitives.StringValues>> requestHeaders =
-                context.Request.Headers.Where(hr => hr.Key != "xAcceptedHeaders" &&
-                                        !hr.Key.Contains("xForwardHeader"));
+                context.Request.Headers.Where(hr => hr.Key != XProxyConstants.XPROXY_ACCEPTED_HEADERS &&
+                                        !hr.Key.Contains(XProxyConstants.XPROXY_FORWARD_HEADER));
             IEnumerable<string> acceptedHeaders = null;
             KeyValuePair<string, Microsoft.Extensions.Primitives.StringValues> acceptedHeadersHeader =
                                                     context.Request.Headers
-                                                                    .Where(hr => hr.Key == "xAcceptedHeaders")
+                                                                    .Where(hr => hr.Key == XProxyConstants.XPROXY_ACCEPTED_HEADERS)
                                                                     .FirstOrDefault();
             if (!acceptedHeadersHeader.IsNull())
             {
@@ -304,10 +305,10 @@ namespace xIdentityService.Middlewares
 
             // Process Forward Header
             IEnumerable<KeyValuePair<string, Microsoft.Extensions.Primitives.StringValues>> forwardHeaders =
-                 context.Request.Headers.Where(hr =>hr.Key.Contains("xForwardHeader"));
+                 context.Request.Headers.Where(hr =>hr.Key.Contains(XProxyConstants.XPROXY_FORWARD_HEADER));
             foreach (var fhr in forwardHeaders)
             { 
-                var forwardedHeader = fhr.Key.Replace("xForwardHeader", string.Empty);
+                var forwardedHeader = fhr.Key.Replace(XProxyConstants.XPROXY_FORWARD_HEADER, string.Empty);
                 this.SendLog("Forwarding Header: " + fhr.Key + " to " + forwardedHeader + " ...");
                 message.Headers.Add(forwardedHeader, fhr.Value.ToString());
             } 
@@ -365,9 +366,9 @@ namespace xIdentityService.Middlewares
         private async Task ProcessResponseContent(HttpContext context, HttpResponseMessage message)
         {
             byte[] contentBytes = await message.Content.ReadAsByteArrayAsync();
-            if (this.IsContentOfType(message, "text/html")
-                || this.IsContentOfType(message, "application/json")
-                || this.IsContentOfType(message, "text/javascript"))
+            if (this.IsContentOfType(message, XResponseContentTypes.HTML)
+                || this.IsContentOfType(message, XResponseContentTypes.JSON)
+                || this.IsContentOfType(message, XResponseContentTypes.JavaScript))
             {
                 // Text goes out as the upstream bytes too, in the charset and length its copied headers name.
                 await context.Response.Body.WriteAsync(contentBytes, 0, contentBytes.Length);
