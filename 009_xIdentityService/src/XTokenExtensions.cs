@@ -191,13 +191,13 @@ public static class XTokenExtensions
 
     public static bool ValidateRevisionChecksum(this XLoginResponse source, string checksum, string secret)
     {
-        string source2Checksum = source.GetRevisionChecksum(secret);
-        return checksum == source2Checksum;
+        string sourceChecksum = source.GetRevisionChecksum(secret);
+        return checksum == sourceChecksum;
     }
     public static bool ValidateRevisionChecksum(this XTokenResponse source, string checksum, string secret)
     {
-        string source2Checksum = source.GetRevisionChecksum(secret);
-        return checksum == source2Checksum;
+        string sourceChecksum = source.GetRevisionChecksum(secret);
+        return checksum == sourceChecksum;
     }
 
     public static Exception GetException(this TokenResponse source)

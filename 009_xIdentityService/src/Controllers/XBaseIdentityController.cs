@@ -207,12 +207,12 @@ namespace xIdentityService.Controllers
                 XException.NotAuthorized.Throw();
             }
 
-            var userCP = await this.GetUserInfo();
-            if (userCP.IsNull())
+            var userInfo = await this.GetUserInfo();
+            if (userInfo.IsNull())
             {
                 XException.NotAuthorized.Throw();
             }
-            return userCP;
+            return userInfo;
         }
     }
 }
