@@ -166,7 +166,7 @@ namespace xIdentityService.Providers
             RestClient client = GetRestClient();
             RestRequest request = GetRestRequet(XApiAccountEndpoint.RequestScopeAccessToken, headers: new Dictionary<string, string>
             {
-                { XParam.XScope.GetStringValue(), scope.ToString() }
+                { XParam.XScope.GetStringValue(), scope }
             });
 
             XTokenResponse response = await RunRestRequest<XTokenResponse>(client, request, XHttpMethod.Post)
