@@ -92,9 +92,9 @@ namespace xPushService.Base
 
             if(isValid)
             {
-                var id = result.ToJSON(true);
+                var payLoad = result.ToJSON(true);
                 // When connectionId is given, that client is left out of the broadcast.
-                await SendPush(XBaseEntityHubAction.Add.GetStringValue(), id, connectionId, cancellationToken);
+                await SendPush(XBaseEntityHubAction.Add.GetStringValue(), payLoad, connectionId, cancellationToken);
             }
             return result;
         }
@@ -109,8 +109,8 @@ namespace xPushService.Base
 
             if(isValid)
             {
-                var x = result.ToJSON(true);
-                await SendPush(XBaseEntityHubAction.Update.GetStringValue(), x, connectionId, cancellationToken);
+                var payLoad = result.ToJSON(true);
+                await SendPush(XBaseEntityHubAction.Update.GetStringValue(), payLoad, connectionId, cancellationToken);
             }
 
             return result;
@@ -129,9 +129,9 @@ namespace xPushService.Base
 
             if(isValid)
             {
-                var x = result.ToJSON(true);
+                var payLoad = result.ToJSON(true);
                 // The payload is the DTO that Service.RemoveAsync returned, not just the key.
-                await SendPush(XBaseEntityHubAction.Delete.GetStringValue(), x, connectionId, cancellationToken);
+                await SendPush(XBaseEntityHubAction.Delete.GetStringValue(), payLoad, connectionId, cancellationToken);
             }
             return result;
         }
