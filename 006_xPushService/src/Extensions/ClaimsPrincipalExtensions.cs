@@ -117,10 +117,10 @@ namespace xPushService.Extensions
 
             if (!expRaw.IsNullOrEmpty())
             {
-                long eResult = default;
-                long.TryParse(expRaw, out eResult);
+                long expResult = default;
+                long.TryParse(expRaw, out expResult);
 
-                result.ExpiredOn = eResult;
+                result.ExpiredOn = expResult;
             }
             else
             {
@@ -131,10 +131,10 @@ namespace xPushService.Extensions
 
             if (!authRaw.IsNullOrEmpty())
             {
-                long aResult = default;
-                long.TryParse(authRaw, out aResult);
+                long authResult = default;
+                long.TryParse(authRaw, out authResult);
 
-                result.AuthenticatedOn = aResult;
+                result.AuthenticatedOn = authResult;
             }
             else
             {
@@ -147,10 +147,10 @@ namespace xPushService.Extensions
             // Parsing follows the current culture.
             if (!birthDateRaw.IsNullOrEmpty())
             {
-                DateTime bResult = default;
-                DateTime.TryParse(birthDateRaw, out bResult);
+                DateTime birthDateResult = default;
+                DateTime.TryParse(birthDateRaw, out birthDateResult);
 
-                result.BrithDate = bResult;
+                result.BrithDate = birthDateResult;
             }
 
             // Every claim of the type becomes one entry, so several role claims give several
