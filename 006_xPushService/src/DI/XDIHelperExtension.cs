@@ -10,6 +10,7 @@ using Microsoft.Extensions.DependencyInjection;
 using xCommons.Extensions;
 using xExceptions.Constants;
 using xPushService.Configurations;
+using xPushService.Constants;
 using xPushService.Helpers;
 using xPushService.Models;
 using xPushService.Providers;
@@ -23,7 +24,7 @@ namespace xPushService.DI
         public static XPushServiceConfiguration GetXPushServiceConfiguration(this IConfiguration config)
         {
             // This returns null when the section is absent, and AddPushService then rejects it.
-            return config.GetSection("PushServiceConfiguration").Get<XPushServiceConfiguration>();
+            return config.GetSection(XPushServiceConstants.XConfigurationNodes.XPushServiceConfiguration).Get<XPushServiceConfiguration>();
         }
 
         public static void AddXPushServiceHelper(this IServiceCollection services, XPushServiceHelper helper)
