@@ -50,9 +50,9 @@ namespace xPushService.DI
 
         public static void UseXPushService(this IApplicationBuilder app, XPushServiceHelper helper)
         {
-            var mustHelper = !helper.IsNull();
+            var hasHelper = !helper.IsNull();
 
-            if (!mustHelper)
+            if (!hasHelper)
             {
                 Log("AddXPushServiceHelper failed, helper not provided ...");
                 throw XException.InvalidArgs.ToException();
@@ -65,9 +65,9 @@ namespace xPushService.DI
             var config = serviceScope.ServiceProvider.GetService<XPushServiceConfiguration>();
 
             // A base route made only of whitespace counts as missing.
-            var mustConfig = (!config.IsNull() && !config.BaseRoute.IsNullOrEmpty() && !config.BaseRoute.Trim().IsNullOrEmpty());
+            var hasConfig = (!config.IsNull() && !config.BaseRoute.IsNullOrEmpty() && !config.BaseRoute.Trim().IsNullOrEmpty());
 
-            if (!mustConfig)
+            if (!hasConfig)
             {
                 Log("AddXPushServiceHelper failed, Configuration not provided ...");
                 throw XException.InvalidConfiguration.ToException();
@@ -145,25 +145,25 @@ namespace xPushService.DI
             // All three checks below throw this one exception instance.
             var ex = XException.InvalidArgs.ToException();
 
-            var mustServices = !services.IsNull();
+            var hasServices = !services.IsNull();
 
-            if (!mustServices)
+            if (!hasServices)
             {
                 Log("AddXPushServiceHelper failed, services not provided ...");
                 throw ex;
             }
 
-            var mustConfig = !config.IsNull();
+            var hasConfig = !config.IsNull();
 
-            if (!mustConfig)
+            if (!hasConfig)
             {
                 Log("AddXPushServiceHelper failed, configuration not provided ...");
                 throw ex;
             }
 
-            var mustLifeTime = !lifeTime.IsNull();
+            var hasLifeTime = !lifeTime.IsNull();
 
-            if (!mustLifeTime)
+            if (!hasLifeTime)
             {
                 Log("AddXPushServiceHelper failed, lifetime not provided ...");
                 throw ex;
