@@ -111,13 +111,13 @@ namespace xPushService.DI
                             throw XException.ActionFailed.ToException();
                         }
 
-                        var data = new object[] { routes, route };
+                        var arguments = new object[] { routes, route };
 
                         var genericMethod = method.MakeGenericMethod(hubDescriptor.Hub);
 
                         // An exception thrown inside MapHub arrives wrapped in a
                         // TargetInvocationException.
-                        genericMethod.Invoke(null, data);
+                        genericMethod.Invoke(null, arguments);
 
                         Log($"Register {hubDescriptor.Hub} Hub: {route}");
                     }
@@ -186,12 +186,12 @@ namespace xPushService.DI
 
             #region Add NewtonsoftJsonProtocol and XPushSerciceUserNameProvider
 
-            signalBuilder.AddNewtonsoftJsonProtocol(x =>
+            signalBuilder.AddNewtonsoftJsonProtocol(options =>
                 {
                     // Cyclic object graphs are serialised with the loop skipped instead of
                     // failing. Property names go out camelCased, so UserName is sent as userName.
-                    x.PayloadSerializerSettings.ReferenceLoopHandling = Newtonsoft.Json.ReferenceLoopHandling.Ignore;
-                    x.PayloadSerializerSettings.ContractResolver = new Newtonsoft.Json.Serialization.CamelCasePropertyNamesContractResolver();
+                    options.PayloadSerializerSettings.ReferenceLoopHandling = Newtonsoft.Json.ReferenceLoopHandling.Ignore;
+                    options.PayloadSerializerSettings.ContractResolver = new Newtonsoft.Json.Serialization.CamelCasePropertyNamesContractResolver();
                 });
 
             // This is registered after AddSignalR so that this provider, not the default one, is
