@@ -122,9 +122,7 @@ namespace xPushService.Controllers
 			}
 			catch (Exception exc)
 			{
-				var exceptionResult = GetExceptionActionResult(exc);
-
-				return exceptionResult;
+				return GetExceptionActionResult(exc);
 			}
 		}
 
@@ -165,9 +163,7 @@ namespace xPushService.Controllers
 			}
 			catch (Exception exc)
 			{
-				var exceptionResult = GetExceptionActionResult(exc);
-
-				return exceptionResult;
+				return GetExceptionActionResult(exc);
 			}
 		}
 
@@ -206,9 +202,7 @@ namespace xPushService.Controllers
 			}
 			catch (Exception exc)
 			{
-				var exceptionResult = GetExceptionActionResult(exc);
-
-				return exceptionResult;
+				return GetExceptionActionResult(exc);
 			}
 		}
 
@@ -241,9 +235,7 @@ namespace xPushService.Controllers
 			}
 			catch (Exception exc)
 			{
-				var exceptionResult = GetExceptionActionResult(exc);
-
-				return exceptionResult;
+				return GetExceptionActionResult(exc);
 			}
 		}
 
@@ -273,9 +265,7 @@ namespace xPushService.Controllers
 			}
 			catch (Exception exc)
 			{
-				var exceptionResult = GetExceptionActionResult(exc);
-
-				return exceptionResult;
+				return GetExceptionActionResult(exc);
 			}
 		}
 
@@ -311,9 +301,7 @@ namespace xPushService.Controllers
 			}
 			catch (Exception exc)
 			{
-				var exceptionResult = GetExceptionActionResult(exc);
-
-				return exceptionResult;
+				return GetExceptionActionResult(exc);
 			}
 		}
 
@@ -349,9 +337,7 @@ namespace xPushService.Controllers
 			}
 			catch (Exception exc)
 			{
-				var exceptionResult = GetExceptionActionResult(exc);
-
-				return exceptionResult;
+				return GetExceptionActionResult(exc);
 			}
 		}
 
@@ -392,9 +378,7 @@ namespace xPushService.Controllers
 			}
 			catch (Exception exc)
 			{
-				var exceptionResult = GetExceptionActionResult(exc);
-
-				return exceptionResult;
+				return GetExceptionActionResult(exc);
 			}
 		}
 
@@ -438,9 +422,7 @@ namespace xPushService.Controllers
 			}
 			catch (Exception exc)
 			{
-				var exceptionResult = GetExceptionActionResult(exc);
-
-				return exceptionResult;
+				return GetExceptionActionResult(exc);
 			}
 		}
 
@@ -482,9 +464,7 @@ namespace xPushService.Controllers
 			}
 			catch (Exception exc)
 			{
-				var exceptionResult = GetExceptionActionResult(exc);
-
-				return exceptionResult;
+				return GetExceptionActionResult(exc);
 			}
 		}
 
