@@ -10,6 +10,7 @@ using Microsoft.Extensions.DependencyInjection;
 using xCommons.Extensions;
 using xExceptions.Constants;
 using xPushService.Configurations;
+using xPushService.Constants;
 using xPushService.Helpers;
 using xPushService.Models;
 using xPushService.Providers;
@@ -23,7 +24,7 @@ namespace xPushService.DI
         public static XPushServiceConfiguration GetXPushServiceConfiguration(this IConfiguration config)
         {
             // This returns null when the section is absent, and AddPushService then rejects it.
-            return config.GetSection("PushServiceConfiguration").Get<XPushServiceConfiguration>();
+            return config.GetSection(XPushServiceConstants.XConfigurationNodes.XPushServiceConfiguration).Get<XPushServiceConfiguration>();
         }
 
         public static void AddXPushServiceHelper(this IServiceCollection services, XPushServiceHelper helper)
@@ -49,9 +50,9 @@ namespace xPushService.DI
 
         public static void UseXPushService(this IApplicationBuilder app, XPushServiceHelper helper)
         {
-            var mustHelper = !helper.IsNull();
+            var hasHelper = !helper.IsNull();
 
-            if (!mustHelper)
+            if (!hasHelper)
             {
                 Log("AddXPushServiceHelper failed, helper not provided ...");
                 throw XException.InvalidArgs.ToException();
@@ -64,9 +65,9 @@ namespace xPushService.DI
             var config = serviceScope.ServiceProvider.GetService<XPushServiceConfiguration>();
 
             // A base route made only of whitespace counts as missing.
-            var mustConfig = (!config.IsNull() && !config.BaseRoute.IsNullOrEmpty() && !config.BaseRoute.Trim().IsNullOrEmpty());
+            var hasConfig = (!config.IsNull() && !config.BaseRoute.IsNullOrEmpty() && !config.BaseRoute.Trim().IsNullOrEmpty());
 
-            if (!mustConfig)
+            if (!hasConfig)
             {
                 Log("AddXPushServiceHelper failed, Configuration not provided ...");
                 throw XException.InvalidConfiguration.ToException();
@@ -110,13 +111,13 @@ namespace xPushService.DI
                             throw XException.ActionFailed.ToException();
                         }
 
-                        var data = new object[] { routes, route };
+                        var arguments = new object[] { routes, route };
 
                         var genericMethod = method.MakeGenericMethod(hubDescriptor.Hub);
 
                         // An exception thrown inside MapHub arrives wrapped in a
                         // TargetInvocationException.
-                        genericMethod.Invoke(null, data);
+                        genericMethod.Invoke(null, arguments);
 
                         Log($"Register {hubDescriptor.Hub} Hub: {route}");
                     }
@@ -144,25 +145,25 @@ namespace xPushService.DI
             // All three checks below throw this one exception instance.
             var ex = XException.InvalidArgs.ToException();
 
-            var mustServices = !services.IsNull();
+            var hasServices = !services.IsNull();
 
-            if (!mustServices)
+            if (!hasServices)
             {
                 Log("AddXPushServiceHelper failed, services not provided ...");
                 throw ex;
             }
 
-            var mustConfig = !config.IsNull();
+            var hasConfig = !config.IsNull();
 
-            if (!mustConfig)
+            if (!hasConfig)
             {
                 Log("AddXPushServiceHelper failed, configuration not provided ...");
                 throw ex;
             }
 
-            var mustLifeTime = !lifeTime.IsNull();
+            var hasLifeTime = !lifeTime.IsNull();
 
-            if (!mustLifeTime)
+            if (!hasLifeTime)
             {
                 Log("AddXPushServiceHelper failed, lifetime not provided ...");
                 throw ex;
@@ -185,12 +186,12 @@ namespace xPushService.DI
 
             #region Add NewtonsoftJsonProtocol and XPushSerciceUserNameProvider
 
-            signalBuilder.AddNewtonsoftJsonProtocol(x =>
+            signalBuilder.AddNewtonsoftJsonProtocol(options =>
                 {
                     // Cyclic object graphs are serialised with the loop skipped instead of
                     // failing. Property names go out camelCased, so UserName is sent as userName.
-                    x.PayloadSerializerSettings.ReferenceLoopHandling = Newtonsoft.Json.ReferenceLoopHandling.Ignore;
-                    x.PayloadSerializerSettings.ContractResolver = new Newtonsoft.Json.Serialization.CamelCasePropertyNamesContractResolver();
+                    options.PayloadSerializerSettings.ReferenceLoopHandling = Newtonsoft.Json.ReferenceLoopHandling.Ignore;
+                    options.PayloadSerializerSettings.ContractResolver = new Newtonsoft.Json.Serialization.CamelCasePropertyNamesContractResolver();
                 });
 
             // This is registered after AddSignalR so that this provider, not the default one, is
