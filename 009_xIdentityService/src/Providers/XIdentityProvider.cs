@@ -119,7 +119,7 @@ namespace xIdentityService.Providers
         /// <summary>
         /// Fetches the discovery document from the configured authority. The HttpClient is disposed
         /// in the continuation whether the fetch succeeded or not. Any exception from the fetch,
-        /// surfaced through docTask.Result, becomes IdentityServiceOperationFailed. An error
+        /// surfaced through docTask.Result, becomes ActionFailed. An error
         /// reported inside the document is returned, not thrown, so callers must check IsError.
         /// </summary>
         public async Task<DiscoveryDocumentResponse> RequestDiscoveryDocument()
@@ -181,7 +181,7 @@ namespace xIdentityService.Providers
 
         /// <summary>
         /// Discovery failure, an error from the introspection endpoint and transport errors all end
-        /// in the catch below. The caller sees only IdentityServiceOperationFailed, never the
+        /// in the catch below. The caller sees only ActionFailed, never the
         /// endpoint's error text.
         /// </summary>
         public async Task<TokenIntrospectionResponse> Introspection(XTokenResponse model)
