@@ -61,7 +61,7 @@ namespace xPushService.DI
             using var serviceScope = app.ApplicationServices.CreateScope();
 
             // AddXPushService must have run first. Otherwise this resolves to null and
-            // _MISSING_CONFIG is thrown.
+            // InvalidConfiguration is thrown.
             var config = serviceScope.ServiceProvider.GetService<XPushServiceConfiguration>();
 
             // A base route made only of whitespace counts as missing.
