@@ -38,8 +38,6 @@ namespace xPushService.Extensions
             result.Email = source.User.Claims.FirstOrDefault(c => c.Type == "email")?.Value;
             result.PhoneNumber = source.User.Claims.FirstOrDefault(c => c.Type == "phone_number")?.Value;
 
-            var genders = ObjectHelper.ToEnumerableKeys<xIdentityModels.Constants.XGender>();
-
             var genderRaw = source.User.Claims.FirstOrDefault(c => c.Type == "gender")?.Value;
 
             // A missing or empty gender claim maps to NotDefined.
