@@ -4,6 +4,7 @@ using Microsoft.AspNetCore.Mvc;
 using xCommons.Attributes;
 using xCommons.Configurations;
 using xCommons.Providers;
+using xIdentityHelper;
 using xIdentityService.Controllers;
 using xIdentityService.Interfaces;
 
@@ -28,35 +29,35 @@ namespace xAiApi.Controllers
         /// Each action only proves that its policy passed. The body is a fixed text.
         /// </summary>
         [HttpGet("PassReadAccess")]
-        [Authorize(Policy = "readScopePolicy")]
+        [Authorize(Policy = XPolicies.ReadAccess)]
         public ActionResult<string> PassReadAccess()
         {
             return this.Ok("Read Access Passed ...");
         }
 
         [HttpGet("PassWriteAccess")]
-        [Authorize(Policy = "writeScopePolicy")]
+        [Authorize(Policy = XPolicies.WriteAccess)]
         public ActionResult<string> PassWriteAccess()
         {
             return this.Ok("Write Access Passed ...");
         }
 
         [HttpGet("PassAdminAccess")]
-        [Authorize(Policy = "adminScopePolicy")]
+        [Authorize(Policy = XPolicies.AdminAccess)]
         public ActionResult<string> PassAdminAccess()
         {
             return this.Ok("Admin Access Passed ...");
         }
 
         [HttpGet("PassManageAccess")]
-        [Authorize(Policy = "manageScopePolicy")]
+        [Authorize(Policy = XPolicies.ManageAccess)]
         public ActionResult<string> PassManageAccess()
         {
             return this.Ok("Manage Access Passed ...");
         }
 
         [HttpGet("HiClaims")]
-        [Authorize(Policy = "userPolicy")]
+        [Authorize(Policy = XPolicies.User)]
         public ActionResult<string> HiClaims()
         {
             // The anonymous object is serialized camelCase, for example
@@ -66,7 +67,7 @@ namespace xAiApi.Controllers
         }
 
         [HttpGet("HiUser")]
-        [Authorize(Policy = "userPolicy")]
+        [Authorize(Policy = XPolicies.User)]
         public ActionResult<string> HiUser()
         {
             // Without a name claim, Name is null and the text reads "Hi User:  ...".
@@ -79,7 +80,7 @@ namespace xAiApi.Controllers
         /// policy.
         /// </summary>
         [HttpGet("HiEnabledUser")]
-        [Authorize(Policy = "enabledUserPolicy")]
+        [Authorize(Policy = XPolicies.EnabledUser)]
         public ActionResult<string> HiEnabledUser()
         {
             var result = $"Hi User: {User?.Identity?.Name} is Enabled ...";
@@ -87,7 +88,7 @@ namespace xAiApi.Controllers
         }
 
         [HttpGet("HiAgent")]
-        [Authorize(Policy = "agentPolicy")]
+        [Authorize(Policy = XPolicies.Agent)]
         public ActionResult<string> HiAgent()
         {
             var result = $"Hi Agent: {User?.Identity?.Name} ...";
@@ -95,7 +96,7 @@ namespace xAiApi.Controllers
         }
 
         [HttpGet("HiEnabledAgent")]
-        [Authorize(Policy = "enabledAgentPolicy")]
+        [Authorize(Policy = XPolicies.EnabledAgent)]
         public ActionResult<string> HiEnabledAgent()
         {
             var result = $"Hi Agent: {User?.Identity?.Name} is Enabled ...";
@@ -103,7 +104,7 @@ namespace xAiApi.Controllers
         }
 
         [HttpGet("HiAdmin")]
-        [Authorize(Policy = "adminPolicy")]
+        [Authorize(Policy = XPolicies.Admin)]
         public ActionResult<string> HiAdmin()
         {
             var result = $"Hi Admin: {User?.Identity?.Name} ...";
@@ -111,7 +112,7 @@ namespace xAiApi.Controllers
         }
 
         [HttpGet("HiEnabledAdmin")]
-        [Authorize(Policy = "enabledAdminPolicy")]
+        [Authorize(Policy = XPolicies.EnabledAdmin)]
         public ActionResult<string> HiEnabledAdmin()
         {
             var result = $"Hi Admin: {User?.Identity?.Name} is Enabled ...";
