@@ -234,9 +234,9 @@ namespace xDataService.DI
                 ExceptionExtensions.Throw(XException.InvalidArgs, null);
             }
 
-            var repos = descriptor.HasRepositories();
+            var hasRepositories = descriptor.HasRepositories();
 
-            if (repos)
+            if (hasRepositories)
             {
                 descriptor.Repositories.ToList().ForEach(r => { source.UseXRepository(r, isDevelopmentEnvironment); });
             }
@@ -247,12 +247,12 @@ namespace xDataService.DI
             Log($"Start Using Repository of: {descriptor.Entity}");
 
             // True only in development. It is passed to UseXGraphQL as its last argument.
-            var isGraphQLSupported = false;
+            var withPlayground = false;
 
             /// Skip Playground If we are not on development environment
             if (isDevelopmentEnvironment)
             {
-                isGraphQLSupported = true;
+                withPlayground = true;
             }
 
 #pragma warning disable CS8602
@@ -261,9 +261,9 @@ namespace xDataService.DI
             // is disposed once seeding and GraphQL setup end.
             using (var scope = source.ApplicationServices.CreateScope())
             {
-                var dataServiceConfiguraration = scope.ServiceProvider.GetService<XDataServiceConfiguration>();
+                var dataServiceConfiguration = scope.ServiceProvider.GetService<XDataServiceConfiguration>();
 
-                var isValidState = !dataServiceConfiguraration.IsNullOrDefault();
+                var isValidState = !dataServiceConfiguration.IsNullOrDefault();
 
                 /// Start Seed Functionality ...
                 if (isValidState)
@@ -294,14 +294,14 @@ namespace xDataService.DI
                         ///Configure GraphQL Middlewares
                         source.UseWebSockets();
 
-                        var generalHelperClass = scope.ServiceProvider.GetService(descriptor.GraphTypeHelperService);
+                        var graphTypeHelper = scope.ServiceProvider.GetService(descriptor.GraphTypeHelperService);
 
-                        if (generalHelperClass is not null)
+                        if (graphTypeHelper is not null)
                         {
-                            var graphqlPath = $"{((dynamic)generalHelperClass).GetGraphQLPath()}";
+                            var graphqlPath = $"{((dynamic)graphTypeHelper).GetGraphQLPath()}";
                             // A null base path becomes empty, so the endpoint is then just the
                             // helper's path.
-                            var graphqlBasePath = $"{dataServiceConfiguraration.GraphQLBasePath ?? ""}";
+                            var graphqlBasePath = $"{dataServiceConfiguration.GraphQLBasePath ?? ""}";
 
                             // These eight types must follow the order of UseXGraphQL's generic
                             // parameters.
@@ -316,7 +316,7 @@ namespace xDataService.DI
                                 descriptor.GraphTypeHelperService,
                                 descriptor.GraphTypeHelperImplementation,
                                 descriptor.GraphSchema
-                            }, new object[] { source, graphqlBasePath, graphqlPath, isGraphQLSupported });
+                            }, new object[] { source, graphqlBasePath, graphqlPath, withPlayground });
 
                             Log($"Register GraphQL: {graphqlPath}");
                         }
