@@ -46,7 +46,7 @@ namespace xDataService.DI
         /// </summary>
         public static XDataServiceConfiguration GetXDataServiceConfiguration(this IConfiguration source)
         {
-            var dataServiceSection = source.GetSection("DataServiceConfiguration");
+            var dataServiceSection = source.GetSection(ConfigurationNodeNames.DATA_SERVICE_NODE);
             var dataServiceConfiguration = dataServiceSection.Get<XDataServiceConfiguration>();
 
             if (!dataServiceConfiguration.IsNull() && dataServiceConfiguration.Databases.HasChild())
