@@ -56,7 +56,6 @@ namespace xDataService.DI
                     // For a database keyed "Main" this is
                     // "DataServiceConfiguration:Databases:Main:SeedItems".
                     var dataServiceSectionPath = $"DataServiceConfiguration:Databases:{db.Key}:SeedItems";
-                    var dataSection = source.GetSection(dataServiceSectionPath);
 
                     /// Handle Different Kind Of Seeds
                     var sectionJson = source.GetSectionAsJson(dataServiceSectionPath);
