@@ -22,14 +22,14 @@ namespace xDataService.Extensions
                 return XDbProviders.None;
             }
 
-            // The input and each literal both pass through ToNormalString, so matching follows
+            // The input and each name both pass through ToNormalString, so matching follows
             // that normalization; any other value maps to None.
             source = source.ToNormalString();
-            XDbProviders xdbProvider = source == "MYSQL".ToNormalString() ? XDbProviders.MySQL :
-                source == "SQLITE".ToNormalString() ? XDbProviders.SQLite :
-                source == "ORACLE".ToNormalString() ? XDbProviders.Oracle :
-                source == "SQLSERVER".ToNormalString() ? XDbProviders.SQLServer :
-                source == "MONGODB".ToNormalString() ? XDbProviders.MongoDB :
+            XDbProviders xdbProvider = source == ProviderType.MySQL.ToNormalString() ? XDbProviders.MySQL :
+                source == ProviderType.SQLite.ToNormalString() ? XDbProviders.SQLite :
+                source == ProviderType.Oracle.ToNormalString() ? XDbProviders.Oracle :
+                source == ProviderType.SQLServer.ToNormalString() ? XDbProviders.SQLServer :
+                source == ProviderType.MongoDB.ToNormalString() ? XDbProviders.MongoDB :
                 XDbProviders.None;
             return xdbProvider;
         }
