@@ -15,12 +15,12 @@ namespace xDataService.Extensions
         /// </summary>
         public static string ToXReferenceString<T>(this XReference<T> source, char? splitter = '_')
         {
-            string iResult = string.Empty;
+            string result = string.Empty;
             if (splitter == null)
                 splitter = '_';
             if (!source.IsNullOrDefault() && source.Index >= 0 && !source.ReferencedTo.IsNull())
-                iResult = $"{source.ProvidedFor}{splitter.Value}{source.ReferencedTo}{splitter.Value}{source.Index}";
-            return iResult;
+                result = $"{source.ProvidedFor}{splitter.Value}{source.ReferencedTo}{splitter.Value}{source.Index}";
+            return result;
         }
 
         /// <summary>
@@ -30,62 +30,61 @@ namespace xDataService.Extensions
         /// </summary>
         public static XReference<T> FromXReference<T>(this string source, char? splitter = '_')
         {
-            XReference<T> iResult = null;
+            XReference<T> result = null;
             if (splitter == null)
                 splitter = '_';
             if (!source.IsNullOrEmpty())
             {
-                var iSplits = source.Split(splitter.Value);
-                if (iSplits.Count() >= 3)
+                var parts = source.Split(splitter.Value);
+                if (parts.Count() >= 3)
                 {
-                    T iReference;
+                    T referencedTo;
                     // ChangeType needs IConvertible, so types such as Guid fall back to their
                     // TypeDescriptor converter.
-                    try { iReference = (T)Convert.ChangeType(iSplits[1], typeof(T)); }
-                    catch { iReference = (T)(System.ComponentModel.TypeDescriptor.GetConverter(typeof(T))).ConvertFrom(iSplits[1]); }
-                    var iToXReference = new XReference<T>()
+                    try { referencedTo = (T)Convert.ChangeType(parts[1], typeof(T)); }
+                    catch { referencedTo = (T)(System.ComponentModel.TypeDescriptor.GetConverter(typeof(T))).ConvertFrom(parts[1]); }
+                    result = new XReference<T>()
                     {
-                        ReferencedTo = iReference,
-                        Index = (int)Convert.ChangeType(iSplits[2], typeof(int)),
-                        ProvidedFor = (string)Convert.ChangeType(iSplits[0], typeof(string))
+                        ReferencedTo = referencedTo,
+                        Index = (int)Convert.ChangeType(parts[2], typeof(int)),
+                        ProvidedFor = (string)Convert.ChangeType(parts[0], typeof(string))
                     };
-                    iResult = iToXReference;
                 }
             }
-            return iResult;
+            return result;
         }
 
         public static string ToXReferenceString<T>(this IEnumerable<XReference<T>> source)
         {
-            string iResult = string.Empty;
+            string result = string.Empty;
             if (!source.IsNull() && source.HasChild())
             {
-                var iStrings = new List<string>();
-                foreach (var iReference in source)
+                var referenceStrings = new List<string>();
+                foreach (var reference in source)
                 {
                     // Each item is written with the default '_' splitter, and items that come out
                     // empty are dropped.
-                    var iResource = iReference.ToXReferenceString();
-                    if (!iResource.IsNullOrEmpty())
-                        iStrings.Add(iResource);
+                    var referenceString = reference.ToXReferenceString();
+                    if (!referenceString.IsNullOrEmpty())
+                        referenceStrings.Add(referenceString);
                 }
-                iResult = iStrings.ToListString();
+                result = referenceStrings.ToListString();
             }
-            return iResult;
+            return result;
         }
 
         public static string ToXReferenceString<T>(this ICollection<XReference<T>> source)
         {
             // AsEnumerable picks the IEnumerable overload; without it this call binds to this same
             // method and recurses endlessly.
-            string iResult = source.AsEnumerable().ToXReferenceString<T>();
-            return iResult;
+            string result = source.AsEnumerable().ToXReferenceString<T>();
+            return result;
         }
 
         public static string ToXReferenceString<T>(this IList<XReference<T>> source)
         {
-            string iResult = source.AsEnumerable().ToXReferenceString<T>();
-            return iResult;
+            string result = source.AsEnumerable().ToXReferenceString<T>();
+            return result;
         }
 
         /// <summary>
@@ -94,21 +93,21 @@ namespace xDataService.Extensions
         /// </summary>
         public static IList<XReference<T>> ParseXReferenceList<T>(this string source)
         {
-            var iResult = new List<XReference<T>>();
+            var result = new List<XReference<T>>();
             if (!source.IsNullOrEmpty())
             {
-                var iStrings = source.ParseListString<string>();
-                if (!iStrings.IsNull() && iStrings.HasChild())
+                var referenceStrings = source.ParseListString<string>();
+                if (!referenceStrings.IsNull() && referenceStrings.HasChild())
                 {
-                    foreach (var iString in iStrings)
+                    foreach (var referenceString in referenceStrings)
                     {
-                        var iXReference = iString.FromXReference<T>();
-                        if (!iXReference.IsNullOrDefault())
-                            iResult.Add(iXReference);
+                        var reference = referenceString.FromXReference<T>();
+                        if (!reference.IsNullOrDefault())
+                            result.Add(reference);
                     }
                 }
             }
-            return iResult;
+            return result;
         }
     }
 }
