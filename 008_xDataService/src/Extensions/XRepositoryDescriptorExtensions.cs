@@ -19,28 +19,28 @@ namespace xDataService.Extensions
         /// </summary>
         public static bool IsValid(this XRepositoryDescriptor source)
         {
-            bool iResult =
+            bool result =
                 !source.IsNull() &&
                 !source.Key.IsNull() &&
                 !source.Entity.IsNull();
-            return iResult;
+            return result;
         }
 
         public static bool HasEvents(this XRepositoryDescriptor source)
         {
-            bool iResult =
+            bool result =
                 source.IsValid() &&
                 !source.EventsService.IsNull() &&
                 !source.EventsImplementation.IsNull();
-            return iResult;
+            return result;
         }
 
         public static bool HasContext(this XRepositoryDescriptor source)
         {
-            bool iResult =
+            bool result =
                 source.IsValid() &&
                 !source.Context.IsNull();
-            return iResult;
+            return result;
         }
 
         /// <summary>
@@ -48,7 +48,7 @@ namespace xDataService.Extensions
         /// </summary>
         public static bool HasGraphSupport(this XRepositoryDescriptor source)
         {
-            bool iResult =
+            bool result =
                 source.IsValid() &&
                 source.HasRepository() &&
                 !source.GraphType.IsNull() &&
@@ -57,25 +57,25 @@ namespace xDataService.Extensions
                 !source.GraphTypeKey.IsNull() &&
                 !source.GraphTypeHelperService.IsNull() &&
                 !source.GraphTypeHelperImplementation.IsNull();
-            return iResult;
+            return result;
         }
 
         public static bool HasKeyGenerator(this XRepositoryDescriptor source)
         {
-            bool iResult =
+            bool result =
                 source.IsValid() &&
                 !source.KeyGeneratorService.IsNull() &&
                 !source.KeyGeneratorImplementation.IsNull();
-            return iResult;
+            return result;
         }
 
         public static bool HasRepository(this XRepositoryDescriptor source)
         {
-            bool iResult =
+            bool result =
                 source.IsValid() &&
                 !source.RepositoryService.IsNull() &&
                 !source.RepositoryImplementation.IsNull();
-            return iResult;
+            return result;
         }
 
         /// <summary>
@@ -83,12 +83,12 @@ namespace xDataService.Extensions
         /// </summary>
         public static bool HasSeeder(this XRepositoryDescriptor source)
         {
-            bool iResult =
+            bool result =
                 source.IsValid() &&
                 source.HasRepository() &&
                 !source.SeederService.IsNull() &&
                 !source.SeederImplementation.IsNull();
-            return iResult;
+            return result;
         }
 
         /// <summary>
