@@ -254,8 +254,8 @@ namespace xDataService.Extensions
             // Both sides go through ToNormalString, so sortBy need not match the key's exact
             // spelling. Only the map's keys are read, and the matched key is the property name
             // passed to OrderBy, so keys must be property names of T.
-            string result = columnsMap.Keys.FirstOrDefault(p => p.ToNormalString() == sortBy.ToNormalString())!;
-            if (result.IsNullOrEmpty())
+            string propertyName = columnsMap.Keys.FirstOrDefault(p => p.ToNormalString() == sortBy.ToNormalString())!;
+            if (propertyName.IsNullOrEmpty())
             {
                 // An unknown sort column is ignored, not rejected.
                 return source;
@@ -263,11 +263,11 @@ namespace xDataService.Extensions
             IOrderedQueryable<T> sortedList;
             if (isAscending)
             {
-                sortedList = source.OrderBy(result);
+                sortedList = source.OrderBy(propertyName);
             }
             else
             {
-                sortedList = source.OrderByDescending(result);
+                sortedList = source.OrderByDescending(propertyName);
             }
             return sortedList;
         }
@@ -296,19 +296,19 @@ namespace xDataService.Extensions
                     return source;
                 }
             }
-            string result = columnsMap.Keys.FirstOrDefault(p => p.ToNormalString() == sortBy.ToNormalString())!;
-            if (result.IsNullOrEmpty())
+            string propertyName = columnsMap.Keys.FirstOrDefault(p => p.ToNormalString() == sortBy.ToNormalString())!;
+            if (propertyName.IsNullOrEmpty())
             {
                 return source;
             }
             IOrderedEnumerable<T> sortedList;
             if (isAscending)
             {
-                sortedList = source.OrderBy(result);
+                sortedList = source.OrderBy(propertyName);
             }
             else
             {
-                sortedList = source.OrderByDescending(result);
+                sortedList = source.OrderByDescending(propertyName);
             }
             return sortedList;
         }
@@ -335,19 +335,19 @@ namespace xDataService.Extensions
                     return source;
                 }
             }
-            string result = columnsMap.Keys.FirstOrDefault(p => p.ToNormalString() == sortBy.ToNormalString())!;
-            if (result.IsNullOrEmpty())
+            string propertyName = columnsMap.Keys.FirstOrDefault(p => p.ToNormalString() == sortBy.ToNormalString())!;
+            if (propertyName.IsNullOrEmpty())
             {
                 return source;
             }
             IOrderedEnumerable<T> sortedList;
             if (isAscending)
             {
-                sortedList = source.OrderBy(result);
+                sortedList = source.OrderBy(propertyName);
             }
             else
             {
-                sortedList = source.OrderByDescending(result);
+                sortedList = source.OrderByDescending(propertyName);
             }
             return sortedList;
         }
