@@ -70,8 +70,8 @@ namespace xDataService.Providers
                 {
                     // Round-trips the configured object through JSON to turn it into a TEntity.
                     TEntity entity = seedItem.ToJSON().FromJSON<TEntity>();
-                    bool seedingExits = false;
-                    TEntity seedingExitsItem = null;
+                    bool seedingExists = false;
+                    TEntity seedingExistsItem = null;
 
                     //Prüfen ob Seeding bereits in DB vorhanden ist
                     IAsyncEnumerable<TEntity> entities = Repository.GetAllAsAsyncEnumerable();
@@ -80,7 +80,7 @@ namespace xDataService.Providers
                     {
                         // Id and Deleted are left out of the comparison, so a stored record that
                         // differs only in its key or deletion flag still counts as this seed item.
-                        seedingExits = dbEntity.IsSameContent(entity,
+                        seedingExists = dbEntity.IsSameContent(entity,
                                                               otherPropertyNamesToIgnore: new List<string>
                                                                                           {
                                                                                               nameof(XBaseEntity<TKey>
@@ -89,9 +89,9 @@ namespace xDataService.Providers
                                                                                                   .Deleted)
                                                                                           });
                         // The first matching record wins, and later records are not checked.
-                        if (seedingExits)
+                        if (seedingExists)
                         {
-                            seedingExitsItem = dbEntity;
+                            seedingExistsItem = dbEntity;
                             break;
                         }
                     }
@@ -102,22 +102,22 @@ namespace xDataService.Providers
                     switch (seedingMode)
                     {
                         case Constants.XDbSeedingMode.AddIfNotExists:
-                            if (!seedingExits)
+                            if (!seedingExists)
                                 //Seeder anlegen
-                                seedingExitsItem = await Repository.AddAsync(entity);
+                                seedingExistsItem = await Repository.AddAsync(entity);
                             break;
                         // Copies the seed values onto the found record with Id and Deleted
                         // excluded, then saves it.
                         case Constants.XDbSeedingMode.AddOrUpdate:
                             //Seeder aktualisieren
-                            seedingExitsItem = (seedingExitsItem ?? entity).UpdateData(entity,
+                            seedingExistsItem = (seedingExistsItem ?? entity).UpdateData(entity,
                                                                            otherPropertyNamesToIgnore:
                                                                            new List<string>
                                                                            {
                                                                                nameof(XBaseEntity<TKey>.Id),
                                                                                nameof(XBaseEntity<TKey>.Deleted)
                                                                            });
-                            await Repository.AddOrUpdateAsync(seedingExitsItem);
+                            await Repository.AddOrUpdateAsync(seedingExistsItem);
                             break;
                     }
                 }
