@@ -64,8 +64,8 @@ namespace xDataService.Providers
             // When saveChanges is false nothing is written, so the method returns default and
             // raises no event even though the item is added to the change tracker.
             if (saveChanges) {
-                var qResult = await SaveChangesAsync (cancellationToken);
-                isSucceed = qResult > 0;
+                var savedCount = await SaveChangesAsync (cancellationToken);
+                isSucceed = savedCount > 0;
             }
 
             if (isSucceed && !baseRepositoryEvents.IsNull ()) { baseRepositoryEvents.AddEvent (new XBaseEventModel<T> (entry.Entity)); }
@@ -103,8 +103,8 @@ namespace xDataService.Providers
             var isSucceed = false;
 
             if (saveChanges) {
-                var qResult = await SaveChangesAsync (cancellationToken);
-                isSucceed = qResult > 0;
+                var savedCount = await SaveChangesAsync (cancellationToken);
+                isSucceed = savedCount > 0;
             }
 
             if (isSucceed && !baseRepositoryEvents.IsNull ()) { baseRepositoryEvents.AddManyEvent (new XBaseEventModel<IEnumerable<T>> (items)); }
@@ -118,18 +118,18 @@ namespace xDataService.Providers
         ) {
             // The lookup includes soft-deleted rows and returns an untracked copy. Attaching it
             // and setting Modified marks every property as changed. An unknown id updates nothing.
-            var _item = await GetAsync (id, false, null, cancellationToken);
-            if (_item.IsNullOrDefault ()) {
+            var storedItem = await GetAsync (id, false, null, cancellationToken);
+            if (storedItem.IsNullOrDefault ()) {
                 return default;
             }
-            _item.UpdateData (item, ignorePropertyNames: new List<string> { "Id" });
-            var entry = dbSet.Attach (_item);
+            storedItem.UpdateData (item, ignorePropertyNames: new List<string> { "Id" });
+            var entry = dbSet.Attach (storedItem);
             entry.State = EntityState.Modified;
             var isSucceed = false;
 
             if (saveChanges) {
-                var qResult = await SaveChangesAsync (cancellationToken);
-                isSucceed = qResult > 0;
+                var savedCount = await SaveChangesAsync (cancellationToken);
+                isSucceed = savedCount > 0;
             }
 
             if (isSucceed && !baseRepositoryEvents.IsNull ()) { baseRepositoryEvents.UpdateEvent (new XBaseEventModel<T> (entry.Entity)); }
@@ -153,8 +153,8 @@ namespace xDataService.Providers
             var isSucceed = false;
 
             if (saveChanges) {
-                var qResult = await SaveChangesAsync (cancellationToken);
-                isSucceed = qResult > 0;
+                var savedCount = await SaveChangesAsync (cancellationToken);
+                isSucceed = savedCount > 0;
             }
 
             if (isSucceed && !baseRepositoryEvents.IsNull ()) { baseRepositoryEvents.UpdateManyEvent (new XBaseEventModel<IEnumerable<T>> (items)); }
@@ -188,8 +188,8 @@ namespace xDataService.Providers
             var isSucceed = false;
 
             if (saveChanges) {
-                var qResult = await SaveChangesAsync (cancellationToken);
-                isSucceed = qResult > 0;
+                var savedCount = await SaveChangesAsync (cancellationToken);
+                isSucceed = savedCount > 0;
             }
 
             if (isSucceed && !baseRepositoryEvents.IsNull ()) { baseRepositoryEvents.RemoveEvent (new XBaseEventModel<T> (entry.Entity)); }
@@ -227,8 +227,8 @@ namespace xDataService.Providers
             var isSucceed = false;
 
             if (saveChanges) {
-                var qResult = await SaveChangesAsync (cancellationToken);
-                isSucceed = qResult > 0;
+                var savedCount = await SaveChangesAsync (cancellationToken);
+                isSucceed = savedCount > 0;
             }
 
             if (isSucceed && !baseRepositoryEvents.IsNull ()) { baseRepositoryEvents.RemoveManyEvent (new XBaseEventModel<IEnumerable<T>> (items)); }
@@ -336,12 +336,12 @@ namespace xDataService.Providers
             Func<IQueryable<T>, IIncludableQueryable<T, object>> includeBuilder = null,
             CancellationToken cancellationToken = default
         ) {
-            Expression<Func<T, bool>> _predicate = null;
+            Expression<Func<T, bool>> notDeletedPredicate = null;
             if (ignoreSoftDeleteds) {
-                _predicate = x => !x.Deleted;
+                notDeletedPredicate = x => !x.Deleted;
             }
 
-            var items = await AsQueryable (true, _predicate, null, includeBuilder).ToListAsync (cancellationToken);
+            var items = await AsQueryable (true, notDeletedPredicate, null, includeBuilder).ToListAsync (cancellationToken);
             // The predicate is compiled and run in memory after all rows passing the soft-delete
             // filter are loaded, so it may use code the query provider could not translate.
             return items.FirstOrDefault (predicate.Compile ());
@@ -354,12 +354,12 @@ namespace xDataService.Providers
             Func<IQueryable<T>, IIncludableQueryable<T, object>> includeBuilder = null,
             CancellationToken cancellationToken = default
         ) {
-            Expression<Func<T, bool>> _predicate = null;
+            Expression<Func<T, bool>> notDeletedPredicate = null;
             if (ignoreSoftDeleteds) {
-                _predicate = x => !x.Deleted;
+                notDeletedPredicate = x => !x.Deleted;
             }
 
-            var items = await AsQueryable (true, _predicate, orderBuilder, includeBuilder).ToListAsync (cancellationToken);
+            var items = await AsQueryable (true, notDeletedPredicate, orderBuilder, includeBuilder).ToListAsync (cancellationToken);
 
             return items.Where (predicate.Compile ());
         }
@@ -536,9 +536,9 @@ namespace xDataService.Providers
         ) {
             var properties = item.GetType ().GetProperties ();
             // Only the property values are serialized, without their names.
-            var vals = properties.Select (p => p.GetValue (item));
+            var values = properties.Select (p => p.GetValue (item));
 
-            return vals.ToJSON ();
+            return values.ToJSON ();
         }
 
         public EntityEntry<T> Entry (
