@@ -53,10 +53,10 @@ namespace xDataService.Providers
 
             // Each repository instance builds its own MongoClient from the configured URI.
             var dbClient = new MongoClient(dbConfiguration.GetMongoDbURI());
-            var dbContext = dbClient.GetDatabase(dbConfiguration.GetMongoDbDatabase());
+            var database = dbClient.GetDatabase(dbConfiguration.GetMongoDbDatabase());
 
             bulkCollection = new List<WriteModel<T>>();
-            collection = dbContext.GetCollection<T>(this.collectionName);
+            collection = database.GetCollection<T>(this.collectionName);
         }
 
         public async Task<T> AddAsync(T item, bool saveChanges = true, CancellationToken cancellationToken = default)
@@ -340,11 +340,11 @@ namespace xDataService.Providers
             bool ignoreSoftDeleteds = true,
             Func<IQueryable<T>, IIncludableQueryable<T, object>> includeBuilder = null, CancellationToken cancellationToken = default)
         {
-            Expression<Func<T, bool>> _predicate = null;
+            Expression<Func<T, bool>> notDeletedPredicate = null;
             if (ignoreSoftDeleteds)
-                _predicate = x => !x.Deleted;
+                notDeletedPredicate = x => !x.Deleted;
 
-            var result = await ((IMongoQueryable<T>)AsQueryable(predicate:_predicate, includeBuilder: includeBuilder)).Where(predicate).FirstOrDefaultAsync(cancellationToken);
+            var result = await ((IMongoQueryable<T>)AsQueryable(predicate:notDeletedPredicate, includeBuilder: includeBuilder)).Where(predicate).FirstOrDefaultAsync(cancellationToken);
             return result;
         }
 
@@ -353,11 +353,11 @@ namespace xDataService.Providers
             Func<IQueryable<T>, IOrderedQueryable<T>> orderBuilder = null,
             Func<IQueryable<T>, IIncludableQueryable<T, object>> includeBuilder = null, CancellationToken cancellationToken = default)
         {
-            Expression<Func<T, bool>> _predicate = null;
+            Expression<Func<T, bool>> notDeletedPredicate = null;
             if (ignoreSoftDeleteds)
-                _predicate = x => !x.Deleted;
+                notDeletedPredicate = x => !x.Deleted;
 
-            var result = await ((IMongoQueryable<T>)AsQueryable(predicate:_predicate, orderBuilder: orderBuilder, includeBuilder: includeBuilder)).Where(predicate).ToListAsync(cancellationToken);
+            var result = await ((IMongoQueryable<T>)AsQueryable(predicate:notDeletedPredicate, orderBuilder: orderBuilder, includeBuilder: includeBuilder)).Where(predicate).ToListAsync(cancellationToken);
             return result;
         }
 
@@ -436,7 +436,7 @@ namespace xDataService.Providers
                 // upserted inserts are reported in Upserts.
                 var changes = ((int)result.MatchedCount + result.Upserts.Count + (int)result.InsertedCount + (int)result.DeletedCount);
                 bulkCollection.Clear();
-                return (int)changes;
+                return changes;
 
             }
             catch (Exception ex)
@@ -531,8 +531,8 @@ namespace xDataService.Providers
         /// </summary>
         public string GetPropValues(T item)
         {
-            var props = (item.GetType().GetProperties().Select(p => p.GetValue(item)));
-            return props.ToJSON();
+            var values = (item.GetType().GetProperties().Select(p => p.GetValue(item)));
+            return values.ToJSON();
         }
     }
 }
