@@ -76,8 +76,7 @@ namespace xDataService.Providers
             {
                 try
                 {
-                    var tempEntity = item;
-                    item = await UpdateAsync(item.Id, tempEntity, saveChanges, cancellationToken);
+                    item = await UpdateAsync(item.Id, item, saveChanges, cancellationToken);
                     isSucceed = true;
                 }
                 catch
@@ -146,13 +145,13 @@ namespace xDataService.Providers
             }
 
             var isSucceed = false;
-            var exists = store[id];
+            var storedItem = store[id];
 
             try
             {
                 // Id is excluded from the copy so the stored key cannot change.
-                exists = exists.UpdateData(item, ignorePropertyNames: new List<string>() { "Id" });
-                store[id] = exists;
+                storedItem = storedItem.UpdateData(item, ignorePropertyNames: new List<string>() { "Id" });
+                store[id] = storedItem;
                 isSucceed = true;
             }
             catch
@@ -165,7 +164,7 @@ namespace xDataService.Providers
                 baseRepositoryEvents.UpdateEvent(new XBaseEventModel<TEntity>(item));
             }
 
-            return exists;
+            return storedItem;
         }
 
         public async Task<bool> UpdateRangeAsync(IEnumerable<TEntity> items, bool saveChanges = true, CancellationToken cancellationToken = default)
@@ -206,15 +205,15 @@ namespace xDataService.Providers
             // the stored instance itself, so no store write follows.
             if (softDelete && configuration.EnableSoftDelete)
             {
-                var exists = store[id];
-                exists.Deleted = true;
-                result = exists;
+                var storedItem = store[id];
+                storedItem.Deleted = true;
+                result = storedItem;
             }
             else
             {
                 // Read before removal so the removed record can be returned.
                 result = store[id];
-                store.TryRemove(id, out var temp);
+                store.TryRemove(id, out _);
             }
 
             return result;
