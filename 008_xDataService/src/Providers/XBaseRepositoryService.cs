@@ -192,9 +192,9 @@ namespace xDataService.Providers
 
             try
             {
-                IEnumerable<TEntity> entitis = Mapper.Map<IEnumerable<TEntity>>(items);
+                IEnumerable<TEntity> entities = Mapper.Map<IEnumerable<TEntity>>(items);
 
-                result = await this.Repository.UpdateRangeAsync(entitis, saveChanges, cancellationToken);
+                result = await this.Repository.UpdateRangeAsync(entities, saveChanges, cancellationToken);
             }
             catch
                 (Exception)
