@@ -13,11 +13,11 @@ namespace xIdentityService.Providers
     /// </summary>
     public class XInMemoryTokenProvider : IXTokenProvider
     {
-        private IDictionary<string, XTokenResponse> DbContext;
+        private IDictionary<string, XTokenResponse> tokenStore;
 
         public XInMemoryTokenProvider()
         {
-            DbContext = new Dictionary<string, XTokenResponse>();
+            tokenStore = new Dictionary<string, XTokenResponse>();
         }
 
         public async Task<bool> IsTokenExists(string accessToken)
@@ -27,7 +27,7 @@ namespace xIdentityService.Providers
                 return false;
             }
 
-            var result = DbContext.Keys.Any(k => k == accessToken);
+            var result = tokenStore.Keys.Any(k => k == accessToken);
 
             return await Task.FromResult(result);
         }
@@ -51,7 +51,7 @@ namespace xIdentityService.Providers
                 return false;
             }
 
-            var result = DbContext.Remove(accessToken);
+            var result = tokenStore.Remove(accessToken);
 
             return await Task.FromResult(result);
         }
@@ -78,7 +78,7 @@ namespace xIdentityService.Providers
                 return null;
             }
 
-            var result = DbContext[accessToken];
+            var result = tokenStore[accessToken];
 
             return result;
         }
@@ -96,7 +96,7 @@ namespace xIdentityService.Providers
 
             try
             {
-                DbContext.Add(tokens.AccessToken, tokens);
+                tokenStore.Add(tokens.AccessToken, tokens);
 
                 return true;
             }
@@ -118,7 +118,7 @@ namespace xIdentityService.Providers
 
             try
             {
-                DbContext[tokens.AccessToken] = tokens;
+                tokenStore[tokens.AccessToken] = tokens;
 
                 return true;
             }
