@@ -47,7 +47,7 @@ namespace xDataService.Extensions
                     {
                         ReferencedTo = referencedTo,
                         Index = (int)Convert.ChangeType(parts[2], typeof(int)),
-                        ProvidedFor = (string)Convert.ChangeType(parts[0], typeof(string))
+                        ProvidedFor = parts[0]
                     };
                 }
             }
