@@ -1,3 +1,4 @@
+using IdentityModel.AspNetCore.OAuth2Introspection;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.HttpOverrides;
 using Microsoft.Extensions.Primitives;
@@ -35,7 +36,7 @@ builder.Services.AddXHttpService(builder.Configuration);
 builder.Services.AddXApiV1Versioning();
 
 // Add services for OAuth2 introspection
-builder.Services.AddHttpClient("IdentityModel.AspNetCore.OAuth2Introspection.BackChannelHttpClientName")
+builder.Services.AddHttpClient(OAuth2IntrospectionDefaults.BackChannelHttpClientName)
 .ConfigurePrimaryHttpMessageHandler(() =>
 {
     // The callback runs on every TLS handshake of the introspection back channel. Outside
