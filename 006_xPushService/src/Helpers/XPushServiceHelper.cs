@@ -28,11 +28,11 @@ namespace xPushService.Helpers
             // The duplicate check below compares the normalised form, so it must run after this.
             route = route.ToNormalString();
 
-            var isRoute = hubs.Any(hd => hd.Route == route);
-            var isHub = hubs.Any(hd => hd.Hub == typeof(TXHub));
+            var routeExists = hubs.Any(hd => hd.Route == route);
+            var hubExists = hubs.Any(hd => hd.Hub == typeof(TXHub));
 
             // Registering the same hub under a second route is rejected too.
-            if (isHub || isRoute)
+            if (hubExists || routeExists)
             {
                 throw Duplicate.ToException();
             }
