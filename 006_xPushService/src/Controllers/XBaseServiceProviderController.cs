@@ -469,7 +469,7 @@ namespace xPushService.Controllers
 		}
 
 		/// <summary>
-		/// Send Push Action on Identity Hub
+		/// Send Push Action on Dto Hub
 		/// </summary>
 		/// <param name="action">Push Action</param>
 		/// <param name="payLoad">PayLoad Value</param>
