@@ -15,8 +15,7 @@ namespace xModels.Base
         public XBaseClass(ILoggerFactory loggerFactory)
         {
             LOG_TAG = GetType().Name;
-            var logType = GetType();
-            logger = loggerFactory.CreateLogger(logType);
+            logger = loggerFactory.CreateLogger(GetType());
         }
 
         /// <summary>
