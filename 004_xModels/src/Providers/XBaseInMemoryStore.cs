@@ -226,10 +226,10 @@ namespace xModels.Providers
         {
             return Get(key).ContinueWith(getTask =>
            {
-               var result = getTask.RunTask();
+               var storedItem = getTask.RunTask();
 
 
-               if (result.IsNull())
+               if (storedItem.IsNull())
                {
                    return false;
                }
@@ -239,7 +239,7 @@ namespace xModels.Providers
 
                try
                {
-                   removeResult = Remove(result).RunTask();
+                   removeResult = Remove(storedItem).RunTask();
                }
                catch
                {
