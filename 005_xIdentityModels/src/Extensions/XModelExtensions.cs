@@ -74,11 +74,11 @@ namespace xIdentityModels.Extensions
                 (user, descriptorUser) =>
                 {
                     // Compare by DateTime instead.
-                    var userDateOfBirth = DateTime.Parse(descriptorUser.DateOfBirth);
+                    var descriptorDateOfBirth = DateTime.Parse(descriptorUser.DateOfBirth);
                     // DateOfBirth is text on the descriptor, so this comparer parses it before
                     // comparing it with the user's value. Unreadable text makes DateTime.Parse
                     // throw instead of counting as a mismatch.
-                    return DateTime.Equals(user.DateOfBirth, userDateOfBirth);
+                    return DateTime.Equals(user.DateOfBirth, descriptorDateOfBirth);
                 }) }, false);
 
             // A null on either side returns false before this, so two nulls never count as the
