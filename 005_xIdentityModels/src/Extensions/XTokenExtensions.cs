@@ -115,9 +115,9 @@ namespace xIdentityModels.Extensions
             string token = source.Token;
             Claim[] result = new Claim[]
             {
-                new Claim("Action", ((int)action).ToString(), "http://www.w3.org/2001/XMLSchema#integer"),
-                new Claim("Context", requestContext == null ? "" : requestContext.ToJSON(), "http://www.w3.org/2001/XMLSchema#string"),
-                new Claim("Token", token.IsNullOrEmpty() ? "" : token, "http://www.w3.org/2001/XMLSchema#string")
+                new Claim("Action", ((int)action).ToString(), ClaimValueTypes.Integer),
+                new Claim("Context", requestContext == null ? "" : requestContext.ToJSON(), ClaimValueTypes.String),
+                new Claim("Token", token.IsNullOrEmpty() ? "" : token, ClaimValueTypes.String)
             };
 
             return result;
