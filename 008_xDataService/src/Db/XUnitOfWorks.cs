@@ -11,7 +11,7 @@ using Microsoft.EntityFrameworkCore;
 namespace xDataService.Db
 {
     /// <summary>
-    /// Generic Implementation for IWorkOfUnits.
+    /// Generic Implementation for IXUnitOfWorks.
     /// </summary>
     /// <seealso cref="IXUnitOfWorks{TDbContext}" />
     /// <seealso cref="System.IDisposable" />
