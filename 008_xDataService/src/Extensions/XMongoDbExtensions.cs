@@ -59,7 +59,7 @@ namespace xDataService.Extensions
         /// Convert a current IAsyncCursorSource to IAsyncEnumerable
         /// </summary>
         /// <typeparam name="T">The valid Model Type</typeparam>
-        /// <param name="source">The current source to convert</param>
+        /// <param name="asyncCursorSource">The current source to convert</param>
         /// <returns>IAsyncEnumerable<T></returns>
         public static IAsyncEnumerable<T> ToAsyncEnumerable<T>(this IAsyncCursorSource<T> asyncCursorSource)
         {
