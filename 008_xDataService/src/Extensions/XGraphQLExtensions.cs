@@ -36,7 +36,7 @@ namespace xDataService.Extensions
             source.GetArgument<string?>(XGraphQLHelper.SearchQueryArgument.Name)!;
 
         /// <summary>
-        /// Get SearchQuery argument from GraphQL IResolveFieldContextGeneric
+        /// Get Query argument from GraphQL IResolveFieldContextGeneric
         /// </summary>
         /// <param name="source">The current GraphQL resolved context</param>
         /// <returns>The XQuery argument value</returns>
