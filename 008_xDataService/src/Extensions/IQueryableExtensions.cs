@@ -452,7 +452,7 @@ namespace xDataService.Extensions
             {
                 source = new XQuery();
             }
-            // Set Max PageSize Avaliable
+            // Set Min PageSize Avaliable
             if (source!.PageSize < configuration.PagingConfiguration.MinAvailablePageSize)
             {
                 source!.PageSize = configuration.PagingConfiguration.MinAvailablePageSize;
