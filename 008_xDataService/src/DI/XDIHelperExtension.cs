@@ -55,7 +55,7 @@ namespace xDataService.DI
                 {
                     // For a database keyed "Main" this is
                     // "DataServiceConfiguration:Databases:Main:SeedItems".
-                    var dataServiceSectionPath = $"DataServiceConfiguration:Databases:{db.Key}:SeedItems";
+                    var dataServiceSectionPath = $"{ConfigurationNodeNames.DATA_SERVICE_NODE}:Databases:{db.Key}:SeedItems";
 
                     /// Handle Different Kind Of Seeds
                     var sectionJson = source.GetSectionAsJson(dataServiceSectionPath);
