@@ -300,7 +300,7 @@ namespace xDataService.DI
                             var graphqlPath = $"{((dynamic)graphTypeHelper).GetGraphQLPath()}";
                             // A null base path becomes empty, so the endpoint is then just the
                             // helper's path.
-                            var graphqlBasePath = $"{dataServiceConfiguration.GraphQLBasePath ?? ""}";
+                            var graphqlBasePath = dataServiceConfiguration.GraphQLBasePath ?? "";
 
                             // These eight types must follow the order of UseXGraphQL's generic
                             // parameters.
