@@ -34,9 +34,9 @@ namespace xDataService.GraphQL {
 			baseGraphPath = (baseGraphPath.IsNullOrEmpty()) ? !configuration.IsNull() && !configuration.GraphQLBasePath.IsNullOrEmpty() ? configuration.GraphQLBasePath : "" : baseGraphPath;
 			// Only one trailing slash is removed, so "/api/" and "/api" both yield "/api/" plus
 			// the collection name.
-			var formatedGraphPath = baseGraphPath.EndsWith("/") ? baseGraphPath.Substring(0, baseGraphPath.Length - 1) : baseGraphPath;
+			var formattedGraphPath = baseGraphPath.EndsWith("/") ? baseGraphPath.Substring(0, baseGraphPath.Length - 1) : baseGraphPath;
 
-			return $"{formatedGraphPath}/{GetInQueryCollectionName().ToNormalString()}";
+			return $"{formattedGraphPath}/{GetInQueryCollectionName().ToNormalString()}";
 		}
 	}
 }
