@@ -19,8 +19,8 @@ namespace xDataService.Models
             this.Field(x => x.PageSize);
             this.Field(x => x.TotalPages);
             // Descriptions come from localized resources.
-            this.Field(x => x.TotalFilteredItems).Description($"{Resource.FieldTotalItemAfterFilter}");
-            this.Field(x => x.TotalItems).Description($"{Resource.FieldTotalItemBeforeFilter}");
+            this.Field(x => x.TotalFilteredItems).Description(Resource.FieldTotalItemAfterFilter);
+            this.Field(x => x.TotalItems).Description(Resource.FieldTotalItemBeforeFilter);
         }
     }
 }
