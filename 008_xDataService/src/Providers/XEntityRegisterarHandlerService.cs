@@ -36,7 +36,7 @@ namespace xDataService.Providers
         public void HandleRegisteredEntities()
         {
             var types = new List<Type>();
-            var directory = Path.Combine(AppContext.BaseDirectory);
+            var directory = AppContext.BaseDirectory;
             // Every DLL in the base directory is loaded, so one assembly that fails to load or
             // export types stops the whole scan.
             var assemblies = Directory.GetFiles(directory, "*.dll");
