@@ -55,7 +55,7 @@ namespace xDataService.DI
                 {
                     // For a database keyed "Main" this is
                     // "DataServiceConfiguration:Databases:Main:SeedItems".
-                    var dataServiceSectionPath = $"DataServiceConfiguration:Databases:{db.Key}:SeedItems";
+                    var dataServiceSectionPath = $"{ConfigurationNodeNames.DATA_SERVICE_NODE}:Databases:{db.Key}:SeedItems";
 
                     /// Handle Different Kind Of Seeds
                     var sectionJson = source.GetSectionAsJson(dataServiceSectionPath);
@@ -300,7 +300,7 @@ namespace xDataService.DI
                             var graphqlPath = $"{((dynamic)graphTypeHelper).GetGraphQLPath()}";
                             // A null base path becomes empty, so the endpoint is then just the
                             // helper's path.
-                            var graphqlBasePath = $"{dataServiceConfiguration.GraphQLBasePath ?? ""}";
+                            var graphqlBasePath = dataServiceConfiguration.GraphQLBasePath ?? "";
 
                             // These eight types must follow the order of UseXGraphQL's generic
                             // parameters.
