@@ -873,7 +873,7 @@ namespace xIdentityService.Providers
             {
                 Device = device,
                 Payload = userSelectByParam,
-                Action = "GetUserInfo",
+                Action = XOpenActions.GetUserInfo,
                 Timestamp = DateTime.UtcNow.AddMinutes(5).ToTimestamp().ToString()
             };
 
@@ -949,7 +949,7 @@ namespace xIdentityService.Providers
             {
                 Payload = ids,
                 Device = device,
-                Action = "GetUserInfos",
+                Action = XOpenActions.GetUserInfos,
                 Timestamp = DateTime.UtcNow.AddMinutes(5).ToTimestamp().ToString()
             };
 
