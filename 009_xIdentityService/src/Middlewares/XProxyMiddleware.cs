@@ -8,6 +8,7 @@ using System.Linq;
 using System.Net.Http;
 using System.Security.Claims;
 using System.Threading.Tasks;
+using xCommons.Attributes;
 using xCommons.Extensions;
 using xExceptions.Constants;
 using xIdentityService.Configuration;
@@ -72,7 +73,7 @@ namespace xIdentityService.Middlewares
                     if (routeDescriptor.EnableXPoweredByAthorization)
                     {
                         bool isPoweredByPass = context.Request.Headers
-                                                    .Any(h => h.Key.ToNormalString() == "X-PoweredBy".ToNormalString()
+                                                    .Any(h => h.Key.ToNormalString() == RequireXPoweredAttribute.HEADER_NAME.ToNormalString()
                                                                     && h.Value.ToString().ToNormalString()
                                                                     == this.CONFIGURATION.XPoweredValue.ToNormalString());
                         if (!isPoweredByPass)

@@ -11,6 +11,7 @@ using System.Net.Http.Headers;
 using System.Net.Security;
 using System.Threading;
 using System.Threading.Tasks;
+using xCommons.Attributes;
 using xCommons.Extensions;
 using xCommons.Providers;
 using xExceptions.Constants;
@@ -174,7 +175,7 @@ namespace xIdentityService.Providers
 
             if (addXPoweredValue)
             {
-                request.AddHeader("X-PoweredBy", XPoweredValue);
+                request.AddHeader(RequireXPoweredAttribute.HEADER_NAME, XPoweredValue);
             }
             if (!headers.IsNull() && headers.Count > 0)
             {
@@ -359,7 +360,7 @@ namespace xIdentityService.Providers
 
             if (addXPoweredValue)
             {
-                client.DefaultRequestHeaders.Add("X-PoweredBy", XPoweredValue);
+                client.DefaultRequestHeaders.Add(RequireXPoweredAttribute.HEADER_NAME, XPoweredValue);
             }
 
             // The default Accept values are cleared so that only text/event-stream is sent.

@@ -11,6 +11,7 @@ using System.Net.Http;
 using System.Net.Security;
 using System.Runtime.InteropServices;
 using System.Threading.Tasks;
+using xCommons.Attributes;
 using xCommons.Constants;
 using xCommons.Extensions;
 using xCommons.Providers;
@@ -1719,7 +1720,7 @@ namespace xIdentityService.Providers
             // are added after it.
             if (addXPoweredValue)
             {
-                request.AddHeader("X-PoweredBy", identityConfiguration.XPoweredValue);
+                request.AddHeader(RequireXPoweredAttribute.HEADER_NAME, identityConfiguration.XPoweredValue);
             }
 
             if (!headers.IsNull() && headers.Count > 0)
