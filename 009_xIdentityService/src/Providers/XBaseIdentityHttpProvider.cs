@@ -66,7 +66,6 @@ namespace xIdentityService.Providers
         /// </summary>
         public HttpClient GetHttpClient(XTokenResponse tokens = null)
         {
-            HttpClient client = null;
             // The certificate is accepted only when there are no policy errors. Every check is
             // logged at Information level, whether it passes or fails.
             HttpClientHandler handler = new HttpClientHandler
@@ -79,7 +78,7 @@ namespace xIdentityService.Providers
                 ClientCertificateOptions = ClientCertificateOption.Manual
             };
 
-            client = new HttpClient(handler);
+            HttpClient client = new HttpClient(handler);
 
             // A null tokens value or an empty access token means no Authorization header is sent.
             if (!tokens.IsNull() && !tokens.AccessToken.IsNullOrEmpty())

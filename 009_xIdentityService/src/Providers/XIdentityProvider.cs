@@ -1632,8 +1632,6 @@ namespace xIdentityService.Providers
         /// </summary>
         public HttpClient GetHttpClient()
         {
-            HttpClient client = null;
-
             HttpClientHandler handler = new HttpClientHandler
             {
                 ServerCertificateCustomValidationCallback = (sender, cert, chain, sslPolicyErrors) =>
@@ -1644,7 +1642,7 @@ namespace xIdentityService.Providers
                 ClientCertificateOptions = ClientCertificateOption.Manual
             };
 
-            client = new HttpClient(handler);
+            HttpClient client = new HttpClient(handler);
 
             return client;
         }
