@@ -149,17 +149,8 @@ namespace xIdentityService.Providers
         /// </summary>
         public async Task<XTokenResponse> RequestScopeAccessToken(string scope)
         {
-            string scopeName = string.Empty;
-            try
-            {
-                scopeName = scope;
-            }
-            catch
-            {
-            }
-
             // An empty or null scope is rejected before any request is built.
-            if (scopeName.IsNullOrEmpty())
+            if (scope.IsNullOrEmpty())
             {
                 XException.InvalidData.Throw();
             }
