@@ -1823,10 +1823,10 @@ namespace xIdentityService.Providers
                     // A structured error in the response body wins over the status code, so the
                     // server's own error reaches the caller before the generic 401, 404 and
                     // fallback mappings below.
-                    XError ex = resp.Content.ToXError();
-                    if (!ex.IsNull())
+                    XError error = resp.Content.ToXError();
+                    if (!error.IsNull())
                     {
-                        throw ex.ToException();
+                        throw error.ToException();
                     }
 
                     if (resp.StatusCode == HttpStatusCode.Unauthorized)
@@ -1922,10 +1922,10 @@ namespace xIdentityService.Providers
                         }
                     }
 
-                    XError ex = resp.Content.ToXError();
-                    if (!ex.IsNull())
+                    XError error = resp.Content.ToXError();
+                    if (!error.IsNull())
                     {
-                        throw ex.ToException();
+                        throw error.ToException();
                     }
 
                     if (resp.StatusCode == HttpStatusCode.Unauthorized)
