@@ -99,11 +99,11 @@ namespace xIdentityService.DI
             services.AddSingleton(config);
 
             // "token" is the default scheme, so every request starts at the JWT handler below.
-            var authBldr = services.AddAuthentication(
+            var authenticationBuilder = services.AddAuthentication(
                 XAuthenticationScheme.XToken.GetStringValue()
             );
 
-            authBldr.AddJwtBearer(
+            authenticationBuilder.AddJwtBearer(
                 authenticationScheme: XAuthenticationScheme.XToken.GetStringValue(),
                 configureOptions: (
                     options =>
@@ -124,14 +124,14 @@ namespace xIdentityService.DI
                         // if token does not contain a dot, it is a reference token, forward it to introspection
                         options.ForwardDefaultSelector = (context =>
                         {
-                            var jwtValue = XAuthenticationScheme.XToken.GetStringValue();
+                            var jwtScheme = XAuthenticationScheme.XToken.GetStringValue();
                             // Same lookup order as the introspection TokenRetriever: the Bearer
                             // header first, then the access_token query string. Both schemes must
                             // see the same token.
                             var token = TokenRetrieval.FromAuthorizationHeader("Bearer").Invoke(context.Request)
                                 ?? TokenRetrieval.FromQueryString("access_token").Invoke(context.Request);
 
-                            var scheme = jwtValue;
+                            var scheme = jwtScheme;
                             // With no token, the JWT scheme stays in charge. "abc.def.ghi" stays
                             // on "token"; "abc123" goes to "introspection". Returning the
                             // handler's own scheme name means it handles the request itself.
@@ -145,7 +145,7 @@ namespace xIdentityService.DI
                 )
             );
 
-            authBldr.AddOAuth2Introspection(
+            authenticationBuilder.AddOAuth2Introspection(
                 authenticationScheme: XAuthenticationScheme.XIntrospection.GetStringValue(),
                 configureOptions: (
                     (options) =>
