@@ -168,9 +168,9 @@ public static class XTokenExtensions
 
     public static bool IsRefreshable(this XLoginResponse source)
     {
-        bool checkNullity = source.IsNull() == false && 
+        bool hasTokens = source.IsNull() == false && 
                             (source.AccessToken.IsNullOrEmpty() == false) && (source.RefreshToken.IsNullOrEmpty() == false);
-        if (!checkNullity)
+        if (!hasTokens)
         {
             return false;
         }
