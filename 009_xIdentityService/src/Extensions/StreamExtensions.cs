@@ -22,7 +22,7 @@ namespace xIdentityService.Extensions
 
             while (bytesAvailable)
             {
-                byte[] encode = null;
+                byte[] chunk = null;
                 int bytesRead = await stream.ReadAsync(buffer, 0, buffer.Length, cancellationToken);
 
                 if (bytesRead == 0)
@@ -34,8 +34,8 @@ namespace xIdentityService.Extensions
                 // Copies exactly bytesRead bytes, so the next read cannot overwrite a chunk
                 // already yielded. For example, a 100-byte read into an 8192-byte buffer yields a
                 // 100-byte array.
-                encode = buffer.Take(bytesRead).ToArray();
-                yield return encode;
+                chunk = buffer.Take(bytesRead).ToArray();
+                yield return chunk;
             }
         }
 
@@ -62,8 +62,8 @@ namespace xIdentityService.Extensions
                     continue;
                 }
 
-                byte[] encode = buffer.Take(bytesRead).ToArray();
-                string jsonData = encode.FromBytes();
+                byte[] chunk = buffer.Take(bytesRead).ToArray();
+                string jsonData = chunk.FromBytes();
 
                 if (jsonData.IsNullOrEmpty())
                 {
