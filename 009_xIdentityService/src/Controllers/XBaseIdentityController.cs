@@ -55,10 +55,10 @@ namespace xIdentityService.Controllers
             // Returns "" when the header is absent. Header names are matched case-insensitively.
             // Several header values are joined with commas.
             string result = "";
-            var requestID = XHeader.ConnectionId.GetStringValue();
-            if (this.Request.Headers.ContainsKey(requestID))
+            var connectionIdHeader = XHeader.ConnectionId.GetStringValue();
+            if (this.Request.Headers.ContainsKey(connectionIdHeader))
             {
-                result = this.Request.Headers[requestID];
+                result = this.Request.Headers[connectionIdHeader];
             }
             return result;
         }
