@@ -307,11 +307,11 @@ namespace xIdentityService.Middlewares
             // Process Forward Header
             IEnumerable<KeyValuePair<string, Microsoft.Extensions.Primitives.StringValues>> forwardHeaders =
                  context.Request.Headers.Where(hr =>hr.Key.Contains(XProxyConstants.XPROXY_FORWARD_HEADER));
-            foreach (var fhr in forwardHeaders)
+            foreach (var header in forwardHeaders)
             { 
-                var forwardedHeader = fhr.Key.Replace(XProxyConstants.XPROXY_FORWARD_HEADER, string.Empty);
-                this.SendLog("Forwarding Header: " + fhr.Key + " to " + forwardedHeader + " ...");
-                message.Headers.Add(forwardedHeader, fhr.Value.ToString());
+                var forwardedHeader = header.Key.Replace(XProxyConstants.XPROXY_FORWARD_HEADER, string.Empty);
+                this.SendLog("Forwarding Header: " + header.Key + " to " + forwardedHeader + " ...");
+                message.Headers.Add(forwardedHeader, header.Value.ToString());
             } 
         }
 
