@@ -22,7 +22,6 @@ namespace xIdentityService.Extensions
 
             while (bytesAvailable)
             {
-                byte[] chunk = null;
                 int bytesRead = await stream.ReadAsync(buffer, 0, buffer.Length, cancellationToken);
 
                 if (bytesRead == 0)
@@ -34,7 +33,7 @@ namespace xIdentityService.Extensions
                 // Copies exactly bytesRead bytes, so the next read cannot overwrite a chunk
                 // already yielded. For example, a 100-byte read into an 8192-byte buffer yields a
                 // 100-byte array.
-                chunk = buffer.Take(bytesRead).ToArray();
+                byte[] chunk = buffer.Take(bytesRead).ToArray();
                 yield return chunk;
             }
         }
