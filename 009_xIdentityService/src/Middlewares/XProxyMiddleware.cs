@@ -8,6 +8,7 @@ using System.Linq;
 using System.Net.Http;
 using System.Security.Claims;
 using System.Threading.Tasks;
+using xCommons.Attributes;
 using xCommons.Extensions;
 using xExceptions.Constants;
 using xIdentityService.Configuration;
@@ -72,7 +73,7 @@ namespace xIdentityService.Middlewares
                     if (routeDescriptor.EnableXPoweredByAthorization)
                     {
                         bool isPoweredByPass = context.Request.Headers
-                                                    .Any(h => h.Key.ToNormalString() == "X-PoweredBy".ToNormalString()
+                                                    .Any(h => h.Key.ToNormalString() == RequireXPoweredAttribute.HEADER_NAME.ToNormalString()
                                                                     && h.Value.ToString().ToNormalString()
                                                                     == this.CONFIGURATION.XPoweredValue.ToNormalString());
                         if (!isPoweredByPass)
@@ -306,11 +307,11 @@ namespace xIdentityService.Middlewares
             // Process Forward Header
             IEnumerable<KeyValuePair<string, Microsoft.Extensions.Primitives.StringValues>> forwardHeaders =
                  context.Request.Headers.Where(hr =>hr.Key.Contains(XProxyConstants.XPROXY_FORWARD_HEADER));
-            foreach (var fhr in forwardHeaders)
+            foreach (var header in forwardHeaders)
             { 
-                var forwardedHeader = fhr.Key.Replace(XProxyConstants.XPROXY_FORWARD_HEADER, string.Empty);
-                this.SendLog("Forwarding Header: " + fhr.Key + " to " + forwardedHeader + " ...");
-                message.Headers.Add(forwardedHeader, fhr.Value.ToString());
+                var forwardedHeader = header.Key.Replace(XProxyConstants.XPROXY_FORWARD_HEADER, string.Empty);
+                this.SendLog("Forwarding Header: " + header.Key + " to " + forwardedHeader + " ...");
+                message.Headers.Add(forwardedHeader, header.Value.ToString());
             } 
         }
 

@@ -11,6 +11,7 @@ using System.Net.Http.Headers;
 using System.Net.Security;
 using System.Threading;
 using System.Threading.Tasks;
+using xCommons.Attributes;
 using xCommons.Extensions;
 using xCommons.Providers;
 using xExceptions.Constants;
@@ -65,7 +66,6 @@ namespace xIdentityService.Providers
         /// </summary>
         public HttpClient GetHttpClient(XTokenResponse tokens = null)
         {
-            HttpClient client = null;
             // The certificate is accepted only when there are no policy errors. Every check is
             // logged at Information level, whether it passes or fails.
             HttpClientHandler handler = new HttpClientHandler
@@ -78,7 +78,7 @@ namespace xIdentityService.Providers
                 ClientCertificateOptions = ClientCertificateOption.Manual
             };
 
-            client = new HttpClient(handler);
+            HttpClient client = new HttpClient(handler);
 
             // A null tokens value or an empty access token means no Authorization header is sent.
             if (!tokens.IsNull() && !tokens.AccessToken.IsNullOrEmpty())
@@ -174,7 +174,7 @@ namespace xIdentityService.Providers
 
             if (addXPoweredValue)
             {
-                request.AddHeader("X-PoweredBy", XPoweredValue);
+                request.AddHeader(RequireXPoweredAttribute.HEADER_NAME, XPoweredValue);
             }
             if (!headers.IsNull() && headers.Count > 0)
             {
@@ -359,7 +359,7 @@ namespace xIdentityService.Providers
 
             if (addXPoweredValue)
             {
-                client.DefaultRequestHeaders.Add("X-PoweredBy", XPoweredValue);
+                client.DefaultRequestHeaders.Add(RequireXPoweredAttribute.HEADER_NAME, XPoweredValue);
             }
 
             // The default Accept values are cleared so that only text/event-stream is sent.

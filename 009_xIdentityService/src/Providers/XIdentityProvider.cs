@@ -11,6 +11,7 @@ using System.Net.Http;
 using System.Net.Security;
 using System.Runtime.InteropServices;
 using System.Threading.Tasks;
+using xCommons.Attributes;
 using xCommons.Constants;
 using xCommons.Extensions;
 using xCommons.Providers;
@@ -148,17 +149,8 @@ namespace xIdentityService.Providers
         /// </summary>
         public async Task<XTokenResponse> RequestScopeAccessToken(string scope)
         {
-            string scopeName = string.Empty;
-            try
-            {
-                scopeName = scope;
-            }
-            catch
-            {
-            }
-
             // An empty or null scope is rejected before any request is built.
-            if (scopeName.IsNullOrEmpty())
+            if (scope.IsNullOrEmpty())
             {
                 XException.InvalidData.Throw();
             }
@@ -873,7 +865,7 @@ namespace xIdentityService.Providers
             {
                 Device = device,
                 Payload = userSelectByParam,
-                Action = "GetUserInfo",
+                Action = XOpenActions.GetUserInfo,
                 Timestamp = DateTime.UtcNow.AddMinutes(5).ToTimestamp().ToString()
             };
 
@@ -949,7 +941,7 @@ namespace xIdentityService.Providers
             {
                 Payload = ids,
                 Device = device,
-                Action = "GetUserInfos",
+                Action = XOpenActions.GetUserInfos,
                 Timestamp = DateTime.UtcNow.AddMinutes(5).ToTimestamp().ToString()
             };
 
@@ -1631,8 +1623,6 @@ namespace xIdentityService.Providers
         /// </summary>
         public HttpClient GetHttpClient()
         {
-            HttpClient client = null;
-
             HttpClientHandler handler = new HttpClientHandler
             {
                 ServerCertificateCustomValidationCallback = (sender, cert, chain, sslPolicyErrors) =>
@@ -1643,7 +1633,7 @@ namespace xIdentityService.Providers
                 ClientCertificateOptions = ClientCertificateOption.Manual
             };
 
-            client = new HttpClient(handler);
+            HttpClient client = new HttpClient(handler);
 
             return client;
         }
@@ -1719,7 +1709,7 @@ namespace xIdentityService.Providers
             // are added after it.
             if (addXPoweredValue)
             {
-                request.AddHeader("X-PoweredBy", identityConfiguration.XPoweredValue);
+                request.AddHeader(RequireXPoweredAttribute.HEADER_NAME, identityConfiguration.XPoweredValue);
             }
 
             if (!headers.IsNull() && headers.Count > 0)
@@ -1833,10 +1823,10 @@ namespace xIdentityService.Providers
                     // A structured error in the response body wins over the status code, so the
                     // server's own error reaches the caller before the generic 401, 404 and
                     // fallback mappings below.
-                    XError ex = resp.Content.ToXError();
-                    if (!ex.IsNull())
+                    XError error = resp.Content.ToXError();
+                    if (!error.IsNull())
                     {
-                        throw ex.ToException();
+                        throw error.ToException();
                     }
 
                     if (resp.StatusCode == HttpStatusCode.Unauthorized)
@@ -1932,10 +1922,10 @@ namespace xIdentityService.Providers
                         }
                     }
 
-                    XError ex = resp.Content.ToXError();
-                    if (!ex.IsNull())
+                    XError error = resp.Content.ToXError();
+                    if (!error.IsNull())
                     {
-                        throw ex.ToException();
+                        throw error.ToException();
                     }
 
                     if (resp.StatusCode == HttpStatusCode.Unauthorized)
